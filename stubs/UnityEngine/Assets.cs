@@ -94,31 +94,49 @@ namespace UnityEngine
 
     public class Mesh : Object
     {
-        public Vector3[] vertices { get; set; } = new Vector3[0];
-        public Color[] colors { get; set; } = new Color[0];
-        public Vector2[] uv { get; set; } = new Vector2[0];
-        public int[] triangles { get; set; } = new int[0];
+        Vector3[] verts = new Vector3[0];
+        Color[] cols = new Color[0];
+        Vector2[] uvs = new Vector2[0];
+        int[] tris = new int[0];
+        public Vector3[] vertices { get => (Vector3[])verts.Clone(); set => verts = (Vector3[])value.Clone(); }
+        public Color[] colors { get => (Color[])cols.Clone(); set => cols = (Color[])value.Clone(); }
+        public Vector2[] uv { get => (Vector2[])uvs.Clone(); set => uvs = (Vector2[])value.Clone(); }
+        public int[] triangles
+        {
+            get => (int[])tris.Clone();
+            set { tris = (int[])value.Clone(); RecalculateBounds(); }
+        }
+        public Color32[] colors32
+        {
+            get { var c = new Color32[cols.Length]; for (int i = 0; i < c.Length; i++) c[i] = cols[i]; return c; }
+            set { cols = new Color[value.Length]; for (int i = 0; i < cols.Length; i++) cols[i] = value[i]; }
+        }
         public Bounds bounds { get; set; }
         public bool dynamic { get; private set; }
 
         public void Clear()
         {
-            vertices = new Vector3[0];
-            colors = new Color[0];
-            uv = new Vector2[0];
-            triangles = new int[0];
+            verts = new Vector3[0];
+            cols = new Color[0];
+            uvs = new Vector2[0];
+            tris = new int[0];
             bounds = default;
         }
         public void MarkDynamic() => dynamic = true;
-        public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
-        public void SetColors(List<Color> c) => colors = c.ToArray();
-        public void SetUVs(int channel, List<Vector2> u) { if (channel == 0) uv = u.ToArray(); }
-        public void SetTriangles(List<int> t, int submesh) { if (submesh == 0) triangles = t.ToArray(); }
+        public void SetVertices(List<Vector3> v) => verts = v.ToArray();
+        public void SetColors(List<Color> c) => cols = c.ToArray();
+        public void SetUVs(int channel, List<Vector2> u) { if (channel == 0) uvs = u.ToArray(); }
+        public void SetTriangles(List<int> t, int submesh, bool calculateBounds = true)
+        {
+            if (submesh != 0) return;
+            tris = t.ToArray();
+            if (calculateBounds) RecalculateBounds();
+        }
         public void RecalculateBounds()
         {
-            if (vertices.Length == 0) { bounds = default; return; }
-            var b = new Bounds(vertices[0], Vector3.zero);
-            foreach (Vector3 v in vertices) b.Encapsulate(v);
+            if (verts.Length == 0) { bounds = default; return; }
+            var b = new Bounds(verts[0], Vector3.zero);
+            foreach (Vector3 v in verts) b.Encapsulate(v);
             bounds = b;
         }
     }

@@ -7,6 +7,7 @@ namespace UnityEngine
     {
         public bool enabled { get; set; } = true;
         public string sortingLayerName { get; set; } = "Default";
+        public int sortingLayerID { get => SortingLayer.NameToID(sortingLayerName); set => sortingLayerName = SortingLayer.IDToName(value); }
         public int sortingOrder { get; set; }
         public Material sharedMaterial { get; set; }
         public Material material { get => sharedMaterial; set => sharedMaterial = value; }
@@ -14,10 +15,37 @@ namespace UnityEngine
 
     public enum SpriteMaskInteraction { None, VisibleInsideMask, VisibleOutsideMask }
 
+    public enum SpriteDrawMode { Simple, Sliced, Tiled }
+    public enum SpriteTileMode { Continuous, Adaptive }
+
     public class SpriteRenderer : Renderer
     {
-        public Sprite sprite { get; set; }
+        Sprite spr;
+        public Sprite sprite
+        {
+            get => spr;
+            set { spr = value; if (drawMode == SpriteDrawMode.Simple && value != null) size = value.bounds.size; }
+        }
         public Color color { get; set; } = Color.white;
+        public bool flipX { get; set; }
+        public bool flipY { get; set; }
+        public SpriteDrawMode drawMode { get; set; }
+        public SpriteTileMode tileMode { get; set; }
+        public Vector2 size { get; set; }
+
+        public Bounds bounds
+        {
+            get
+            {
+                if (spr == null) return new Bounds(transform.position, Vector3.zero);
+                Bounds l = drawMode == SpriteDrawMode.Simple ? spr.bounds : new Bounds(spr.bounds.center, size);
+                var b = new Bounds(transform.TransformPoint(l.min), Vector3.zero);
+                b.Encapsulate(transform.TransformPoint(new Vector3(l.min.x, l.max.y, 0f)));
+                b.Encapsulate(transform.TransformPoint(new Vector3(l.max.x, l.min.y, 0f)));
+                b.Encapsulate(transform.TransformPoint(new Vector3(l.max.x, l.max.y, 0f)));
+                return b;
+            }
+        }
     }
 
     public class MeshRenderer : Renderer { }
@@ -37,6 +65,10 @@ namespace UnityEngine
         public Gradient colorGradient { get; set; } = new Gradient();
         public AnimationCurve widthCurve { get; set; } = new AnimationCurve();
         public float widthMultiplier { get; set; } = 1f;
+        public Color startColor { get; set; } = Color.white;
+        public Color endColor { get; set; } = Color.white;
+        public int numCapVertices { get; set; }
+        public bool useWorldSpace { get; set; } = true;
     }
 
     public class SpriteMask : Renderer
@@ -100,8 +132,24 @@ namespace UnityEngine
 
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
 
+    public enum ParticleSystemGradientMode { Color, Gradient, TwoColors, TwoGradients, RandomColor }
+
     public class ParticleSystem : Component
     {
+        public struct MinMaxGradient
+        {
+            public ParticleSystemGradientMode mode;
+            public Color color, colorMin, colorMax;
+            public Gradient gradient, gradientMax;
+            public MinMaxGradient(Color color) : this() { mode = ParticleSystemGradientMode.Color; this.color = color; }
+        }
+
+        public class MainModule
+        {
+            public MinMaxGradient startColor { get; set; } = new MinMaxGradient(Color.white);
+        }
+
+        public MainModule main { get; } = new MainModule();
         public bool isEmitting { get; private set; } = true;
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
@@ -114,6 +162,8 @@ namespace UnityEngine
     public struct SortingLayer
     {
         static readonly string[] names = { "Default", "background", "Player", "effect", "Water" };
+        public static int NameToID(string name) => Array.IndexOf(names, name) is int i && i >= 0 ? i : 0;
+        public static string IDToName(int id) => id >= 0 && id < names.Length ? names[id] : "Default";
         public string name { get; private set; }
         public int id { get; private set; }
         public static SortingLayer[] layers

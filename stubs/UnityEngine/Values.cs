@@ -16,6 +16,7 @@ namespace UnityEngine
         public float sqrMagnitude => x * x + y * y;
         public float magnitude => (float)Math.Sqrt(x * x + y * y);
         public Vector2 normalized { get { float m = magnitude; return m > 1e-5f ? this / m : zero; } }
+        public void Normalize() => this = normalized;
         public static float Dot(Vector2 a, Vector2 b) => a.x * b.x + a.y * b.y;
         public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
         public static Vector2 Lerp(Vector2 a, Vector2 b, float t) { t = Mathf.Clamp01(t); return new Vector2(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t); }
@@ -284,20 +285,6 @@ namespace UnityEngine
         {
             float s = (v1 - v0) / (t1 - t0);
             return new AnimationCurve(new Keyframe(t0, v0, 0f, s), new Keyframe(t1, v1, s, 0f));
-        }
-        public float Evaluate(float t)
-        {
-            if (keys.Length == 0) return 0f;
-            if (t <= keys[0].time) return keys[0].value;
-            for (int i = 1; i < keys.Length; i++)
-            {
-                Keyframe a = keys[i - 1], b = keys[i];
-                if (t > b.time) continue;
-                float dt = b.time - a.time, u = (t - a.time) / dt, u2 = u * u, u3 = u2 * u;
-                return (2 * u3 - 3 * u2 + 1) * a.value + (u3 - 2 * u2 + u) * dt * a.outTangent
-                     + (-2 * u3 + 3 * u2) * b.value + (u3 - u2) * dt * b.inTangent;
-            }
-            return keys[keys.Length - 1].value;
         }
     }
 
