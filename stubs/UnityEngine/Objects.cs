@@ -31,12 +31,13 @@ namespace UnityEngine
         internal virtual void DestroyNow() { destroyed = true; }
 
         public static void Destroy(Object obj) { if (Alive(obj)) obj.DestroyNow(); }
-        public static void Destroy(Object obj, float t) => Destroy(obj);
         public static void DestroyImmediate(Object obj) => Destroy(obj);
         public static void DontDestroyOnLoad(Object target)
         {
             GameObject go = target as GameObject ?? (target as Component)?.gameObject;
-            if (go != null) go.transform.root.gameObject.keepOnLoad = true;
+            if (go == null) return;
+            go.transform.root.gameObject.keepOnLoad = true;
+            go.transform.root.SetScene(new Scene { handle = -1, buildIndex = -1 });
         }
 
         public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
@@ -64,7 +65,7 @@ namespace UnityEngine
                 if (!includeInactive && !go.activeInHierarchy) continue;
                 if (go is T g) found.Add(g);
                 foreach (Component c in go.components)
-                    if (c is T t && (includeInactive || !(c is Behaviour b) || b.enabled)) found.Add(t);
+                    if (c is T t) found.Add(t);
             }
             return found.ToArray();
         }
@@ -74,14 +75,13 @@ namespace UnityEngine
     {
         internal static readonly List<GameObject> live = new List<GameObject>();
         internal readonly List<Component> components = new List<Component>();
-        internal bool keepOnLoad;
+        internal bool keepOnLoad, dying;
         bool active = true;
         public Transform transform { get; private set; }
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public Scene scene { get; internal set; }
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
@@ -145,11 +145,6 @@ namespace UnityEngine
             foreach (Component c in components) if (c is T t) return t;
             return default;
         }
-        public Component GetComponent(Type type)
-        {
-            foreach (Component c in components) if (type.IsInstanceOfType(c)) return c;
-            return null;
-        }
         public T[] GetComponents<T>()
         {
             var list = new List<T>();
@@ -176,10 +171,12 @@ namespace UnityEngine
 
         internal override void DestroyNow()
         {
+            if (dying) return;
+            dying = true;
             foreach (Transform ch in transform.children.ToArray()) ch.gameObject.DestroyNow();
-            for (int i = components.Count - 1; i >= 0; i--) components[i].DestroyNow();
+            for (int i = components.Count - 1; i > 0; i--) components[i].DestroyNow();
             transform.SetParent(null, false);
-            destroyed = true;
+            destroyed = transform.destroyed = true;
             live.Remove(this);
         }
 
@@ -234,10 +231,8 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
         public override string name { get => gameObject?.name; set => gameObject.name = value; }
-        public string tag { get => gameObject.tag; set => gameObject.tag = value; }
         public bool CompareTag(string tag) => gameObject.CompareTag(tag);
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => gameObject.GetComponent(type);
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
@@ -383,7 +378,7 @@ namespace UnityEngine
             localScale = new Vector3(Div(scale.x, ps.x), Div(scale.y, ps.y), Div(scale.z, ps.z));
         }
         static float Div(float a, float b) => b != 0f ? a / b : 0f;
-        void SetScene(Scene s)
+        internal void SetScene(Scene s)
         {
             gameObject.scene = s;
             foreach (Transform c in children) c.SetScene(s);
@@ -401,7 +396,6 @@ namespace UnityEngine
         }
         public Vector3 lossyScale => parentT != null ? Vector3.Scale(parentT.lossyScale, localScale) : localScale;
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
         {
@@ -409,7 +403,6 @@ namespace UnityEngine
             this.rotation = rotation;
         }
         public void Rotate(float x, float y, float z) => localRotation = localRotation * Quaternion.Euler(x, y, z);
-        public void Rotate(Vector3 euler) => Rotate(euler.x, euler.y, euler.z);
 
         public Vector3 TransformPoint(Vector3 p)
         {
