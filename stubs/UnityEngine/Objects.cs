@@ -188,10 +188,8 @@ namespace UnityEngine
                 if (kv.Key is Component c && !(c is Transform))
                     for (Type t = c.GetType(); t != typeof(Component); t = t.BaseType)
                         foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                        {
-                            object v = f.GetValue(c);
-                            f.SetValue(kv.Value, v is Object o && map.TryGetValue(o, out Object m) ? m : v);
-                        }
+                            f.SetValue(kv.Value, CopyValue(f.GetValue(c), map));
+            go.name = src.name + "(Clone)";
             var wake = new List<MonoBehaviour>();
             foreach (Object o in map.Values) if (o is MonoBehaviour b && b.gameObject.activeInHierarchy) wake.Add(b);
             foreach (MonoBehaviour b in wake)
@@ -200,6 +198,25 @@ namespace UnityEngine
                 if (b.enabled && !b.destroyed) b.Call("OnEnable");
             }
             return go;
+        }
+
+        // References inside the copied hierarchy point to the copies; arrays and lists are not shared.
+        static object CopyValue(object v, Dictionary<Object, Object> map)
+        {
+            if (v is Object o) return map.TryGetValue(o, out Object m) ? m : o;
+            if (v is Array a)
+            {
+                var copy = (Array)a.Clone();
+                if (a.Rank == 1 && !a.GetType().GetElementType().IsValueType) for (int i = 0; i < copy.Length; i++) copy.SetValue(CopyValue(copy.GetValue(i), map), i);
+                return copy;
+            }
+            if (v is IList l && v.GetType().IsGenericType && v.GetType().GetGenericTypeDefinition() == typeof(List<>))
+            {
+                var copy = (IList)Activator.CreateInstance(v.GetType());
+                foreach (object e in l) copy.Add(CopyValue(e, map));
+                return copy;
+            }
+            return v;
         }
 
         static GameObject Clone(GameObject src, Transform parent, Dictionary<Object, Object> map)
