@@ -150,7 +150,7 @@ namespace UnityEngine
 
         public MainModule main { get; } = new MainModule();
         public bool isEmitting { get; private set; } = true;
-        public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
+        public void Stop(bool withChildren = true, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting)
         {
             isEmitting = false;
             if (withChildren)
