@@ -22,9 +22,9 @@ namespace UnityEngine
 
         static bool Alive(Object o) => o is not null && !o.destroyed;
         public static implicit operator bool(Object o) => Alive(o);
-        public static bool operator ==(Object a, Object b) => Alive(a) || Alive(b) ? ReferenceEquals(a, b) : true;
+        public static bool operator ==(Object a, Object b) => a is null ? !Alive(b) : b is null ? a.destroyed : ReferenceEquals(a, b);
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public override bool Equals(object o) => o is Object u ? this == u : o == null && !Alive(this);
+        public override bool Equals(object o) => o is Object u ? this == u : o == null && destroyed;
         public override int GetHashCode() => id;
         public override string ToString() => name;
 
