@@ -22,7 +22,7 @@ namespace MiraVia.Maps.Aqua
                 // Back decor is drawn at 0 and front decor at 5. Deep props use 4 in the same
                 // layer, so they fall between the two.
                 sprite.sortingOrder = decor.Back ? 0 : 5;
-                if (decor.Kind == DecorKind.Grass || decor.Kind == DecorKind.Kelp
+                if (decor.Kind == DecorKind.Seagrass || decor.Kind == DecorKind.Kelp
                     || decor.Kind == DecorKind.Anemone || decor.Kind == DecorKind.SeaFan)
                 {
                     var sway = go.AddComponent<AquaSway>();

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using BoplFixedMath;
 using HarmonyLib;
 using UnityEngine;
 
@@ -423,7 +424,7 @@ namespace MiraVia.Maps.Aqua
                 if (SandField.Instance == null || !b.HasBeenDropped()) continue;
                 var pos = (Vector2)b.body.position;
                 var chunk = DeepSim.ChunkUnderX((BoplFixedMath.Fix)pos.x);
-                if (chunk == null || chunk.State != DeepSim.ChunkState.Solid) continue;
+                if (chunk == null || chunk.State != DeepSim.SandState.Solid) continue;
                 // Pits form only while the bottom sits between 1 below and 0.4 above the sand top.
                 float gap = pos.y - size - (float)chunk.Top; // bottom above the sand surface
                 if (gap > 0.4f || gap < -1f) continue;

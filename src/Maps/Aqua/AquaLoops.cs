@@ -1,3 +1,4 @@
+using BoplFixedMath;
 using MiraVia.Shared;
 using UnityEngine;
 

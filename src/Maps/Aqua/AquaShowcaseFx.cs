@@ -1,3 +1,4 @@
+using BoplFixedMath;
 using HarmonyLib;
 using UnityEngine;
 

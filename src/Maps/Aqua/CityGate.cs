@@ -1,6 +1,6 @@
 using BoplFixedMath;
 using UnityEngine;
-using MiraVia.Abilities;
+using Possession = MiraVia.Abilities.Possession;
 using MiraVia.Shared;
 
 namespace MiraVia.Maps.Aqua

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using BoplFixedMath;
 using MiraVia.Shared;
 using UnityEngine;
 
@@ -372,7 +373,7 @@ namespace MiraVia.Maps.Aqua
                 seal.transform.localRotation = Quaternion.Euler(0, 0, -sealSpin);
                 seal.color = new Color(Cold.r, Cold.g, Cold.b, 0.16f + 0.84f * k * k);
             }
-            else if (state == GateState.Locked) seal.color = new Color(Cold.r, Cold.g, Cold.b, 0.05f);
+            else if (state == GateState.Sealed) seal.color = new Color(Cold.r, Cold.g, Cold.b, 0.05f);
             else seal.color = new Color(Cold.r, Cold.g, Cold.b, 0f);
 
             // The leaves part once the door has burst.

@@ -667,7 +667,7 @@ namespace MiraVia.Maps.Aqua
             float tilt = (R(seed, 1) - 0.5f) * 0.3f;
             var bot = new Vector2(0f, 0.04f);
             var tip = new Vector2(tilt, h);
-            var stem = Rgb(150, 92, 176), fan = Rgb(196, 140, 226);
+            Color stem = Rgb(150, 92, 176), fan = Rgb(196, 140, 226);
             cv.Seg(bot, tip, 0.07f, 0.05f, stem, 0.2f);
             for (int i = 3; i < 14; i++) // leafy polyps along both sides
             {
@@ -854,7 +854,7 @@ namespace MiraVia.Maps.Aqua
         private static ArtImage Anchor(int seed)
         {
             var cv = new ArtCanvas(4.4f, 3.6f, 48f, 0.5f, 0f);
-            var iron = Rgb(78, 66, 60), rust = Rgb(140, 74, 40);
+            Color iron = Rgb(78, 66, 60), rust = Rgb(140, 74, 40);
             // Metal is coloured per pixel only inside Shape. For Seg and Stroke it is evaluated
             // once, so those parts come out flat.
             Color Metal(Vector2 p) => Color.Lerp(iron, rust, Smooth(0.45f, 0.7f, Fbm(p.x * 2f, p.y * 2f, seed, 3)));
@@ -1041,7 +1041,7 @@ namespace MiraVia.Maps.Aqua
         {
             var cv = new ArtCanvas(3.6f, 1.4f, 48f, 0.5f, 0f);
             var iron = Rgb(60, 62, 64);
-            var muzzle = new Vector2(-1.3f, 0.55f), breech = new Vector2(1.5f, 0.5f);
+            Vector2 muzzle = new Vector2(-1.3f, 0.55f), breech = new Vector2(1.5f, 0.5f);
             cv.Seg(muzzle, breech, 0.42f, 0.30f, iron, 0.35f);              // barrel
             cv.Seg(breech - new Vector2(0.12f, 0f), breech + new Vector2(0.06f, 0f),
                 0.38f, 0.38f, Mul(iron, 1.1f), 0.3f);                       // breech ring

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using BoplFixedMath;
 using UnityEngine;
 
 namespace MiraVia.Maps.Aqua

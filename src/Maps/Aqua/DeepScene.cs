@@ -1789,7 +1789,7 @@ namespace MiraVia.Maps.Aqua
                                  0.6f, SandDust, 7, 9f, 0f, 0f);
                     }
                 }
-                else if (c.State == DeepSim.SandState.Safe)
+                else if (c.State == DeepSim.SandState.Solid)
                 {
                     // Safe clears the overlay; other states keep the alpha they had.
                     look.CrackAlpha = 0f;

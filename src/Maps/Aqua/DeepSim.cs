@@ -760,7 +760,7 @@ namespace MiraVia.Maps.Aqua
         {
             Fix width = c.HalfWidth + (Fix)0.25f + Fix.One;
             var players = PlayerHandler.Get().PlayerList();
-            for (int i = 0; i < players.Length; i++)
+            for (int i = 0; i < players.Count; i++)
             {
                 Player p = players[i];
                 if (p == null || !p.IsAlive || p.Position == Vec2.zero) continue;
@@ -922,7 +922,7 @@ namespace MiraVia.Maps.Aqua
         private static bool PlayerNear(Vec2 at, Fix range)
         {
             var players = PlayerHandler.Get().PlayerList();
-            for (int i = 0; i < players.Length; i++)
+            for (int i = 0; i < players.Count; i++)
             {
                 Player p = players[i];
                 if (p != null && p.IsAlive && p.Position != Vec2.zero
@@ -934,7 +934,7 @@ namespace MiraVia.Maps.Aqua
         private static bool Touched(Mine m, DetPhysics det)
         {
             var players = PlayerHandler.Get().PlayerList();
-            for (int i = 0; i < players.Length; i++)
+            for (int i = 0; i < players.Count; i++)
             {
                 Player p = players[i];
                 if (p == null || !p.IsAlive || p.Position == Vec2.zero) continue;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using BoplFixedMath;
 using HarmonyLib;
-using MiraVia.Abilities;
+using CancerBeam = MiraVia.Abilities.CancerBeam;
 using MiraVia.Shared;
 using UnityEngine;
 

@@ -287,7 +287,7 @@ namespace MiraVia.Maps.Aqua
             float x = (float)h.X;
             float top = (float)h.Top;
             float t = (float)h.T;
-            bool warn = h.Phase == HazardPhase.Warn;
+            bool warn = h.Phase == HazardPhase.Windup;
             // Tick is one cooldown shared by Rumble (0.14 s), the worm's warn grit (0.09 s) and
             // the geyser fizz (0.4 s). It counts down every frame for every kind.
             v.Tick -= dt;
@@ -518,7 +518,7 @@ namespace MiraVia.Maps.Aqua
         private void ShowWorm(View v, float x, float top, float t, float dt)
         {
             var h = v.Sim;
-            bool warn = h.Phase == HazardPhase.Warn;
+            bool warn = h.Phase == HazardPhase.Windup;
             bool aim = h.Phase == HazardPhase.Aim;
             const float gap = 1.9f;
             // The train follows the head, so it reads as one body going by rather
@@ -747,7 +747,7 @@ namespace MiraVia.Maps.Aqua
                     var v2 = new Vector2(Rand(-2.2f, 2.2f), Rand(20f, 30f));
                     var p = new Vector2(x + Rand(-0.8f, 0.8f), top + Rand(0f, 0.6f));
                     fx.Emit(AquaParticles.Kind.Dust, p, v2, Rand(0.5f, 1f), Rand(0.5f, 0.9f),
-                        new Color(1f, 0.92f, 0.84f, Rand(0.35f, 0.6f)), life: Rand(0.6f, 1.2f));
+                        new Color(1f, 0.92f, 0.84f, Rand(0.35f, 0.6f)), grow: Rand(0.6f, 1.2f));
                     // Bubbles go up with the jet.
                     if (i % 3 == 0)
                         fx.Emit(AquaParticles.Kind.Bubble, p, v2 * 0.8f,

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using BepInEx;
 using BoplFixedMath;
 using HarmonyLib;
-using MiraVia.Abilities;
+using CancerBeam = MiraVia.Abilities.CancerBeam;
 using MiraVia.Abilities.Possession;
 using MiraVia.Shared;
 using UnityEngine;
@@ -243,7 +243,7 @@ namespace MiraVia.Maps.Aqua
                 // The match allows 0.3 past the half width, so with HalfWidth 1 any x within 1.3
                 // of Home.x counts. The first settled, active chunk found wins.
                 if (Fix.Abs(x - c.Home.x) > c.HalfWidth + (Fix)0.25f + (Fix)0.05) continue;
-                if (c.State != ChunkState.Settled || !c.Go.activeSelf) continue;
+                if (c.State != DeepSim.SandState.Solid || !c.Go.activeSelf) continue;
                 top = c.Top;
                 return true;
             }
@@ -424,14 +424,14 @@ namespace MiraVia.Maps.Aqua
             Fix best = (Fix)10000L; Fix dir = fallback;
             foreach (DeepSim.Chunk c in DeepSim.Chunks)
             {
-                if (c.State == ChunkState.Settled) continue;
+                if (c.State == DeepSim.SandState.Solid) continue;
                 Fix d = c.Home.x - x;
                 if (Fix.Abs(d) < best) { best = Fix.Abs(d); dir = d >= Fix.Zero ? Fix.One : -Fix.One; }
             }
             // Yanında kum olmayan kenarlar da iniş yeridir.
             foreach (DeepSim.Chunk c in DeepSim.Chunks)
             {
-                if (c.State != ChunkState.Settled) continue;
+                if (c.State != DeepSim.SandState.Solid) continue;
                 for (int side = -1; side <= 1; side += 2)
                 {
                     // The probe sits 0.4 past the chunk edge, beyond the 0.3 tolerance that SandAt
@@ -679,7 +679,7 @@ namespace MiraVia.Maps.Aqua
                     DeepSim.Chunk gen = DeepSim.ChunkUnderX(nx);
                     // The pull only moves a player onto settled sand; otherwise the player stays
                     // where they are this tick.
-                    if (gen != null && gen.State == ChunkState.Settled)
+                    if (gen != null && gen.State == DeepSim.SandState.Solid)
                     {
                         // Attaching to the ground would otherwise change the grounded speed, so it
                         // is saved and put back.
