@@ -27,7 +27,7 @@ namespace BoplFixedMath
         public static explicit operator long(Fix f) => f.m_rawValue >> Shift;
         public static explicit operator int(Fix f) => (int)(f.m_rawValue >> Shift);
         public static explicit operator double(Fix f) => (double)f.m_rawValue / OneRaw;
-        public static explicit operator float(Fix f) => (float)((double)f.m_rawValue / OneRaw);
+        public static implicit operator float(Fix f) => (float)((double)f.m_rawValue / OneRaw);
 
         public static Fix operator +(Fix a, Fix b) => new Fix(a.m_rawValue + b.m_rawValue);
         public static Fix operator -(Fix a, Fix b) => new Fix(a.m_rawValue - b.m_rawValue);
@@ -59,6 +59,7 @@ namespace BoplFixedMath
         public static Fix Min(Fix a, Fix b) => a.m_rawValue < b.m_rawValue ? a : b;
         public static Fix Max(Fix a, Fix b) => a.m_rawValue > b.m_rawValue ? a : b;
         public static Fix Clamp(Fix v, Fix min, Fix max) => v < min ? min : v > max ? max : v;
+        public static Fix Clamp01(Fix v) => Clamp(v, Zero, One);
 
         public static Fix Sqrt(Fix a)
         {
