@@ -6,13 +6,11 @@ using UnityEngine;
 
 public class MonoUpdatable : MonoBehaviour
 {
-    // Every awake updatable; the simulation tick runs UpdateSim on these in HierarchyNumber order.
-    public static readonly List<MonoUpdatable> All = new List<MonoUpdatable>();
     public int HierarchyNumber;
     public bool IsDestroyed;
 
-    protected virtual void Awake() { IsDestroyed = false; All.Add(this); }
-    protected virtual void OnDestroy() { IsDestroyed = true; All.Remove(this); }
+    protected virtual void Awake() { IsDestroyed = false; }
+    protected virtual void OnDestroy() { IsDestroyed = true; }
     public virtual void Init() { }
     public virtual void UpdateSim(Fix simDeltaTime) { }
 }
@@ -415,5 +413,3 @@ public static class GameTime
 
     public static bool IsTimeStopped() => timeStopped;
 }
-
-public class BeamHitAnim : MonoBehaviour { }
