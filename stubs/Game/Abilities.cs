@@ -39,12 +39,6 @@ public class AbilityMonoBehaviour : MonoUpdatable
         return input == Vec2.zero ? Vec2.right : Vec2.NormalizedSafe(input);
     }
 
-    protected static T Spawn<T>(string name, string layer, Vec2 at) where T : Component
-    {
-        var go = new GameObject(name) { layer = LayerMask.NameToLayer(layer) };
-        go.AddComponent<FixTransform>().position = at;
-        return go.AddComponent<T>();
-    }
 }
 
 public class BeamEffect : MonoBehaviour
@@ -197,7 +191,9 @@ public class Explosion : MonoUpdatable
 
     public static Explosion Create(Vec2 at, int owner)
     {
-        Explosion e = Spawn<Explosion>("Explosion", "Explosion", at);
+        var go = new GameObject("Explosion") { layer = LayerMask.NameToLayer("Explosion") };
+        go.AddComponent<FixTransform>().position = at;
+        Explosion e = go.AddComponent<Explosion>();
         e.PlayerOwnerId = owner;
         return e;
     }
@@ -309,11 +305,19 @@ public class BlackHole : MonoUpdatable
         return bh;
     }
 
+    public Fix GetMass() => mass;
+
+    public void Grow(Fix amount, Fix delay)
+    {
+        mass = mass + amount;
+        dCircle.radius = Fix.Sqrt(mass);
+    }
+
     public void OnCollide(CollisionInformation collision)
     {
         FixTransform ft = collision.colliderPP.fixTrans;
         if (ft == null || ft.gameObject.layer == LayerMask.NameToLayer("wall")) return;
-        mass = mass + (collision.colliderPP.monobehaviourCollider != null ? collision.colliderPP.monobehaviourCollider.inverseMass : Fix.One);
+        Grow(collision.colliderPP.monobehaviourCollider != null ? collision.colliderPP.monobehaviourCollider.inverseMass : Fix.One, Fix.Zero);
         Updater.DestroyFix(ft.gameObject);
     }
 }
@@ -475,7 +479,7 @@ public class ShootScaleChange : AbilityMonoBehaviour
 
     public void spawnRayCastEffect(Vector2 start, Vector2 dir, float length, bool didHit, bool reflected)
     {
-        rayParticle?.Emit(1);
+        if (rayParticle != null) rayParticle.transform.position = start + dir * length;
     }
 }
 
@@ -560,7 +564,7 @@ public class ShootQuantum : AbilityMonoBehaviour
 
     public void spawnRayCastEffect(Vector2 start, Vector2 dir, float length, bool didHit, Vec2 normal, bool reflected)
     {
-        rayParticle?.Emit(1);
+        if (rayParticle != null) rayParticle.transform.position = start + dir * length;
     }
 }
 
@@ -576,6 +580,8 @@ public class MagnetGun : AbilityMonoBehaviour
         held = hit && hit.pp.fixTrans != null ? hit.pp.fixTrans.GetComponent<BoplBody>() : null;
         if (held != null) held.magnetGunHolder = this;
     }
+
+    public void OnItemWasStolen() => held = null;
 
     public override void UpdateSim(Fix simDeltaTime)
     {
@@ -600,6 +606,8 @@ public class Arrow : MonoUpdatable
 public class SpriteAnimator : MonoBehaviour { }
 
 public class WaterWaves : MonoBehaviour { }
+
+public class PlatformSlimeTrailCamera : MonoBehaviour { }
 
 public class NamedSprite
 {
@@ -679,7 +687,7 @@ public class SceneBoundArrowController : MonoBehaviour
 
 public class MachoThrow2 : AbilityMonoBehaviour
 {
-    public Color[] boulderSmokeColors = { Color.gray, Color.gray, Color.gray, Color.gray };
+    public Color[] boulderSmokeColors = { Color.white, Color.white, Color.white, Color.white };
     private SpriteRenderer boulderDummy;
 
     public override void OnEnterAbility()

@@ -44,10 +44,4 @@ public class AbilityGrid : MonoBehaviour
         usesKeyboardAndMouse = keyboardAndMouse;
         SelectedIcon = 0;
     }
-
-    public void Move(int dx, int dy)
-    {
-        SelectedIcon = Mathf.Clamp(SelectedIcon + dx + dy * columns, 0, grid.Length - 1);
-        selectionCircle.anchoredPosition = grid[SelectedIcon].rectTrans.anchoredPosition;
-    }
 }

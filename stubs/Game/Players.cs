@@ -27,6 +27,7 @@ public class Player
 {
     public int Id;
     public int Team;
+    public bool IsLocalPlayer = true;
     public bool IsAlive;
     public Vec2 Position;
     public Fix Scale = Fix.One;

@@ -247,6 +247,10 @@ public static class LevelScenes
         rr.radius = (Fix)0.5;
         var srr = go.AddComponent<StickyRoundedRectangle>();
         go.AddComponent<AnimateVelocity>();
+        var trail = new GameObject("SlimeTrailCamera");
+        trail.transform.SetParent(go.transform, false);
+        trail.AddComponent<Camera>();
+        trail.AddComponent<PlatformSlimeTrailCamera>();
         go.SetActive(true);
         return srr;
     }
