@@ -77,6 +77,7 @@ public struct RaycastInformation
     public Fix nearDist;
     public Vec2 nearPos;
     public Vec2 normal;
+    public int layer;
 
     public static implicit operator bool(RaycastInformation r) => r.pp != null;
 }
@@ -442,7 +443,7 @@ public class DetPhysics
                 {
                     Vec2 p = origin + dir * t;
                     Vec2 n = Vec2.NormalizedSafe(p - PhysTools.Closest(p, s.c, s.r, s.u));
-                    best = new RaycastInformation { pp = s.pp, nearDist = t, nearPos = p, normal = n };
+                    best = new RaycastInformation { pp = s.pp, nearDist = t, nearPos = p, normal = n, layer = Layer(s.pp) };
                     break;
                 }
                 t += d;

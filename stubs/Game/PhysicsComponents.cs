@@ -362,12 +362,12 @@ public class DestroyIfOutsideSceneBounds : MonoUpdatable
         FixTransform ft = GetComponent<FixTransform>();
         if (ft == null || IsDestroyed) return;
         Vec2 p = ft.position;
-        bool down = p.y < SceneBounds.WaterHeight;
+        bool down = p.y < SceneBounds.waterHeight;
         if (!down && Fix.Abs(p.x) <= SceneBounds.HalfWidth && p.y <= SceneBounds.Top) return;
         if (down && DownEffect != null)
         {
             GameObject fx = UnityEngine.Object.Instantiate(DownEffect);
-            fx.transform.position = new Vector3((float)p.x, (float)SceneBounds.WaterHeight, 0f);
+            fx.transform.position = new Vector3((float)p.x, (float)SceneBounds.waterHeight, 0f);
             fx.SetActive(true);
         }
         IsDestroyed = true;
@@ -380,6 +380,7 @@ public class AnimationCurveFixed
 {
     private readonly Fix[] times, values;
 
+    public AnimationCurveFixed() : this(new[] { Fix.Zero }, new[] { Fix.One }) { }
     public AnimationCurveFixed(Fix[] times, Fix[] values) { this.times = times; this.values = values; }
 
     public Fix Evaluate(Fix t)
@@ -395,9 +396,8 @@ public class AnimationCurveFixed
 
 public static class SceneBounds
 {
-    private static Fix waterHeight = (Fix)(-11);
+    internal static Fix waterHeight = (Fix)(-11);
     public static readonly Fix HalfWidth = (Fix)100, Top = (Fix)80;
-    public static Fix WaterHeight => waterHeight;
 }
 
 public static class Constants
