@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using BoplFixedMath;
 using UnityEngine;
 
@@ -382,6 +383,7 @@ public class DetPhysics
     }
 
     // Tells the components of both bodies: each gets OnCollide(CollisionInformation) with the other as colliderPP.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     void PrepareCollisionCallBacks(CollisionManifold manifold, PhysicsParent p1, PhysicsParent p2, Vec2 velA, Vec2 velB)
     {
         Notify(p1, p2, manifold.contactPoint, manifold.normal);
@@ -466,6 +468,7 @@ public class DetPhysics
     }
 
     // The stock beam: a straight trace to the first hit within maxBeamLength.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     void RaycastBeam(int ind)
     {
         ref BeamBody beam = ref beamBodies[ind];
@@ -485,6 +488,7 @@ public class DetPhysics
 
 public static class PhysTools
 {
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool CollisionTest(RoundedRect a, RoundedRect b, ref CollisionManifold manifold) =>
         Test(a.box.center, a.box.right, a.box.up, a.radius, b.box.center, b.box.right, b.box.up, b.radius, ref manifold);
 

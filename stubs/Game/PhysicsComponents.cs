@@ -1,6 +1,6 @@
 // Stand-in for the game's physics components: not the real game, a plain replacement that lets the mod run.
 using System;
-using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using BoplFixedMath;
 using UnityEngine;
 
@@ -86,8 +86,8 @@ public class BoplBody : MonoUpdatable
 {
     private Fix mass = Fix.One;
     public Fix momentOfInertia = Fix.One;
-    public Fix gravityScale = Fix.One;
     public MagnetGun magnetGunHolder;
+    private Fix startGravityScale = Fix.One;
     private Vec2 startVelocity;
     private Fix startAngularVelocity;
     private bool held;
@@ -135,12 +135,22 @@ public class BoplBody : MonoUpdatable
         }
     }
 
+    public Fix gravityScale
+    {
+        get => HasBeenInitialized ? DetPhysics.Get().BodyOf(Collider.GetPhysicsParent()).gravityScale : startGravityScale;
+        set
+        {
+            startGravityScale = value;
+            if (HasBeenInitialized) DetPhysics.Get().Edit(Collider.GetPhysicsParent(), (ref PhysicsBody b) => b.gravityScale = value);
+        }
+    }
+
     internal PhysicsBody MakeBody(Vec2 pos, Fix rot) => new PhysicsBody
     {
         position = pos, rotation = rot, velocity = startVelocity, angularVelocity = startAngularVelocity,
         inverseMass = mass > Fix.Zero ? Fix.One / mass : Fix.Zero,
         inverseMomentOfInertia = momentOfInertia > Fix.Zero ? Fix.One / momentOfInertia : Fix.Zero,
-        gravityScale = gravityScale,
+        gravityScale = startGravityScale,
     };
 
     public bool IsBeingHeld() => held;
@@ -267,6 +277,7 @@ public class StickyRoundedRectangle : MonoUpdatable
 
     // How far a round body of the given radius can move from `from` along `direction` (unit) before it
     // touches another active rounded rect; at most `distance`.
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public Fix maxMovementAllowed(Vec2 from, Vec2 direction, Fix distance, Fix radius)
     {
         PhysicsParent own = GetComponent<DPhysicsRoundedRect>()?.GetPhysicsParent();
@@ -274,13 +285,13 @@ public class StickyRoundedRectangle : MonoUpdatable
     }
 }
 
-// Pulls a body back to its home position (speed) and damps its motion (mu), for position and rotation.
+// Holds a body at its home position: no gravity, a pull back home (speed) and damping (mu), for position and rotation.
 public class AnimateVelocity : MonoUpdatable
 {
-    public Fix speed = (Fix)20;
-    public Fix mu = (Fix)8;
-    public Fix rotationSpeed = (Fix)20;
-    public Fix rotationMu = (Fix)8;
+    public Fix speed = (Fix)200;
+    public Fix mu = (Fix)20;
+    public Fix rotationSpeed = (Fix)200;
+    public Fix rotationMu = (Fix)20;
     private Vec2 home;
     private Fix homeRotation;
     private BoplBody body;
@@ -292,6 +303,7 @@ public class AnimateVelocity : MonoUpdatable
         body = GetComponent<BoplBody>();
         FixTransform ft = GetComponent<FixTransform>();
         if (ft != null) { home = ft.position; homeRotation = ft.rotation; }
+        if (body != null) body.gravityScale = Fix.Zero;
     }
 
     protected override void Awake() { base.Awake(); Init(); }
@@ -344,6 +356,7 @@ public class KillZone : MonoUpdatable
 
     void OnCollide(CollisionInformation collision) => SpawnWaterSplash(collision.contactPoint);
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SpawnWaterSplash(Vec2 position)
     {
         if (waterSplash == null) return;
