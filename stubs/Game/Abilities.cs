@@ -286,7 +286,7 @@ public class BlackHole : MonoUpdatable
     public DPhysicsCircle dCircle;
     public Fix mass = Fix.One;
 
-    public void Init()
+    public override void Init()
     {
         dCircle = GetComponent<DPhysicsCircle>();
         spriteRen = GetComponent<SpriteRenderer>() ?? gameObject.AddComponent<SpriteRenderer>();
@@ -411,8 +411,8 @@ public class Boulder : MonoUpdatable
 
     public static Boulder Create(Vec2 at, Transform parent)
     {
-        StickyRoundedRectangle srr = LevelScenes.Platform("Boulder", parent, at, new Vec2((Fix)0.5, (Fix)0.5));
-        srr.tag = "boulder";
+        StickyRoundedRectangle srr = LevelScenes.Platform("Boulder", parent, at, new Vec2((Fix)0.5, (Fix)0.5), false);
+        srr.gameObject.tag = "boulder";
         var b = srr.gameObject.AddComponent<Boulder>();
         b.hitbox = srr.GetComponent<DPhysicsRoundedRect>();
         b.body = srr.GetComponent<BoplBody>();
@@ -578,7 +578,7 @@ public class MagnetGun : AbilityMonoBehaviour
         playerInfo = new PlayerInfo { playerId = player.Id, team = player.Team };
         RaycastInformation hit = DetPhysics.Get().RaycastToClosest(body.position, Aim(), (Fix)20L, (LayerMask)(1 << LayerMask.NameToLayer("item") | 1 << LayerMask.NameToLayer("wall")));
         held = hit && hit.pp.fixTrans != null ? hit.pp.fixTrans.GetComponent<BoplBody>() : null;
-        if (held != null) held.magnetGunHolder = this;
+        if (held != null) held.Hold(player.Id, this, true);
     }
 
     public void OnItemWasStolen() => held = null;
@@ -587,7 +587,7 @@ public class MagnetGun : AbilityMonoBehaviour
     {
         if (held == null || held.IsDestroyed) return;
         if (held.magnetGunHolder != this) { held = null; return; }
-        held.velocity = (body.position + Aim() * (Fix)3L - held.position) * (Fix)10L;
+        held.position = body.position + Aim() * (Fix)3L;
     }
 }
 

@@ -74,8 +74,9 @@ public class GameSessionHandler : MonoUpdatable
     Fix sinceInit;
     bool arrived;
 
-    void Awake()
+    protected override void Awake()
     {
+        base.Awake();
         SuddenDeathInProgress = false;
         grounds = Level.GetComponentsInChildren<StickyRoundedRectangle>();
         int n = grounds.Length;
@@ -90,7 +91,7 @@ public class GameSessionHandler : MonoUpdatable
         }
     }
 
-    public void Init()
+    public override void Init()
     {
         sinceInit = Fix.Zero;
         arrived = false;
@@ -115,6 +116,8 @@ public class GameSessionHandler : MonoUpdatable
             Fix t = Fix.Clamp((sinceInit - randomDelay[i]) / ArrivalTime, Fix.Zero, Fix.One);
             if (t < Fix.One) done = false;
             grounds[i].GetComponent<FixTransform>().position = startPositions[i] + (targetPositions[i] - startPositions[i]) * t;
+            BoplBody b = grounds[i].GetComponent<BoplBody>();
+            if (b != null) b.velocity = Vec2.zero;
         }
         Arriving = !done;
         if (!done) return;
@@ -122,7 +125,9 @@ public class GameSessionHandler : MonoUpdatable
         foreach (StickyRoundedRectangle g in grounds)
         {
             AnimateVelocity av = g != null ? g.GetComponent<AnimateVelocity>() : null;
-            if (av != null) av.enabled = true;
+            if (av == null) continue;
+            av.enabled = true;
+            av.Init();
         }
     }
 
@@ -220,6 +225,7 @@ public static class LevelScenes
         box.layer = LayerMask.NameToLayer("Water");
         box.AddComponent<FixTransform>().position = new Vec2(Fix.Zero, Constants.WATER_HEIGHT - (Fix)10L);
         box.AddComponent<DPhysicsBox>().SetExtents(new Vec2((Fix)200L, (Fix)10L));
+        box.AddComponent<KillZone>();
 
         var cam = new GameObject("Main Camera") { tag = "MainCamera" };
         cam.AddComponent<Camera>();
@@ -234,7 +240,7 @@ public static class LevelScenes
         gsh.Init();
     }
 
-    public static StickyRoundedRectangle Platform(string name, Transform parent, Vec2 pos, Vec2 extents)
+    public static StickyRoundedRectangle Platform(string name, Transform parent, Vec2 pos, Vec2 extents, bool anchored = true)
     {
         var go = new GameObject(name) { layer = LayerMask.NameToLayer("wall") };
         go.transform.SetParent(parent, false);
@@ -246,7 +252,7 @@ public static class LevelScenes
         rr.SetExtents(extents);
         rr.radius = (Fix)0.5;
         var srr = go.AddComponent<StickyRoundedRectangle>();
-        go.AddComponent<AnimateVelocity>();
+        if (anchored) go.AddComponent<AnimateVelocity>();
         var trail = new GameObject("SlimeTrailCamera");
         trail.transform.SetParent(go.transform, false);
         trail.AddComponent<Camera>();
