@@ -1,6 +1,5 @@
 // Stand-in for the game's fixed-point math: not the real game, a plain 32.32 fixed-point replacement.
 using System;
-using BoplFixedMath;
 using UnityEngine;
 
 namespace BoplFixedMath
@@ -95,46 +94,46 @@ namespace BoplFixedMath
 
         public static Fix Cos(Fix a) => Sin(a + Pi / (Fix)2);
     }
-}
 
-public struct Vec2 : IEquatable<Vec2>
-{
-    public Fix x;
-    public Fix y;
-
-    public static readonly Vec2 zero = new Vec2(Fix.Zero, Fix.Zero);
-    public static readonly Vec2 up = new Vec2(Fix.Zero, Fix.One);
-    public static readonly Vec2 right = new Vec2(Fix.One, Fix.Zero);
-
-    public Vec2(Fix x, Fix y) { this.x = x; this.y = y; }
-    public Vec2(Fix angle) { x = Fix.Cos(angle); y = Fix.Sin(angle); }
-
-    public static Fix Dot(Vec2 a, Vec2 b) => a.x * b.x + a.y * b.y;
-    public static Fix SqrMagnitude(Vec2 a) => a.x * a.x + a.y * a.y;
-    public static Fix Magnitude(Vec2 a) => Fix.Sqrt(SqrMagnitude(a));
-    public static Vec2 NormalizedSafe(Vec2 a)
+    public struct Vec2 : IEquatable<Vec2>
     {
-        Fix m = Magnitude(a);
-        return m == Fix.Zero ? zero : new Vec2(a.x / m, a.y / m);
+        public Fix x;
+        public Fix y;
+
+        public static readonly Vec2 zero = new Vec2(Fix.Zero, Fix.Zero);
+        public static readonly Vec2 up = new Vec2(Fix.Zero, Fix.One);
+        public static readonly Vec2 right = new Vec2(Fix.One, Fix.Zero);
+
+        public Vec2(Fix x, Fix y) { this.x = x; this.y = y; }
+        public Vec2(Fix angle) { x = Fix.Cos(angle); y = Fix.Sin(angle); }
+
+        public static Fix Dot(Vec2 a, Vec2 b) => a.x * b.x + a.y * b.y;
+        public static Fix SqrMagnitude(Vec2 a) => a.x * a.x + a.y * a.y;
+        public static Fix Magnitude(Vec2 a) => Fix.Sqrt(SqrMagnitude(a));
+        public static Vec2 NormalizedSafe(Vec2 a)
+        {
+            Fix m = Magnitude(a);
+            return m == Fix.Zero ? zero : new Vec2(a.x / m, a.y / m);
+        }
+        public static Vec2 ComplexMul(Vec2 a, Vec2 b) => new Vec2(a.x * b.x - a.y * b.y, a.x * b.y + a.y * b.x);
+
+        public static Vec2 operator +(Vec2 a, Vec2 b) => new Vec2(a.x + b.x, a.y + b.y);
+        public static Vec2 operator -(Vec2 a, Vec2 b) => new Vec2(a.x - b.x, a.y - b.y);
+        public static Vec2 operator -(Vec2 a) => new Vec2(-a.x, -a.y);
+        public static Vec2 operator *(Vec2 a, Fix s) => new Vec2(a.x * s, a.y * s);
+        public static Vec2 operator *(Fix s, Vec2 a) => new Vec2(a.x * s, a.y * s);
+        public static Vec2 operator /(Vec2 a, Fix s) => new Vec2(a.x / s, a.y / s);
+        public static bool operator ==(Vec2 a, Vec2 b) => a.x == b.x && a.y == b.y;
+        public static bool operator !=(Vec2 a, Vec2 b) => !(a == b);
+
+        public static implicit operator Vector2(Vec2 v) => new Vector2((float)v.x, (float)v.y);
+        public static explicit operator Vector3(Vec2 v) => new Vector3((float)v.x, (float)v.y, 0f);
+        public static explicit operator Vec2(Vector2 v) => new Vec2((Fix)v.x, (Fix)v.y);
+        public static explicit operator Vec2(Vector3 v) => new Vec2((Fix)v.x, (Fix)v.y);
+
+        public bool Equals(Vec2 other) => this == other;
+        public override bool Equals(object obj) => obj is Vec2 v && this == v;
+        public override int GetHashCode() => HashCode.Combine(x, y);
+        public override string ToString() => "(" + x + ", " + y + ")";
     }
-    public static Vec2 ComplexMul(Vec2 a, Vec2 b) => new Vec2(a.x * b.x - a.y * b.y, a.x * b.y + a.y * b.x);
-
-    public static Vec2 operator +(Vec2 a, Vec2 b) => new Vec2(a.x + b.x, a.y + b.y);
-    public static Vec2 operator -(Vec2 a, Vec2 b) => new Vec2(a.x - b.x, a.y - b.y);
-    public static Vec2 operator -(Vec2 a) => new Vec2(-a.x, -a.y);
-    public static Vec2 operator *(Vec2 a, Fix s) => new Vec2(a.x * s, a.y * s);
-    public static Vec2 operator *(Fix s, Vec2 a) => new Vec2(a.x * s, a.y * s);
-    public static Vec2 operator /(Vec2 a, Fix s) => new Vec2(a.x / s, a.y / s);
-    public static bool operator ==(Vec2 a, Vec2 b) => a.x == b.x && a.y == b.y;
-    public static bool operator !=(Vec2 a, Vec2 b) => !(a == b);
-
-    public static implicit operator Vector2(Vec2 v) => new Vector2((float)v.x, (float)v.y);
-    public static explicit operator Vector3(Vec2 v) => new Vector3((float)v.x, (float)v.y, 0f);
-    public static explicit operator Vec2(Vector2 v) => new Vec2((Fix)v.x, (Fix)v.y);
-    public static explicit operator Vec2(Vector3 v) => new Vec2((Fix)v.x, (Fix)v.y);
-
-    public bool Equals(Vec2 other) => this == other;
-    public override bool Equals(object obj) => obj is Vec2 v && this == v;
-    public override int GetHashCode() => HashCode.Combine(x, y);
-    public override string ToString() => "(" + x + ", " + y + ")";
 }

@@ -1,0 +1,48 @@
+using System;
+using System.IO;
+using BepInEx;
+using MiraVia;
+using MiraVia.Maps.Aqua;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace MiraVia.Tests
+{
+    // The game is one world, so every test shares one plug-in, started once as the loader starts it.
+    [CollectionDefinition("game")]
+    public class GameCollection : ICollectionFixture<PluginHost> { }
+
+    public class PluginHost
+    {
+        public static readonly StringWriter Log = new StringWriter();
+        public static readonly string ConfigFile;
+
+        static PluginHost()
+        {
+            Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "aquamaps-tests-" + Guid.NewGuid().ToString("N"));
+            ConfigFile = Path.Combine(Paths.ConfigPath, Plugin.Guid + ".cfg");
+            Directory.CreateDirectory(Paths.ConfigPath);
+            // A user's edit: the gate always opens.
+            File.WriteAllText(ConfigFile, "[Aqua]\nAlwaysOpenCityGate = true\n");
+            Console.SetOut(TextWriter.Synchronized(Log));
+            var loader = new GameObject("BepInEx_Manager");
+            UnityEngine.Object.DontDestroyOnLoad(loader);
+            loader.AddComponent<Plugin>();
+            GameHost.StartLocalMatch(2);
+        }
+
+        // Loads an Aqua map the way the session's redirected level load does.
+        public static void LoadMap(string id)
+        {
+            AquaMaps.OnlyAquaMaps = AquaMaps.OnlyDepthsMaps = false;
+            AquaMaps.LoadLevelScene(AquaMaps.BaseScene + AquaMaps.LevelOf(Array.FindIndex(AquaMaps.All, m => m.Id == id)));
+        }
+
+        public static void Frames(int count)
+        {
+            for (int i = 0; i < count; i++) EngineLoop.Frame();
+        }
+    }
+}
