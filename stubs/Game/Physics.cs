@@ -338,6 +338,8 @@ public class DetPhysics
 
     static int Layer(PhysicsParent pp) => pp.fixTrans.gameObject.layer;
 
+    static bool Anchored(PhysicsParent pp) => pp.fixTrans.GetComponent<AnimateVelocity>() != null;
+
     static bool Solid(int layer) => layer != LayerMask.NameToLayer("Water") && layer != LayerMask.NameToLayer("Explosion");
 
     void Collide(Fix dt)
@@ -352,9 +354,9 @@ public class DetPhysics
                 ref PhysicsBody ba = ref BodyAt(a);
                 ref PhysicsBody bb = ref BodyAt(b);
                 int la = Layer(a.pp), lb = Layer(b.pp);
-                // Two fixed bodies, or two platforms, never meet.
+                // Two fixed bodies, or two anchored platforms, never meet.
                 if (ba.inverseMass <= Fix.Zero && bb.inverseMass <= Fix.Zero) continue;
-                if (la == wall && lb == wall) continue;
+                if (la == wall && lb == wall && Anchored(a.pp) && Anchored(b.pp)) continue;
                 var m = new CollisionManifold();
                 bool hit = a.list == 0 && b.list == 0
                     ? PhysTools.CollisionTest(roundedRects.colliders[a.index], roundedRects.colliders[b.index], ref m)

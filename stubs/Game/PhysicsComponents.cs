@@ -286,8 +286,10 @@ public class StickyRoundedRectangle : MonoUpdatable
 }
 
 // Holds a body at its home position: no gravity, a pull back home (speed) and damping (mu), for position and rotation.
+// In sudden death the home sinks.
 public class AnimateVelocity : MonoUpdatable
 {
+    public static readonly Fix SuddenDeathSink = (Fix)0.5;
     public Fix speed = (Fix)200;
     public Fix mu = (Fix)20;
     public Fix rotationSpeed = (Fix)200;
@@ -311,6 +313,7 @@ public class AnimateVelocity : MonoUpdatable
     public override void UpdateSim(Fix simDeltaTime)
     {
         if (body == null || body.IsDestroyed || body.IsBeingHeld()) return;
+        if (GameSessionHandler.SuddenDeathInProgress) home.y -= SuddenDeathSink * simDeltaTime;
         Vec2 v = body.velocity + (home - body.position) * (speed * simDeltaTime);
         body.velocity = v * Fix.Max(Fix.Zero, Fix.One - mu * simDeltaTime);
         Fix w = body.angularVelocity + (homeRotation - body.rotation) * (rotationSpeed * simDeltaTime);
