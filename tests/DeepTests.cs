@@ -54,10 +54,10 @@ namespace MiraVia.Tests
             return ability;
         }
 
-        // The game's rock: a heavy ball on the player layer.
-        static BoplBody Rock(Vec2 at, Vec2 velocity)
+        // The game's rock: a heavy ball on the player layer; a thrown item is a ball on the item layer.
+        static BoplBody Rock(Vec2 at, Vec2 velocity, string layer = "Player")
         {
-            var go = new GameObject("Rock") { layer = LayerMask.NameToLayer("Player") };
+            var go = new GameObject(layer == "Player" ? "Rock" : "Item") { layer = LayerMask.NameToLayer(layer) };
             go.SetActive(false);
             go.AddComponent<FixTransform>().position = at;
             var body = go.AddComponent<BoplBody>();
@@ -185,6 +185,165 @@ namespace MiraVia.Tests
             Assert.Equal(c.Home0.y + drop, c.Home.y);
             Assert.Equal(c.Top0 + drop, c.Top);
             Assert.True(c.Body.position.y < start.y + drop + (Fix)0.1);
+        }
+
+        // The game's grenade ability, whose explosion the mines take; removed again after the test.
+        static GameObject Arsenal()
+        {
+            var holder = new GameObject("Abilities");
+            holder.SetActive(false);
+            Object.DontDestroyOnLoad(holder);
+            var blast = new GameObject("Explosion") { layer = LayerMask.NameToLayer("Explosion") };
+            blast.transform.SetParent(holder.transform, false);
+            blast.AddComponent<FixTransform>();
+            blast.AddComponent<DPhysicsBox>().SetExtents(new Vec2((Fix)3, (Fix)3));
+            var grenade = new GameObject("Grenade");
+            grenade.transform.SetParent(holder.transform, false);
+            grenade.AddComponent<GrenadeExplode>().explosion = blast.AddComponent<Explosion>();
+            var thrower = new GameObject("Grenade ability");
+            thrower.transform.SetParent(holder.transform, false);
+            thrower.AddComponent<ThrowItem2>().ItemPrefab = grenade;
+            SteamManager.instance = holder.AddComponent<SteamManager>();
+            SteamManager.instance.abilityIcons.sprites.Add(new NamedSprite { name = "Grenade", associatedGameObject = thrower });
+            return holder;
+        }
+
+        static FixTransform Ft(DeepSim.Mine m) => m.Go.GetComponent<FixTransform>();
+
+        [Fact]
+        public void MinesAreHeldBySpringAndChain()
+        {
+            Load("mine_field");
+            DeepSim.Mine m = DeepSim.Mines[3];
+            m.Body.position = m.Pos + V(30, 0);
+            PluginHost.Frames(1);
+            Assert.True(Fix.Abs(Vec2.Magnitude(m.At - m.Anchor) - m.Reach) < (Fix)0.05);
+            PluginHost.Frames(240);
+            Assert.True(Vec2.Magnitude(m.At - m.Pos) < (Fix)0.5);
+            Assert.Equal(DeepSim.MineState.Armed, m.State);
+        }
+
+        [Fact]
+        public void MinesGoOffByRayRockItemBeamAndPlayerThroughTheGamesExplosion()
+        {
+            GameObject arsenal = Arsenal();
+            try
+            {
+                Load("mine_field");
+                var mines = DeepSim.Mines;
+                Assert.True(AquaWater.RayHitHook(Ft(mines[6])));
+                Assert.Equal(DeepSim.MineState.Gone, mines[6].State);
+                Explosion blast = Array.Find(Object.FindObjectsOfType<Explosion>(),
+                    e => e.GetComponent<FixTransform>().position == mines[6].At);
+                Assert.Equal(DeepTuning.MineBlastScale, blast.GetComponent<IPhysicsCollider>().Scale);
+
+                int rock = DeepSim.DebugRockMine;
+                Rock(mines[10].At + V(0, 3), V(0, -15));
+                Assert.True(Until(() => !mines[10].Live, 30));
+                Assert.Equal(rock + 1, DeepSim.DebugRockMine);
+
+                int item = DeepSim.DebugItemTriggers;
+                Rock(mines[9].At + V(-3, 0), V(8, 0), "item");
+                Assert.True(Until(() => !mines[9].Live, 30));
+                Assert.Equal(item + 1, DeepSim.DebugItemTriggers);
+
+                Fire<Beam>(1, mines[0].At + V(-6, 0), V(1, 0));
+                Assert.True(Until(() => !mines[0].Live, 60));
+                Assert.True(P(1).IsAlive);
+
+                Put(2, mines[7].At + V(1.5, 0));
+                PluginHost.Frames(2);
+                Assert.Equal(1, mines[7].Booms);
+                Assert.False(P(2).IsAlive);
+                Assert.Empty(EngineLoop.Errors);
+            }
+            finally
+            {
+                SteamManager.instance = null;
+                Object.Destroy(arsenal);
+            }
+        }
+
+        [Fact]
+        public void AMineLightsItsNeighboursAndRisesAgainLater()
+        {
+            Load("mine_field");
+            DeepSim.Mine m = DeepSim.Mines[3], left = DeepSim.Mines[2], right = DeepSim.Mines[4], far = DeepSim.Mines[0];
+            int chained = DeepSim.DebugChainBooms;
+            AquaWater.RayHitHook(Ft(m));
+            Assert.Equal(DeepSim.MineState.Fuse, left.State);
+            Assert.Equal(DeepSim.MineState.Fuse, right.State);
+            PluginHost.Frames(60);
+            Assert.Equal(1, left.Booms);
+            Assert.Equal(1, right.Booms);
+            Assert.True(DeepSim.DebugChainBooms >= chained + 2);
+            Assert.Equal(DeepSim.MineState.Armed, far.State);
+            Assert.False(m.Go.activeSelf);
+            PluginHost.Frames((int)((float)(DeepTuning.MineRespawn + DeepTuning.MineRise) * 60) - 90);
+            Assert.NotEqual(DeepSim.MineState.Armed, m.State);
+            PluginHost.Frames(40);
+            Assert.Equal(DeepSim.MineState.Armed, m.State);
+            Assert.True(m.Go.activeSelf);
+            PluginHost.Frames(2);
+            Assert.Equal(m.Pos, m.At);
+        }
+
+        static ShootScaleChange ScaleGun(int id, double multiplier)
+        {
+            var gun = Slime(id).AddAbility<ShootScaleChange>();
+            gun.ScaleChangerPrefab = new GameObject("ScaleChanger").AddComponent<ScaleChanger>();
+            gun.ScaleChangerPrefab.multiplier = (Fix)multiplier;
+            return gun;
+        }
+
+        [Fact]
+        public void RayGunsGrowShrinkCloneAndPhaseMinesAndABlackHoleSwallowsOne()
+        {
+            Load("mine_field");
+            var mines = DeepSim.Mines;
+            DeepSim.Mine sized = mines[7], cloned = mines[8], phased = mines[9], eaten = mines[10];
+            Fire(1, sized.At + V(-5, 0), V(1, 0), ScaleGun(1, -0.2));
+            Assert.Equal(DeepTuning.GrowBy, sized.ScaleTo);
+            PluginHost.Frames(30);
+            Assert.Equal(DeepTuning.GrowBy, sized.Rr.Scale);
+            Fire(1, sized.At + V(-6, 0), V(1, 0), ScaleGun(1, 0.2));
+            Assert.Equal(DeepTuning.GrowBy * DeepTuning.ShrinkBy, sized.ScaleTo);
+            Assert.True(sized.Live);
+
+            int count = mines.Count;
+            Fire<ShootDuplicator>(1, cloned.At + V(5, 0), V(-1, 0));
+            Assert.Equal(count + DeepTuning.CloneCount, mines.Count);
+            Assert.All(mines.GetRange(count, DeepTuning.CloneCount), c => Assert.True(c.Free && c.Live && c.Go != cloned.Go));
+            Assert.True(cloned.Live);
+
+            Fire<ShootQuantum>(1, phased.At + V(-5, 0), V(1, 0));
+            Assert.Equal(DeepSim.MineState.Phased, phased.State);
+            Assert.False(phased.Go.activeSelf);
+            PluginHost.Frames((int)((float)DeepTuning.PhaseTime * 60) + 5);
+            Assert.Equal(DeepSim.MineState.Armed, phased.State);
+            Assert.True(phased.Go.activeSelf);
+
+            BlackHole hole = BlackHole.Create(eaten.At + V(1.5, 0));
+            Fix mass = hole.GetMass();
+            PluginHost.Frames(2);
+            Assert.Equal(1, eaten.Eats);
+            Assert.Equal(DeepSim.MineState.Gone, eaten.State);
+            Assert.True(hole.GetMass() > mass);
+        }
+
+        [Fact]
+        public void ARayThatHitsSandIsUsedUp()
+        {
+            Load("mine_field");
+            DeepSim.Chunk c = ChunkAt(-59.5);
+            int sand = DeepSim.DebugRaySand;
+            var gun = ScaleGun(1, 0.2);
+            Stand(1, c.Platform, c.Home.x);
+            P(1).MoveInput = V(0, -1);
+            gun.OnEnterAbility();
+            P(1).MoveInput = Vec2.zero;
+            Assert.Equal(sand + 1, DeepSim.DebugRaySand);
+            Assert.Equal(Fix.One, c.Rr.Scale);
         }
     }
 }
