@@ -345,5 +345,86 @@ namespace MiraVia.Tests
             Assert.Equal(sand + 1, DeepSim.DebugRaySand);
             Assert.Equal(Fix.One, c.Rr.Scale);
         }
+
+        static AquaDebris.Piece Piece(AquaDebris.Kind kind) => AquaDebris.Pieces.Find(p => p.Kind == kind);
+
+        static void Ray(AquaDebris.Piece p, int shots)
+        {
+            var gun = Slime(1).AddAbility<ShootQuantum>();
+            Vec2 at = p.Go.GetComponent<FixTransform>().position;
+            for (int i = 0; i < shots; i++) Fire(1, at + V(0, 3), V(0, -1), gun);
+            PluginHost.Frames(1);
+        }
+
+        [Fact]
+        public void WreckWoodBreaksAfterEnoughDamage()
+        {
+            Load("ghost_ship");
+            AquaDebris.Piece wood = AquaDebris.Pieces.Find(p => p.Kind == AquaDebris.Kind.Wood && p.Block.Y > 12);
+            int shots = (int)Math.Ceiling((float)(wood.MaxHp / DebrisTuning.RayDamage));
+            Ray(wood, shots - 1);
+            Assert.Equal(1, wood.Hits);
+            Assert.False(wood.Broken);
+            Assert.False(wood.Loose);
+            Assert.True(wood.Go.activeSelf);
+            Ray(wood, 1);
+            Assert.True(wood.Broken);
+            Assert.False(wood.Go.activeSelf);
+            Assert.Empty(EngineLoop.Errors);
+        }
+
+        [Fact]
+        public void WhaleBonesComeLooseOnTheFirstHit()
+        {
+            Load("whale_fall");
+            AquaDebris.Piece bone = Piece(AquaDebris.Kind.Bone);
+            Assert.False(bone.Loose);
+            Ray(bone, 1);
+            Assert.True(bone.Loose);
+            Assert.Equal(Fix.Zero, bone.Av.speed);
+            Assert.False(bone.Broken);
+            Assert.Single(AquaDebris.Pieces.FindAll(p => p.Loose));
+        }
+
+        [Fact]
+        public void SubRustDriftsAndNeverBreaks()
+        {
+            Load("sunken_sub");
+            AquaDebris.Piece rust = Piece(AquaDebris.Kind.Drift);
+            Assert.True(rust.Loose);
+            Ray(rust, 20);
+            Assert.False(rust.Broken);
+            Assert.Equal(rust.MaxHp, rust.Hp);
+            var ft = rust.Go.GetComponent<FixTransform>();
+            Vec2 home = ft.position;
+            rust.Go.GetComponent<BoplBody>().velocity = V(6, 0);
+            PluginHost.Frames(90);
+            Assert.True(ft.position.x > home.x + (Fix)2);
+        }
+
+        [Fact]
+        public void TheCityGateOpensDrainsTheWaterPullsAndSwallows()
+        {
+            Load("lost_city");
+            Assert.True(CityGate.Active);
+            Assert.Equal(GateState.Sealed, CityGate.State);
+            Assert.True(Until(() => CityGate.State == GateState.Omen, (int)((float)CityGateTuning.StartMax * 60)));
+            Assert.True(Until(() => CityGate.State == GateState.Drain, (int)((float)CityGateTuning.OmenTime * 60) + 5));
+            Assert.Equal(2, CityGate.ColumnsBroken);
+            BoplBody item = Rock(V(30, 0), Vec2.zero, "item");
+            Put(1, V(-20, 0));
+            for (int i = 0; i < 20; i++) { Put(2, CityGateTuning.Door); PluginHost.Frames(1); }
+            Assert.True(P(2).IsAlive);
+            Assert.True(P(1).Position.x > (Fix)(-19.9));
+            Assert.True(Until(() => { if (P(2).IsAlive) Put(2, CityGateTuning.Door); return !P(2).IsAlive; }, 60));
+            Assert.True(CityGate.LastSwallow > 0);
+            Assert.True(item.position.x < (Fix)29);
+            Assert.True(AquaWater.Surface < CityGateTuning.WaterStart);
+            Assert.True(Until(() => CityGate.State == GateState.Dry, (int)((float)CityGateTuning.DrainTime * 60)));
+            PluginHost.Frames(1);
+            Assert.Equal(AquaWater.Abyss, AquaWater.Surface);
+            Assert.Equal(AquaWater.Abyss, Constants.WATER_HEIGHT);
+            Assert.Empty(EngineLoop.Errors);
+        }
     }
 }
