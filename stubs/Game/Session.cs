@@ -229,6 +229,7 @@ public static class LevelScenes
 
         var cam = new GameObject("Main Camera") { tag = "MainCamera" };
         cam.AddComponent<Camera>();
+        cam.AddComponent<AudioListener>();
         cam.AddComponent<ShakableCamera>();
 
         var handler = new GameObject("GameSessionHandler");

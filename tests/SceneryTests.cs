@@ -1,0 +1,95 @@
+using System;
+using System.Linq;
+using BoplFixedMath;
+using MiraVia.Maps.Aqua;
+using MiraVia.Shared;
+using UnityEngine;
+using Xunit;
+
+namespace MiraVia.Tests
+{
+    [Collection("game")]
+    public class SceneryTests
+    {
+        static T Named<T>(string name) where T : Component =>
+            UnityEngine.Object.FindObjectsOfType<T>().First(c => c.name == name);
+
+        static SlimeController Slime(int id) =>
+            UnityEngine.Object.FindObjectsOfType<SlimeController>().First(s => s.playerNumber == id);
+
+        // Takes the player off its ground and puts it at y with a fall speed.
+        static void Drop(int id, float x, float y, float vy)
+        {
+            SlimeController s = Slime(id);
+            s.playerPhysics.UnGround(false, false);
+            s.body.position = new Vec2((Fix)x, (Fix)y);
+            s.body.selfImposedVelocity = new Vec2(Fix.Zero, (Fix)vy);
+        }
+
+        [Fact]
+        public void ShallowSceneRunsAndFollowsTheMatch()
+        {
+            EngineLoop.Errors.Clear();
+            PluginHost.LoadMap("coral_garden");
+            Transform block = AquaBuilder.Blocks[33].transform;
+            float start = block.position.y;
+            PluginHost.Frames(3);
+            AquaScene scene = AquaScene.Instance;
+            Assert.NotNull(scene);
+            // The level rises from below into place.
+            Assert.True(AquaArrival.DebugArranged > 0);
+            Assert.True(block.position.y > start);
+            PluginHost.Frames(90);
+            Assert.InRange(block.position.y, start + 64f - 0.5f, start + 64f + 0.5f);
+
+            float s = (float)AquaWater.Surface;
+            Vector3 line = Named<LineRenderer>("MitarelMod_Aqua_SurfaceLine").GetPosition(0);
+            Assert.InRange(line.y, s - 1f, s + 1f);
+            Mesh sheet = Named<MeshFilter>("MitarelMod_Aqua_SurfaceSheet").sharedMesh;
+            Assert.Equal(840, sheet.vertices.Length);
+            Assert.Equal(2514, sheet.triangles.Length);
+            Vector3 ray = Named<SpriteRenderer>("MitarelMod_Aqua_Ray0").transform.position;
+            Assert.Equal(s, ray.y, 3);
+            Assert.True(Named<SpriteRenderer>("MitarelMod_Aqua_CausticsA").size.x > 10f);
+            Assert.True(Named<SpriteRenderer>("MitarelMod_Aqua_SkyFill").transform.localScale.y > 0.01f);
+            Assert.True(scene.GetComponent<AquaFauna>().DebugFish > 0);
+            Assert.NotNull(AquaParticles.Instance);
+            // Near the surface and the vents the loops are heard.
+            AudioSource[] loops = scene.GetComponents<AudioSource>();
+            Assert.Contains(loops, a => a.clip == AquaSounds.Pool && a.loop && a.isPlaying && a.volume > 0f);
+            Assert.Contains(loops, a => a.clip == AquaSounds.Bubble && a.loop && a.isPlaying && a.volume > 0f);
+            Assert.Equal(0f, scene.Under);
+            Assert.Equal(22000f, scene.Cutoff);
+
+            // Player 1 dives through the surface.
+            Drop(1, 26f, s + 2f, -20f);
+            for (int i = 0; i < 40 && scene.Under < 1f; i++) PluginHost.Frames(1);
+            Assert.True(AquaScene.DebugLastSplash > 1.5f);
+            Assert.Equal(0.5f, scene.Under);
+            Assert.True(scene.Cutoff < 22000f);
+            Assert.True(Named<SpriteRenderer>("MitarelMod_Aqua_Vignette").color.a > 0f);
+            AudioSource[] pool = UnityEngine.Object.FindObjectsOfType<AudioSource>().Where(a => a.name == "MitarelMod_ModAudio").ToArray();
+            Assert.Equal(10, pool.Length);
+            Assert.Contains(pool, a => a.clip == AquaSounds.SplashIn && a.isPlaying && a.volume > 0f);
+            Assert.Contains(scene.GetComponents<AudioSource>(), a => a.clip == AquaSounds.Ambience && a.volume > 0f);
+
+            // An item falls through the surface.
+            int items = AquaScene.DebugItemSplashes;
+            var item = new GameObject("Item") { layer = LayerMask.NameToLayer("item") };
+            item.AddComponent<FixTransform>().position = new Vec2((Fix)(-26L), (Fix)(s + 1.5f));
+            item.AddComponent<BoplBody>();
+            item.AddComponent<DPhysicsCircle>();
+            item.GetComponent<BoplBody>().velocity = new Vec2(Fix.Zero, (Fix)(-25L));
+            PluginHost.Frames(20);
+            Assert.True(AquaScene.DebugItemSplashes > items);
+
+            // Out again: the muffling lifts.
+            Drop(1, 26f, s + 3f, 10f);
+            PluginHost.Frames(20);
+            Assert.Equal(0f, scene.Under);
+            Assert.Equal(22000f, scene.Cutoff);
+            Assert.Contains(pool, a => a.clip == AquaSounds.SplashOut);
+            Assert.Empty(EngineLoop.Errors);
+        }
+    }
+}
