@@ -91,5 +91,48 @@ namespace MiraVia.Tests
             Assert.Contains(pool, a => a.clip == AquaSounds.SplashOut);
             Assert.Empty(EngineLoop.Errors);
         }
+
+        [Fact]
+        public void DeepSceneDarkAndSandFollowTheMatch()
+        {
+            EngineLoop.Errors.Clear();
+            PluginHost.LoadMap("mine_field");
+            PluginHost.Frames(90);
+            DeepScene deep = DeepScene.Instance;
+            Assert.NotNull(deep);
+            Assert.Equal(AquaMaps.Current.Mines.Length, deep.DebugMines);
+            Assert.True(deep.DebugBeasts + deep.DebugMotes > 0);
+            Vector2 mine = (Vector2)DeepSim.Mines[0].At;
+            Assert.Contains(UnityEngine.Object.FindObjectsOfType<SpriteRenderer>(), r => r.name == "MitarelMod_Deep_Mine"
+                && ((Vector2)r.transform.position - mine).magnitude < 1f);
+            Assert.True(Named<SpriteRenderer>("MitarelMod_Deep_Backdrop").transform.localScale.x > 0.01f);
+
+            // The dark is lifted around the player.
+            DeepDark dark = DeepDark.Instance;
+            Assert.NotNull(dark);
+            Assert.True(dark.DebugAtPlayer < dark.DebugAverage);
+            byte[] alpha = dark.GetComponent<MeshFilter>().sharedMesh.colors32.Select(c => c.a).ToArray();
+            Assert.True(alpha.Min() < alpha.Max());
+
+            // Player 1 lands hard on the sand floor, then walks on it.
+            float before = SandField.HeightAt(-52f);
+            int landings = AquaGroundFx.DebugLandings, dents = SandField.DebugDents, grains = AquaGroundFx.DebugSteps;
+            Drop(1, -52f, -12f, -25f);
+            PluginHost.Frames(30);
+            Assert.True(AquaGroundFx.DebugLandings > landings);
+            Assert.True(SandField.DebugDents > dents);
+            Assert.True(SandField.HeightAt(-52f) < before);
+            PlayerHandler.Get().GetPlayer(1).MoveInput = new Vec2(Fix.One, Fix.Zero);
+            PluginHost.Frames(30);
+            PlayerHandler.Get().GetPlayer(1).MoveInput = Vec2.zero;
+            Assert.True(AquaGroundFx.DebugSteps > grains);
+
+            // A beam fired under water tapers and fizzles.
+            int tapers = AquaRayFx.DebugTapers;
+            Slime(2).AddAbility<Beam>().OnEnterAbility();
+            PluginHost.Frames(20);
+            Assert.True(AquaRayFx.DebugTapers > tapers);
+            Assert.Empty(EngineLoop.Errors);
+        }
     }
 }
