@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using BoplFixedMath;
 using MiraVia.Maps.Aqua;
 using MiraVia.Shared;
@@ -133,6 +135,70 @@ namespace MiraVia.Tests
             PluginHost.Frames(20);
             Assert.True(AquaRayFx.DebugTapers > tapers);
             Assert.Empty(EngineLoop.Errors);
+        }
+
+        static bool Painted(Sprite sp) => sp != null && sp.texture.GetPixels32().Any(c => c.a > 0);
+
+        [Fact]
+        public void EverySpriteIsDrawnWithPaint()
+        {
+            int count = 0;
+            foreach (MethodInfo m in typeof(AquaSprites).GetMethods(BindingFlags.Public | BindingFlags.Static))
+            {
+                ParameterInfo[] ps = m.GetParameters();
+                if (m.ReturnType != typeof(Sprite) || ps.Any(p => p.ParameterType == typeof(AquaMapDef) || p.ParameterType == typeof(ArtImage)
+                    || p.ParameterType == typeof(Func<ArtImage>))) continue;
+                IEnumerable<object[]> args = new[] { new object[0] };
+                foreach (ParameterInfo p in ps)
+                {
+                    Type t = p.ParameterType;
+                    object[] domain = t == typeof(bool) ? new object[] { false, true } : t == typeof(float) ? new object[] { 2f }
+                        : t.IsEnum ? Enum.GetValues(t).Cast<object>().ToArray() : new object[] { 0, 1, 2, 3, 4 };
+                    args = args.SelectMany(a => domain.Select(d => a.Append(d).ToArray())).ToArray();
+                }
+                foreach (object[] a in args)
+                {
+                    Assert.True(Painted((Sprite)m.Invoke(null, a)), m.Name + "(" + string.Join(", ", a) + ")");
+                    count++;
+                }
+            }
+            Assert.True(count > 100);
+            // One block of every style, from the maps that have it.
+            foreach (AquaStyle style in Enum.GetValues(typeof(AquaStyle)))
+            {
+                AquaMapDef map = AquaMaps.All.FirstOrDefault(d => d.Blocks.Any(b => b.Style == style));
+                if (map == null) continue;
+                Assert.True(Painted(AquaSprites.Block(map, Array.FindIndex(map.Blocks, b => b.Style == style))), style.ToString());
+            }
+        }
+
+        [Fact]
+        public void PrewarmedArtIsTheFreshlyDrawnArt()
+        {
+            AquaMapDef map = AquaMaps.All.First(d => d.Id == "lagoon");
+            // Drawing blocks of two other maps drops this map's blocks from the cache.
+            foreach (string other in new[] { "tide", "pier" })
+            {
+                AquaMapDef o = AquaMaps.All.First(d => d.Id == other);
+                AquaSprites.Block(o, Array.FindIndex(o.Blocks, b => b.Style != AquaStyle.DeepSand));
+            }
+            // The session picks the level: its art is drawn on a worker thread, the rest in parallel.
+            GameSession.SetCurrentLevel((byte)AquaMaps.LevelOf(Array.IndexOf(AquaMaps.All, map)));
+            System.Threading.Thread.Sleep(300);
+            AquaSprites.EnsureDrawn(map);
+            int taken = 0;
+            for (int i = 0; i < map.Blocks.Length; i++)
+            {
+                int hits = AquaSprites.DebugPrewarmHits;
+                Sprite pre = AquaSprites.Block(map, i);
+                taken += AquaSprites.DebugPrewarmHits - hits;
+                Assert.True(map.Blocks[i].Style == AquaStyle.DeepSand || AquaSprites.DebugPrewarmHits == hits + 1);
+                Sprite fresh = AquaSprites.ToSprite(DeepArt.Block(map, i, AquaSprites.BlockPpu), "fresh");
+                Assert.Equal(fresh.rect, pre.rect);
+                Assert.Equal(fresh.pivot, pre.pivot);
+                Assert.True(fresh.texture.GetPixels32().SequenceEqual(pre.texture.GetPixels32()), "block " + i);
+            }
+            Assert.True(taken > 0);
         }
     }
 }
