@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using BoplFixedMath;
@@ -108,6 +109,10 @@ namespace MiraVia.Tests
             Assert.Contains(UnityEngine.Object.FindObjectsOfType<SpriteRenderer>(), r => r.name == "MitarelMod_Deep_Mine"
                 && ((Vector2)r.transform.position - mine).magnitude < 1f);
             Assert.True(Named<SpriteRenderer>("MitarelMod_Deep_Backdrop").transform.localScale.x > 0.01f);
+            // Down here there is no pool loop, and the deep ambience is heard.
+            AudioSource[] sources = AquaScene.Instance.GetComponents<AudioSource>();
+            Assert.DoesNotContain(sources, a => a.clip == AquaSounds.Pool);
+            Assert.Contains(sources, a => a.clip == DeepSounds.Ambience && a.volume > 0f);
 
             // The dark is lifted around the player.
             DeepDark dark = DeepDark.Instance;
@@ -199,6 +204,101 @@ namespace MiraVia.Tests
                 Assert.True(fresh.texture.GetPixels32().SequenceEqual(pre.texture.GetPixels32()), "block " + i);
             }
             Assert.True(taken > 0);
+        }
+
+        static float Peak(AudioClip clip)
+        {
+            var d = new float[clip.samples];
+            clip.GetData(d, 0);
+            return d.Length == 0 ? 0f : d.Max(Math.Abs);
+        }
+
+        static AudioSource[] ModSources() =>
+            UnityEngine.Object.FindObjectsOfType<AudioSource>().Where(a => a.name == "MitarelMod_ModAudio").ToArray();
+
+        [Fact]
+        public void SoundPlaysThroughPooledSourcesAtTheGamesVolume()
+        {
+            AudioManager aum = AudioManager.Get();
+            var master = HarmonyLib.AccessTools.FieldRefAccess<AudioManager, float>("currentMasterVolume");
+            float sfx = aum.sfxVolume, was = master(aum);
+            try
+            {
+                aum.sfxVolume = 0.5f;
+                master(aum) = 0.8f;
+                ModAudio.Play(AquaSounds.Bubble, 0.5f, 2f);
+                AudioSource[] pool = ModSources();
+                Assert.Equal(10, pool.Length);
+                AudioSource one = Assert.Single(pool, a => a.clip == AquaSounds.Bubble && a.isPlaying);
+                Assert.Equal(0.2f, one.volume, 4);
+                Assert.InRange(one.pitch, 1.94f, 2.06f);
+                ModAudio.Play(AquaSounds.SplashOut, 5f);
+                Assert.Contains(pool, a => a.clip == AquaSounds.SplashOut && a.volume == 1f);
+                // Ten sounds later the first source is taken again.
+                for (int i = 0; i < 9; i++) ModAudio.Play(AquaSounds.SplashOut);
+                Assert.All(pool, a => Assert.Equal(AquaSounds.SplashOut, a.clip));
+                ModAudio.Play(null);
+                Assert.All(pool, a => Assert.Equal(AquaSounds.SplashOut, a.clip));
+
+                // A destroyed pool is built again.
+                UnityEngine.Object.Destroy(pool[0].gameObject);
+                ModAudio.Play(DeepSounds.Beep);
+                Assert.Contains(ModSources(), a => a.clip == DeepSounds.Beep && a.isPlaying);
+            }
+            finally
+            {
+                aum.sfxVolume = sfx;
+                master(aum) = was;
+            }
+        }
+
+        [Fact]
+        public void ClipsLoadFromTheSoundsFolderElseAreSynthesised()
+        {
+            // The pool loop is the shipped silent placeholder.
+            string dir = Path.Combine(Plugin.PluginDir, "sounds");
+            long bytes = new FileInfo(Path.Combine(dir, "su_havuz.wav")).Length;
+            AudioClip pool = AquaSounds.Pool;
+            Assert.Equal("Mitarel_su_havuz.wav", pool.name);
+            Assert.Equal((bytes - 44) / 2, pool.samples);
+            Assert.Equal(0f, Peak(pool));
+            // Without their files the others are synthesised, at a peak of 0.9.
+            Assert.Equal("Mitarel_su_giris", AquaSounds.SplashIn.name);
+            foreach (AudioClip c in new[] { AquaSounds.SplashIn, AquaSounds.SplashOut, AquaSounds.Ambience, AquaSounds.Bubble })
+                Assert.Equal(0.9f, Peak(c), 3);
+            foreach (PropertyInfo p in typeof(DeepSounds).GetProperties(BindingFlags.Public | BindingFlags.Static))
+                Assert.True(Math.Abs(Peak((AudioClip)p.GetValue(null)) - 0.9f) < 0.001f, p.Name);
+
+            string stereo = Path.Combine(dir, "test_stereo.wav"), eight = Path.Combine(dir, "test_8bit.wav");
+            try
+            {
+                // A stereo 16-bit file at 22050 Hz after an odd-sized chunk, its data cut short: mixed down to mono.
+                var w = new BinaryWriter(File.Create(stereo));
+                w.Write("RIFF".ToCharArray()); w.Write(0); w.Write("WAVE".ToCharArray());
+                w.Write("LIST".ToCharArray()); w.Write(3); w.Write(new byte[4]);
+                w.Write("fmt ".ToCharArray()); w.Write(16); w.Write((short)1); w.Write((short)2); w.Write(22050); w.Write(88200); w.Write((short)4); w.Write((short)16);
+                w.Write("data".ToCharArray()); w.Write(4000);
+                for (int i = 0; i < 3; i++) { w.Write((short)16384); w.Write((short)0); }
+                w.Close();
+                AudioClip clip = ModAudio.LoadWavIfExists("test_stereo.wav");
+                Assert.Equal(3, clip.samples);
+                Assert.Equal(1, clip.channels);
+                Assert.Equal(22050, clip.frequency);
+                Assert.Equal(0.25f, Peak(clip));
+                // Only 16-bit is read.
+                File.WriteAllBytes(eight, File.ReadAllBytes(stereo).Select((b, i) => i == 46 ? (byte)8 : b).ToArray());
+                Assert.Null(ModAudio.LoadWavIfExists("test_8bit.wav"));
+            }
+            finally
+            {
+                File.Delete(stereo);
+                File.Delete(eight);
+            }
+            string log = PluginHost.Log.ToString();
+            Assert.Null(ModAudio.LoadWavIfExists("test_missing.wav"));
+            Assert.DoesNotContain("test_missing.wav", PluginHost.Log.ToString());
+            Assert.Null(ModAudio.LoadWav("test_missing.wav"));
+            Assert.Contains("Ses dosyasi yok", PluginHost.Log.ToString().Substring(log.Length));
         }
     }
 }
