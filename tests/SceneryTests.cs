@@ -96,6 +96,32 @@ namespace MiraVia.Tests
         }
 
         [Fact]
+        public void OnlyTheLocalPlayerIsHeardAndFarCrossingsDoNotSplash()
+        {
+            EngineLoop.Errors.Clear();
+            PluginHost.LoadMap("coral_garden");
+            PluginHost.Frames(90);
+            float s = (float)AquaWater.Surface;
+            AudioSource loop = AquaScene.Instance.GetComponents<AudioSource>().First(a => a.clip == AquaSounds.Pool);
+            Assert.True(loop.volume > 0f);
+            Player near = PlayerHandler.Get().GetPlayer(1);
+            try
+            {
+                // Player 1 stays near the surface but is not local; the local player 2 sinks far below it.
+                near.IsLocalPlayer = false;
+                AquaScene.DebugLastSplash = 0f;
+                Drop(2, 26f, s - 8f, 0f);
+                PluginHost.Frames(120);
+                Assert.Equal(0f, loop.volume);
+                // The jump from above to deep below crossed no surface near it: no splash, yet it is under.
+                Assert.Equal(0f, AquaScene.DebugLastSplash);
+                Assert.Equal(1f, AquaScene.Instance.Under);
+            }
+            finally { near.IsLocalPlayer = true; }
+            Assert.Empty(EngineLoop.Errors);
+        }
+
+        [Fact]
         public void DeepSceneDarkAndSandFollowTheMatch()
         {
             EngineLoop.Errors.Clear();
