@@ -194,6 +194,7 @@ public class Explosion : MonoUpdatable
         var go = new GameObject("Explosion") { layer = LayerMask.NameToLayer("Explosion") };
         go.AddComponent<FixTransform>().position = at;
         Explosion e = go.AddComponent<Explosion>();
+        go.AddComponent<DPhysicsBox>().SetExtents(new Vec2(e.radius, e.radius));
         e.PlayerOwnerId = owner;
         return e;
     }
@@ -578,7 +579,7 @@ public class MagnetGun : AbilityMonoBehaviour
         playerInfo = new PlayerInfo { playerId = player.Id, team = player.Team };
         RaycastInformation hit = DetPhysics.Get().RaycastToClosest(body.position, Aim(), (Fix)20L, (LayerMask)(1 << LayerMask.NameToLayer("item") | 1 << LayerMask.NameToLayer("wall")));
         held = hit && hit.pp.fixTrans != null ? hit.pp.fixTrans.GetComponent<BoplBody>() : null;
-        if (held != null) held.Hold(player.Id, this, true);
+        if (held != null) held.Hold(2L, this, true);
     }
 
     public void OnItemWasStolen() => held = null;
@@ -587,6 +588,7 @@ public class MagnetGun : AbilityMonoBehaviour
     {
         if (held == null || held.IsDestroyed) return;
         if (held.magnetGunHolder != this) { held = null; return; }
+        held.Hold(2L, this, false);
         held.position = body.position + Aim() * (Fix)3L;
     }
 }

@@ -90,7 +90,7 @@ public class BoplBody : MonoUpdatable
     private Fix startGravityScale = Fix.One;
     private Vec2 startVelocity;
     private Fix startAngularVelocity;
-    private bool held;
+    private long heldUntil = -1;
 
     PhysicsCollider Collider => GetComponent<PhysicsCollider>();
     FixTransform Ft => GetComponent<FixTransform>();
@@ -153,19 +153,20 @@ public class BoplBody : MonoUpdatable
         gravityScale = startGravityScale,
     };
 
-    public bool IsBeingHeld() => held;
+    public bool IsBeingHeld() => Updater.SimulationTicks <= heldUntil;
 
-    // A held body is carried by its holder: the simulation leaves it where it is put.
-    public void Hold(long holderId, MagnetGun holder, bool stopMotion)
+    // A held body is carried by its holder: the simulation leaves it where it is put. The hold lasts
+    // the given number of simulation ticks, so a holder renews it each tick.
+    public void Hold(long ticks, MagnetGun holder, bool stopMotion)
     {
-        held = true;
+        heldUntil = Updater.SimulationTicks + ticks;
         magnetGunHolder = holder;
         if (stopMotion) velocity = Vec2.zero;
     }
 
     public void Drop()
     {
-        held = false;
+        heldUntil = -1;
         magnetGunHolder = null;
     }
 }

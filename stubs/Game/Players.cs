@@ -193,6 +193,7 @@ public class SlimeController : MonoUpdatable
         s.playerPhysics.Setup(s.body);
         s.collision = go.AddComponent<PlayerCollision>();
         s.collision.slime = s;
+        s.abilityPickupPrefab = GameHost.AbilityPickup;
         go.AddComponent<SpriteRenderer>().sortingLayerName = "Player";
         player.IsAlive = true;
         player.playersAndClonesStillAlive = 1;

@@ -155,6 +155,8 @@ public class Updater : MonoBehaviour
         {
             pending -= step;
             TickSimulation(GameTime.FixedTimeStep);
+            // A jump press lasts the whole tick, patches on it included.
+            foreach (Player p in PlayerHandler.Get().PlayerList()) p.JumpPressed = false;
         }
     }
 
@@ -171,7 +173,6 @@ public class Updater : MonoBehaviour
             u.UpdateSim(deltaTime);
         }
         DetPhysics.Get().Simulate(deltaTime);
-        foreach (Player p in PlayerHandler.Get().PlayerList()) p.JumpPressed = false;
     }
 
     public static void PreLevelLoad()
@@ -291,6 +292,7 @@ public static class GameHost
             Object.DontDestroyOnLoad(host);
             host.AddComponent<Updater>();
             host.AddComponent<AudioManager>();
+            LoadPrefabs(host);
         }
         GameLobby.isOnlineGame = online;
         List<Player> list = PlayerHandler.Get().PlayerList();
@@ -303,6 +305,35 @@ public static class GameHost
         }
         GameSession.Init();
         SceneManager.LoadScene(GameSession.FirstLevelScene + GameSession.CurrentLevel());
+    }
+
+    internal static DynamicAbilityPickup AbilityPickup;
+
+    // The game's assets: the ability icons with their ability prefabs, and the pickup a slime drops;
+    // prefabs sit under an inactive holder so they take no part in the match.
+    static void LoadPrefabs(GameObject host)
+    {
+        var holder = new GameObject("Prefabs");
+        holder.SetActive(false);
+        Object.DontDestroyOnLoad(holder);
+        NamedSpriteList icons = host.AddComponent<SteamManager>().abilityIcons;
+        Sprite blank = Sprite.Create(new Texture2D(1, 1, TextureFormat.RGBA32, false), new Rect(0f, 0f, 1f, 1f), new Vector2(0.5f, 0.5f));
+        foreach (System.Type t in new[] { typeof(Dash), typeof(MeteorSmash), typeof(QuantumTunnel), typeof(Beam), typeof(ShootScaleChange),
+            typeof(ShootDuplicator), typeof(ShootQuantum), typeof(MagnetGun), typeof(ThrowItem2), typeof(MachoThrow2) })
+        {
+            var ab = new GameObject(t.Name);
+            ab.transform.SetParent(holder.transform, false);
+            ab.AddComponent(t);
+            icons.sprites.Add(new NamedSprite { name = t.Name, sprite = blank, associatedGameObject = ab });
+        }
+        var go = new GameObject("AbilityPickup") { layer = LayerMask.NameToLayer("item") };
+        go.transform.SetParent(holder.transform, false);
+        go.AddComponent<FixTransform>();
+        go.AddComponent<BoplBody>();
+        go.AddComponent<DPhysicsCircle>();
+        go.AddComponent<SpriteRenderer>();
+        AbilityPickup = go.AddComponent<DynamicAbilityPickup>();
+        AbilityPickup.abilityIcons = icons;
     }
 
     public static GameSessionHandler Session() => Object.FindObjectOfType<GameSessionHandler>();
