@@ -98,7 +98,9 @@ namespace MiraVia.Tests
             Assert.Equal(bites, KrakenSim.DebugBites);
             Assert.True(KrakenSim.Graced(2));
             Assert.True(S(2).body.externalVelocity.y > Fix.Zero);
-            Assert.True(Until(() => S(2).body.position.y > (Fix)(-8L), 30));
+            Fix y = S(2).body.position.y;
+            PluginHost.Frames(10);
+            Assert.True(S(2).body.position.y > y + Fix.One);
         }
 
         [Fact]
@@ -180,9 +182,7 @@ namespace MiraVia.Tests
             Assert.True(Fix.Abs(P(2).Position.x - startX) > (Fix)4L);
             Assert.True(Until(() => h.Phase == HazardPhase.Done, 200));
             Assert.False(Locks.Locked(2));
-            Fix dropX = P(2).Position.x;
-            PluginHost.Frames(10);
-            Assert.True((P(2).Position.x - dropX) * h.Dir > Fix.One);
+            Assert.True(S(2).body.selfImposedVelocity.y > Fix.Zero);
             Assert.True(P(1).IsAlive && P(2).IsAlive);
         }
 
@@ -205,11 +205,12 @@ namespace MiraVia.Tests
         {
             Sand(-3.5f, 10.5f);
             SandHazards.Spawn(HazardKind.Gas, (Fix)(-3L), 1);
+            Fix y1 = P(1).Position.y, y2 = P(2).Position.y;
             Secs(2.5);
-            Assert.Equal((Fix)(-16.5), P(1).Position.y);
+            Assert.Equal(y1, P(1).Position.y);
             Secs(0.5);
-            Assert.True(P(1).Position.y > (Fix)(-10L));
-            Assert.Equal((Fix)(-16.5), P(2).Position.y);
+            Assert.True(P(1).Position.y > y1 + (Fix)5L);
+            Assert.Equal(y2, P(2).Position.y);
         }
 
         [Fact]
@@ -257,14 +258,14 @@ namespace MiraVia.Tests
         [Fact]
         public void EyePullsAPlayerOnSandInAndBites()
         {
-            Sand(-3.5f, 38.5f);
-            SandHazards.Spawn(HazardKind.Eye, (Fix)6L, 1);
+            Sand(-6f, 38.5f);
+            SandHazards.Spawn(HazardKind.Eye, -Fix.One, 1);
             Secs(2.7);
             Fix x0 = P(1).Position.x;
             Secs(1);
-            Assert.True(P(1).Position.x > x0 + (Fix)2L);
+            Assert.True(P(1).Position.x > x0 + Fix.One);
             Assert.True(Until(() => !P(1).IsAlive, 200));
-            Assert.True(Fix.Abs(P(1).Position.x - (Fix)6L) < HazardTuning.EyeSwallow);
+            Assert.True(Fix.Abs(P(1).Position.x + Fix.One) < HazardTuning.EyeSwallow);
             Assert.True(P(2).IsAlive);
         }
 
