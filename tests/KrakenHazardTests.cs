@@ -10,8 +10,12 @@ using Locks = MiraVia.Abilities.CancerBeam.PlayerLocks;
 namespace MiraVia.Tests
 {
     [Collection("game")]
-    public class KrakenHazardTests
+    public class KrakenHazardTests : IDisposable
     {
+        // The views of the kraken and the hazards draw every frame: none of them may throw.
+        readonly int errors = EngineLoop.Errors.Count;
+        public void Dispose() => Assert.Equal(errors, EngineLoop.Errors.Count);
+
         static Player P(int id) => PlayerHandler.Get().GetPlayer(id);
         static SlimeController S(int id) => PlayerKill.SlimeOf(P(id));
         static Vec2 V(float x, float y) => new Vec2((Fix)x, (Fix)y);
@@ -54,7 +58,6 @@ namespace MiraVia.Tests
         [Fact]
         public void KrakenWakesThenGrabsLiftsDragsToTheMawAndBites()
         {
-            int errors = EngineLoop.Errors.Count;
             Nest();
             Secs(2.3);
             Assert.True(KrakenSim.Active);
@@ -70,7 +73,6 @@ namespace MiraVia.Tests
             Assert.True(Vec2.Magnitude(P(1).Position - maw) < (Fix)1.5);
             Assert.False(Locks.Locked(1));
             Assert.True(P(2).IsAlive);
-            Assert.Equal(errors, EngineLoop.Errors.Count);
         }
 
         [Fact]
@@ -147,7 +149,6 @@ namespace MiraVia.Tests
         [Fact]
         public void DirectorWaitsThenTargetsThePlayerLongestOnSandOneHazardAtATime()
         {
-            int errors = EngineLoop.Errors.Count;
             PluginHost.LoadMap("whale_fall");
             Place(1, -3.5f, -16f);
             Secs(6);
@@ -163,7 +164,6 @@ namespace MiraVia.Tests
             Assert.Equal(1, h.Target);
             Assert.Contains(h.Kind, new[] { HazardKind.Worm, HazardKind.Geyser, HazardKind.Eye, HazardKind.Arm });
             Secs(1);
-            Assert.Equal(errors, EngineLoop.Errors.Count);
         }
 
         [Fact]
