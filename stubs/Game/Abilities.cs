@@ -373,7 +373,7 @@ public class Dash : AbilityMonoBehaviour
     }
 }
 
-public class QuantumTunnel : AbilityMonoBehaviour
+public class QuantumTunnel : AbilityMonoBehaviour, IAbilityComponent
 {
     public Fix tunnelTime = (Fix)0.5;
     public Fix distance = (Fix)8L;
@@ -394,6 +394,13 @@ public class QuantumTunnel : AbilityMonoBehaviour
         if (left > Fix.Zero) return;
         slime.gameObject.SetActive(true);
         body.position = determinePlayerReleasePosition();
+    }
+
+    public void ExitAbility(AbilityExitInfo info)
+    {
+        left = Fix.Zero;
+        slime.gameObject.SetActive(true);
+        body.position = info.position;
     }
 
     Vec2 determinePlayerReleasePosition()

@@ -202,12 +202,12 @@ public class SlimeController : MonoUpdatable
     }
 
     public PlayerCollision GetPlayerCollision() => collision;
-    public PlayerCollision GetActivePlayerCollision() => collision;
+    // Hidden while in an ability form, whose form has no collision of its own here.
+    public PlayerCollision GetActivePlayerCollision() => gameObject.activeInHierarchy ? collision : null;
 
     public T AddAbility<T>() where T : AbilityMonoBehaviour
     {
         var go = new GameObject(typeof(T).Name);
-        go.transform.SetParent(transform, false);
         go.AddComponent<FixTransform>().position = body.position;
         T ab = go.AddComponent<T>();
         ab.SetOwner(this, PlayerHandler.Get().GetPlayer(playerNumber));
