@@ -140,7 +140,7 @@ namespace MiraVia.Tests
             Assert.Equal(AquaWater.Abyss, (Fix)Get(odd, "Abyss"));
         }
 
-        // Runs the city gate (opening at once) until it is draining; false if it never does.
+        // Runs frames until the condition holds, for at most 20 s; false if it never does.
         static bool DrainCity(Func<bool> until)
         {
             for (int i = 0; i < 1200 && !until(); i++) PluginHost.Frames(1);

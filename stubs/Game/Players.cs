@@ -202,7 +202,7 @@ public class SlimeController : MonoUpdatable
     }
 
     public PlayerCollision GetPlayerCollision() => collision;
-    // Hidden while in an ability form, whose form has no collision of its own here.
+    // None while the slime is hidden in an ability form (the forms here carry no collision).
     public PlayerCollision GetActivePlayerCollision() => gameObject.activeInHierarchy ? collision : null;
 
     public T AddAbility<T>() where T : AbilityMonoBehaviour
