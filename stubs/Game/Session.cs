@@ -223,7 +223,7 @@ public static class LevelScenes
         Child(bg, "WaveEffects").AddComponent<ParticleSystem>();
         GameObject box = Child(bg, "LevelWater/WaterHitBox");
         box.layer = LayerMask.NameToLayer("Water");
-        box.AddComponent<FixTransform>().position = new Vec2(Fix.Zero, Constants.WATER_HEIGHT - (Fix)10L);
+        box.AddComponent<FixTransform>().position = new Vec2(Fix.Zero, (Fix)(-21L));
         box.AddComponent<DPhysicsBox>().SetExtents(new Vec2((Fix)200L, (Fix)10L));
         box.AddComponent<KillZone>();
 
