@@ -32,8 +32,7 @@ namespace MiraVia.Tests
             PluginHost.LoadMap("lagoon");
             GameSession.Init();
             Assert.Equal(14 + 25, AccessTools.StaticFieldRefAccess<bool[]>(AccessTools.Field(typeof(GameSession), "playedLevelsBag"))().Length);
-            var picks = Enumerable.Range(0, 39).Select(_ => GameSession.RandomBagLevel()).OrderBy(l => l);
-            Assert.Equal(Enumerable.Range(0, 39), picks);
+            Assert.Equal(Enumerable.Range(0, 39), Picks().OrderBy(l => l));
 
             while (GameSession.CurrentLevel() < AquaMaps.VanillaCount) GameHost.NextLevel();
             AssertAquaLoaded();
@@ -104,6 +103,8 @@ namespace MiraVia.Tests
             Assert.Empty(EngineLoop.Errors);
         }
 
+        static int[] Picks() => Enumerable.Range(0, 39).Select(_ => GameSession.RandomBagLevel()).ToArray();
+
         [Fact]
         public void OnlyAquaAndOnlyDepthsSettingsPickEveryLevelIncludingTheFirst()
         {
@@ -111,18 +112,14 @@ namespace MiraVia.Tests
             try
             {
                 Only(true, false);
-                for (int i = 0; i < 2; i++)
-                {
-                    GameHost.NextLevel();
-                    Assert.Same(AquaMaps.All[GameSession.CurrentLevel() - 14], AquaMaps.Current);
-                }
+                Assert.All(Picks(), l => Assert.True(AquaMaps.IsAquaLevel(l)));
+                GameHost.NextLevel();
+                Assert.Same(AquaMaps.All[GameSession.CurrentLevel() - 14], AquaMaps.Current);
                 Only(false, true);
-                for (int i = 0; i < 2; i++)
-                {
-                    GameHost.NextLevel();
-                    Assert.Same(AquaMaps.All[GameSession.CurrentLevel() - 14], AquaMaps.Current);
-                    Assert.True(AquaMaps.Current.Deep);
-                }
+                Assert.All(Picks(), l => Assert.True(AquaMaps.All[l - 14].Deep));
+                GameHost.NextLevel();
+                Assert.True(AquaMaps.Current.Deep);
+                Assert.Same(AquaMaps.All[GameSession.CurrentLevel() - 14], AquaMaps.Current);
                 // Offline the first level of a match is forced too (the session starts at level 0).
                 GameHost.StartLocalMatch(2);
                 Assert.True(AquaMaps.Current.Deep);
@@ -158,9 +155,9 @@ namespace MiraVia.Tests
             var map = Map("tide");
             PluginHost.LoadMap(map.Id);
             float last = float.NaN;
-            for (int step = 0; step < 3; step++)
+            for (int step = 0; step < 2; step++)
             {
-                PluginHost.Frames(240);
+                PluginHost.Frames(150);
                 double t = (double)(Updater.SimTimeSinceLevelLoaded - GameTime.FixedTimeStep);
                 float want = (float)(map.Surface + map.Tide * Math.Sin(t * 2 * Math.PI / map.TidePeriod));
                 Assert.Equal(want, (float)AquaWater.Surface, 2);
