@@ -56,7 +56,6 @@ namespace MiraVia.Tests
             Assert.True(Named<SpriteRenderer>("MitarelMod_Aqua_CausticsA").size.x > 10f);
             Assert.True(Named<SpriteRenderer>("MitarelMod_Aqua_SkyFill").transform.localScale.y > 0.01f);
             Assert.True(scene.GetComponent<AquaFauna>().DebugFish > 0);
-            Assert.NotNull(AquaParticles.Instance);
             // Near the surface and the vents the loops are heard.
             AudioSource[] loops = scene.GetComponents<AudioSource>();
             Assert.Contains(loops, a => a.clip == AquaSounds.Pool && a.loop && a.isPlaying && a.volume > 0f);
@@ -71,6 +70,7 @@ namespace MiraVia.Tests
             Assert.Equal(0.5f, scene.Under);
             Assert.True(scene.Cutoff < 22000f);
             Assert.True(Named<SpriteRenderer>("MitarelMod_Aqua_Vignette").color.a > 0f);
+            Assert.NotEmpty(Named<MeshFilter>("MitarelMod_Particles_Drops").sharedMesh.vertices);
             AudioSource[] pool = UnityEngine.Object.FindObjectsOfType<AudioSource>().Where(a => a.name == "MitarelMod_ModAudio").ToArray();
             Assert.Equal(10, pool.Length);
             Assert.Contains(pool, a => a.clip == AquaSounds.SplashIn && a.isPlaying && a.volume > 0f);
