@@ -193,6 +193,7 @@ public class SlimeController : MonoUpdatable
         s.playerPhysics.Setup(s.body);
         s.collision = go.AddComponent<PlayerCollision>();
         s.collision.slime = s;
+        s.abilityPickupPrefab = GameHost.AbilityPickup;
         go.AddComponent<SpriteRenderer>().sortingLayerName = "Player";
         player.IsAlive = true;
         player.playersAndClonesStillAlive = 1;
@@ -202,12 +203,12 @@ public class SlimeController : MonoUpdatable
     }
 
     public PlayerCollision GetPlayerCollision() => collision;
-    public PlayerCollision GetActivePlayerCollision() => collision;
+    // None while the slime is hidden in an ability form (the forms here carry no collision).
+    public PlayerCollision GetActivePlayerCollision() => gameObject.activeInHierarchy ? collision : null;
 
     public T AddAbility<T>() where T : AbilityMonoBehaviour
     {
         var go = new GameObject(typeof(T).Name);
-        go.transform.SetParent(transform, false);
         go.AddComponent<FixTransform>().position = body.position;
         T ab = go.AddComponent<T>();
         ab.SetOwner(this, PlayerHandler.Get().GetPlayer(playerNumber));
