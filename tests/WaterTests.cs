@@ -70,5 +70,95 @@ namespace MiraVia.Tests
             Assert.True(item.position.y > (Fix)(-11L), item.position.ToString());
             Assert.Empty(EngineLoop.Errors);
         }
+
+        [Fact]
+        public void LooseBodiesUnderWaterTakeTheEntryHitDragAndLiftAndDroppedBouldersCountAsHeavy()
+        {
+            Load();
+            BoplBody dry = Item((Fix)(-50L), (Fix)20L), wet = Item((Fix)(-40L), (Fix)(-3L));
+            BoplBody diving = Item((Fix)(-60L), (Fix)2.1);
+            diving.velocity = new Vec2(Fix.Zero, (Fix)(-12L));
+            int entries = Patch_DetPhysics_Simulate_Aqua.DebugEntries;
+            Ticks(2);
+            Assert.Equal(entries + 1, Patch_DetPhysics_Simulate_Aqua.DebugEntries);
+            Assert.True(diving.velocity.y > (Fix)(-10L), diving.velocity.ToString());
+            Ticks(18);
+            Assert.True((Fix)(-3L) - wet.position.y < ((Fix)20L - dry.position.y) * (Fix)0.75);
+            Assert.Equal(Fix.One, wet.gravityScale);
+
+            Boulder b = Boulder.Create(new Vec2((Fix)(-9L), (Fix)(-12L)), null);
+            Ticks(1);
+            Assert.DoesNotContain(b, AquaHeavy.Boulders);
+            b.Drop();
+            Assert.Contains(b, AquaHeavy.Boulders);
+            Fix y0 = b.body.position.y;
+            Ticks(20);
+            Assert.True(b.body.position.y > y0, $"{y0} {b.body.position.y}");
+            Assert.Equal(Fix.One, b.body.gravityScale);
+            Assert.Empty(EngineLoop.Errors);
+        }
+
+        static FixTransform Thing<T>(string name, Fix x, Fix y) where T : Component
+        {
+            var go = new GameObject(name);
+            var ft = go.AddComponent<FixTransform>();
+            ft.position = new Vec2(x, y);
+            go.AddComponent<T>();
+            return ft;
+        }
+
+        [Fact]
+        public void OnlyTheAbyssKillsOrDestroysAndTheWaterLineMakesNoSplash()
+        {
+            Load();
+            FixTransform wet = Thing<DestroyIfOutsideSceneBounds>("Wet", (Fix)(-45L), (Fix)(-10L));
+            FixTransform deep = Thing<DestroyIfOutsideSceneBounds>("Deep", (Fix)(-45L), (Fix)(-28L));
+            FixTransform marker = Thing<RevivePositionIndicator>("Marker", (Fix)(-45L), (Fix)(-10L));
+            var arrows = new GameObject("Arrows").AddComponent<SceneBoundArrowController>();
+            SlimeController s = Slime();
+            Place(s, (Fix)(-45L), (Fix)(-10L));
+            PluginHost.Frames(1);
+            Assert.False(wet.IsDestroyed);
+            Assert.True(deep.IsDestroyed);
+            Assert.Equal((Fix)(-10L), marker.position.y);
+            Assert.Equal(0, arrows.playersOutside);
+            Assert.True(PlayerHandler.Get().GetPlayer(1).IsAlive);
+            Assert.Equal(AquaWater.Surface, AquaMaps.SceneWater);
+
+            Ability<Dash>(s, Vec2.right).OnEnterAbility();
+            Ticks(3);
+            Assert.True(s.body.selfImposedVelocity.x > (Fix)20L, s.body.selfImposedVelocity.ToString());
+            Place(s, (Fix)(-45L), (Fix)(-10L));
+            Ability<QuantumTunnel>(s, Vec2.right).OnEnterAbility();
+            Ticks(31);
+            Assert.True(s.body.position.y < Fix.Zero && s.body.position.x > (Fix)(-40L), s.body.position.ToString());
+
+            KillZone zone = UnityEngine.Object.FindObjectOfType<KillZone>();
+            var splash = new GameObject("TestSplash");
+            splash.SetActive(false);
+            zone.waterSplash = splash;
+            int blocked = Patch_KillZone_NoSplash_Aqua.DebugBlocked;
+            BoplBody item = Item((Fix)(-55L), (Fix)4L);
+            Ticks(30);
+            Assert.True(item.position.y < AquaWater.Surface);
+            Assert.True(Patch_KillZone_NoSplash_Aqua.DebugBlocked > blocked);
+            Assert.DoesNotContain(UnityEngine.Object.FindObjectsOfType<Transform>(true), t => t.name == "TestSplash(Clone)");
+            Assert.Empty(EngineLoop.Errors);
+        }
+
+        [Fact]
+        public void MeteorSmashDivesThroughTheWaterToTheFloor()
+        {
+            Load();
+            SlimeController s = Slime();
+            Place(s, (Fix)(-45L), (Fix)10L);
+            MeteorSmash smash = Ability<MeteorSmash>(s, Vec2.zero);
+            smash.OnEnterAbility();
+            Assert.NotEqual(0, smash.raycastMask & (1 << LayerMask.NameToLayer("Water")));
+            for (int i = 0; i < 120 && UnityEngine.Object.FindObjectOfType<Explosion>() == null; i++) Ticks(1);
+            Assert.NotNull(UnityEngine.Object.FindObjectOfType<Explosion>());
+            Assert.True(s.body.position.y < (Fix)(-15L), s.body.position.ToString());
+            Assert.Empty(EngineLoop.Errors);
+        }
     }
 }

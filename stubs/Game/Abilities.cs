@@ -327,6 +327,7 @@ public class MeteorSmash : AbilityMonoBehaviour
     public LayerMask raycastMask = (LayerMask)(1 << LayerMask.NameToLayer("wall") | 1 << LayerMask.NameToLayer("Water"));
     public Fix smashSpeed = (Fix)60L;
     bool smashing;
+    Fix floor;
 
     public override void OnEnterAbility() => Dash();
 
@@ -336,6 +337,7 @@ public class MeteorSmash : AbilityMonoBehaviour
         physics.UnGround(false, false);
         body.selfImposedVelocity = new Vec2(Fix.Zero, -smashSpeed);
         smashing = hit;
+        floor = hit.nearPos.y;
     }
 
     public override void UpdateSim(Fix simDeltaTime)
@@ -346,7 +348,7 @@ public class MeteorSmash : AbilityMonoBehaviour
             smashing = false;
             Explosion.Create(body.position, player.Id);
         }
-        else if (body.position.y < SceneBounds.waterHeight) smashing = false;
+        else if (body.position.y < Fix.Max(floor, SceneBounds.waterHeight)) smashing = false;
     }
 }
 
@@ -384,7 +386,7 @@ public class QuantumTunnel : AbilityMonoBehaviour
     {
         dir = Aim();
         left = tunnelTime;
-        slime.gameObject.SetActive(false);
+        slime.enabled = false;
     }
 
     public override void UpdateSim(Fix simDeltaTime)
@@ -392,7 +394,7 @@ public class QuantumTunnel : AbilityMonoBehaviour
         if (left <= Fix.Zero) return;
         left = left - simDeltaTime;
         if (left > Fix.Zero) return;
-        slime.gameObject.SetActive(true);
+        slime.enabled = true;
         body.position = determinePlayerReleasePosition();
     }
 
