@@ -160,5 +160,34 @@ namespace MiraVia.Tests
             Assert.True(s.body.position.y < (Fix)(-15L), s.body.position.ToString());
             Assert.Empty(EngineLoop.Errors);
         }
+
+        [Fact]
+        public void ARayGunFiredUnderWaterHasAShortRangeAndFizzles()
+        {
+            Load();
+            SlimeController s = Slime();
+            var range = AccessTools.FieldRefAccess<ShootScaleChange, Fix>("maxDistance");
+            var mask = AccessTools.FieldRefAccess<ShootScaleChange, LayerMask>("collisionMask");
+            foreach (long y in new[] { 15L, -5L })
+            {
+                IPhysicsCollider target = LevelScenes.Platform("Target", null, new Vec2((Fix)(-35L), (Fix)y), new Vec2(Fix.One, Fix.One))
+                    .GetComponent<IPhysicsCollider>();
+                Place(s, (Fix)(-45L), (Fix)y);
+                int fizzles = AquaRayFx.DebugFizzles;
+                ShootScaleChange gun = Ability<ShootScaleChange>(s, Vec2.right);
+                LayerMask before = mask(gun);
+                gun.OnEnterAbility();
+                Assert.Equal(y > 0 ? (Fix)0.8 : Fix.One, target.Scale);
+                Assert.Equal(y > 0 ? fizzles : fizzles + 1, AquaRayFx.DebugFizzles);
+                Assert.Equal((Fix)30L, range(gun));
+                Assert.Equal(before, mask(gun));
+            }
+            int n = AquaRayFx.DebugFizzles;
+            Ability<ShootDuplicator>(s, -Vec2.right).OnEnterAbility();
+            Ability<ShootQuantum>(s, -Vec2.right).OnEnterAbility();
+            Assert.Equal(n + 2, AquaRayFx.DebugFizzles);
+            Assert.Equal(AquaWater.Surface, AquaMaps.SceneWater);
+            Assert.Empty(EngineLoop.Errors);
+        }
     }
 }
