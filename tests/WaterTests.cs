@@ -189,5 +189,39 @@ namespace MiraVia.Tests
             Assert.Equal(AquaWater.Surface, AquaMaps.SceneWater);
             Assert.Empty(EngineLoop.Errors);
         }
+
+        [Fact]
+        public void ABeamUnderWaterIsShortDrawnByTheModThinsAndStops()
+        {
+            Load();
+            var index = AccessTools.FieldRefAccess<Beam, int>("beamIndex");
+            var reflection = AccessTools.FieldRefAccess<Beam, SpriteRenderer>("preGlowRen_refl");
+            SlimeController low = Slime(1), high = Slime(2);
+            Place(low, (Fix)(-45L), (Fix)(-10L));
+            Place(high, (Fix)45L, (Fix)15L);
+            Beam wet = Ability<Beam>(low, Vec2.right), dry = Ability<Beam>(high, -Vec2.right);
+            wet.duration = dry.duration = (Fix)3L;
+            int tapers = AquaRayFx.DebugTapers, stopped = Patch_Beam_UpdateBeam_Aqua.DebugFizzled;
+            wet.OnEnterAbility();
+            dry.OnEnterAbility();
+            PluginHost.Frames(30);
+            DetPhysics det = DetPhysics.Get();
+            Fix wetDist = det.beamBodies[index(wet)].distance, dryDist = det.beamBodies[index(dry)].distance;
+            Assert.True(wetDist > Fix.Zero && wetDist <= AquaWater.BeamRange && dryDist > AquaWater.BeamRange, $"{wetDist} {dryDist}");
+            BeamObject wetLook = wet.GetComponentInChildren<BeamObject>(), dryLook = dry.GetComponentInChildren<BeamObject>();
+            Assert.False(wetLook.beamEffect.white.enabled);
+            Assert.True(dryLook.beamEffect.white.enabled);
+            Assert.True(Patch_BeamObject_Hide_Aqua.Widths.ContainsKey(wetLook.beamId));
+            Assert.False(reflection(wet).gameObject.activeSelf);
+            Assert.True(reflection(dry).gameObject.activeSelf);
+            Assert.True(AquaRayFx.DebugTapers > tapers);
+
+            PluginHost.Frames(84);
+            Assert.True(det.beamBodies[index(wet)].scale < Fix.One);
+            PluginHost.Frames(10);
+            Assert.Equal(-1, index(wet));
+            Assert.Equal(stopped + 1, Patch_Beam_UpdateBeam_Aqua.DebugFizzled);
+            Assert.Empty(EngineLoop.Errors);
+        }
     }
 }
