@@ -223,5 +223,55 @@ namespace MiraVia.Tests
             Assert.Equal(stopped + 1, Patch_Beam_UpdateBeam_Aqua.DebugFizzled);
             Assert.Empty(EngineLoop.Errors);
         }
+
+        [Fact]
+        public void AWetMissileIsADudAWetEngineHissesAndRocksAndHolesTakeTheWatersLook()
+        {
+            Load();
+            LevelScenes.Platform("Target", null, new Vec2((Fix)(-35L), (Fix)15L), new Vec2(Fix.One, Fix.One));
+            Missile live = Missile.Fire(new Vec2((Fix)(-35L), (Fix)20L), new Vec2(Fix.Zero, (Fix)(-10L)), 1);
+            Missile dud = Missile.Fire(new Vec2((Fix)(-55L), (Fix)3L), new Vec2(Fix.Zero, (Fix)(-10L)), 1);
+            Ticks(15);
+            Assert.Single(UnityEngine.Object.FindObjectsOfType<Explosion>());
+            Assert.True(live.IsDestroyed);
+            Assert.True(AquaFire.IsDud(dud) && !dud.IsDestroyed);
+            Fix y = dud.GetComponent<BoplBody>().position.y;
+            Ticks(10);
+            Fix sunk = y - dud.GetComponent<BoplBody>().position.y;
+            Assert.True(sunk > Fix.Zero && sunk < Fix.One, sunk.ToString());
+
+            int hisses = AquaFire.DebugEngines, onSand = Patch_RocketEngine_Sand.DebugOnSand;
+            foreach (long at in new[] { -10L, 15L })
+            {
+                StickyRoundedRectangle pad = LevelScenes.Platform("Pad", null, new Vec2((Fix)45L, (Fix)at), new Vec2(Fix.One, Fix.One));
+                var go = new GameObject("Engine");
+                go.AddComponent<FixTransform>();
+                RocketEngine engine = go.AddComponent<RocketEngine>();
+                engine.burnTime = (Fix)0.1;
+                engine.RocketEngineInit(pad, new Vec2((Fix)45L, (Fix)(at + 2)), Vec2.up);
+            }
+            Ticks(10);
+            Assert.Equal(hisses + 1, AquaFire.DebugEngines);
+
+            RaycastInformation sand = DetPhysics.Get().RaycastToClosest(new Vec2((Fix)(-25L), (Fix)(-12L)), new Vec2(Fix.Zero, -Fix.One), (Fix)10L, (LayerMask)(1 << LayerMask.NameToLayer("wall")));
+            StickyRoundedRectangle floor = sand.pp.fixTrans.GetComponent<StickyRoundedRectangle>();
+            Assert.NotNull(DeepSim.ChunkOf(floor));
+            var rocket = new GameObject("Rocket");
+            rocket.AddComponent<FixTransform>();
+            rocket.AddComponent<RocketEngine>().RocketEngineInit(floor, sand.nearPos, Vec2.up);
+            Assert.Equal(onSand + 1, Patch_RocketEngine_Sand.DebugOnSand);
+            Assert.NotEmpty(Traverse.Create(SandField.Instance).Field<System.Collections.IList>("sinks").Value);
+
+            Assert.Equal(100, BlackHole.Create(new Vec2((Fix)(-45L), (Fix)(-5L))).spriteRen.sortingOrder);
+
+            SlimeController s = Slime();
+            Assert.True(s.playerPhysics.IsGrounded());
+            MachoThrow2 thrower = Ability<MachoThrow2>(s, Vec2.up);
+            thrower.OnEnterAbility();
+            Assert.Equal("Coral", Patch_MachoThrow_AquaRock.DebugLast);
+            Assert.NotEqual(64, thrower.GetComponentInChildren<SpriteRenderer>().sprite.texture.width);
+            Assert.NotEqual(Color.white, thrower.boulderSmokeColors[(int)s.playerPhysics.getAttachedGround().platformType]);
+            Assert.Empty(EngineLoop.Errors);
+        }
     }
 }

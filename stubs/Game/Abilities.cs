@@ -697,6 +697,7 @@ public class MachoThrow2 : AbilityMonoBehaviour
         if (boulderDummy == null)
         {
             boulderDummy = new GameObject("BoulderDummy").AddComponent<SpriteRenderer>();
+            boulderDummy.sprite = Sprite.Create(new Texture2D(64, 64, TextureFormat.RGBA32, false), new Rect(0f, 0f, 64f, 64f), new Vector2(0.5f, 0.5f), 32f);
             boulderDummy.transform.SetParent(transform, false);
         }
         if (physics.IsGrounded()) shrinkPlatform();
