@@ -273,5 +273,32 @@ namespace MiraVia.Tests
             Assert.NotEqual(Color.white, thrower.boulderSmokeColors[(int)s.playerPhysics.getAttachedGround().platformType]);
             Assert.Empty(EngineLoop.Errors);
         }
+
+        [Fact]
+        public void ALockedPlayerIsPinnedUntilItLapsesOrTheNextLevelLoads()
+        {
+            Load();
+            SlimeController s = Slime();
+            Player p = PlayerHandler.Get().GetPlayer(1);
+            Assert.True(s.playerPhysics.IsGrounded());
+            Vec2 at = s.body.position;
+            PlayerLocks.Hold(1, s, at);
+            s.body.position = at + Vec2.right;
+            p.JumpPressed = true;
+            Ticks(1);
+            Assert.Equal(at, s.body.position);
+            Assert.Equal(at, p.Position);
+            Assert.True(s.playerPhysics.IsGrounded());
+            Ticks(1);
+            Assert.False(PlayerLocks.Locked(1));
+            p.JumpPressed = true;
+            Ticks(2);
+            Assert.True(s.body.position.y > at.y);
+
+            PlayerLocks.Hold(1, s, at);
+            GameHost.NextLevel();
+            Assert.False(PlayerLocks.Any);
+            Assert.Empty(EngineLoop.Errors);
+        }
     }
 }
