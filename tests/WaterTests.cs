@@ -43,10 +43,14 @@ namespace MiraVia.Tests
             return b;
         }
 
-        static T Ability<T>(SlimeController s, Vec2 aim) where T : AbilityMonoBehaviour
+        // Enters the ability aimed with the stick, then lets go of the stick.
+        static T Use<T>(SlimeController s, T ability, Vec2 aim) where T : AbilityMonoBehaviour
         {
-            PlayerHandler.Get().GetPlayer(s.playerNumber).MoveInput = aim;
-            return s.AddAbility<T>();
+            Player p = PlayerHandler.Get().GetPlayer(s.playerNumber);
+            p.MoveInput = aim;
+            ability.OnEnterAbility();
+            p.MoveInput = Vec2.zero;
+            return ability;
         }
 
         [Fact]
@@ -125,11 +129,11 @@ namespace MiraVia.Tests
             Assert.True(PlayerHandler.Get().GetPlayer(1).IsAlive);
             Assert.Equal(AquaWater.Surface, AquaMaps.SceneWater);
 
-            Ability<Dash>(s, Vec2.right).OnEnterAbility();
+            Use(s, s.AddAbility<Dash>(), Vec2.right);
             Ticks(3);
             Assert.True(s.body.selfImposedVelocity.x > (Fix)20L, s.body.selfImposedVelocity.ToString());
             Place(s, (Fix)(-45L), (Fix)(-10L));
-            Ability<QuantumTunnel>(s, Vec2.right).OnEnterAbility();
+            Use(s, s.AddAbility<QuantumTunnel>(), Vec2.right);
             Ticks(31);
             Assert.True(s.body.position.y < Fix.Zero && s.body.position.x > (Fix)(-40L), s.body.position.ToString());
 
@@ -152,8 +156,7 @@ namespace MiraVia.Tests
             Load();
             SlimeController s = Slime();
             Place(s, (Fix)(-45L), (Fix)10L);
-            MeteorSmash smash = Ability<MeteorSmash>(s, Vec2.zero);
-            smash.OnEnterAbility();
+            MeteorSmash smash = Use(s, s.AddAbility<MeteorSmash>(), Vec2.zero);
             Assert.NotEqual(0, smash.raycastMask & (1 << LayerMask.NameToLayer("Water")));
             for (int i = 0; i < 120 && UnityEngine.Object.FindObjectOfType<Explosion>() == null; i++) Ticks(1);
             Assert.NotNull(UnityEngine.Object.FindObjectOfType<Explosion>());
@@ -174,17 +177,17 @@ namespace MiraVia.Tests
                     .GetComponent<IPhysicsCollider>();
                 Place(s, (Fix)(-45L), (Fix)y);
                 int fizzles = AquaRayFx.DebugFizzles;
-                ShootScaleChange gun = Ability<ShootScaleChange>(s, Vec2.right);
+                ShootScaleChange gun = s.AddAbility<ShootScaleChange>();
                 LayerMask before = mask(gun);
-                gun.OnEnterAbility();
+                Use(s, gun, Vec2.right);
                 Assert.Equal(y > 0 ? (Fix)0.8 : Fix.One, target.Scale);
                 Assert.Equal(y > 0 ? fizzles : fizzles + 1, AquaRayFx.DebugFizzles);
                 Assert.Equal((Fix)30L, range(gun));
                 Assert.Equal(before, mask(gun));
             }
             int n = AquaRayFx.DebugFizzles;
-            Ability<ShootDuplicator>(s, -Vec2.right).OnEnterAbility();
-            Ability<ShootQuantum>(s, -Vec2.right).OnEnterAbility();
+            Use(s, s.AddAbility<ShootDuplicator>(), -Vec2.right);
+            Use(s, s.AddAbility<ShootQuantum>(), -Vec2.right);
             Assert.Equal(n + 2, AquaRayFx.DebugFizzles);
             Assert.Equal(AquaWater.Surface, AquaMaps.SceneWater);
             Assert.Empty(EngineLoop.Errors);
@@ -199,11 +202,11 @@ namespace MiraVia.Tests
             SlimeController low = Slime(1), high = Slime(2);
             Place(low, (Fix)(-45L), (Fix)(-10L));
             Place(high, (Fix)45L, (Fix)15L);
-            Beam wet = Ability<Beam>(low, Vec2.right), dry = Ability<Beam>(high, -Vec2.right);
+            Beam wet = low.AddAbility<Beam>(), dry = high.AddAbility<Beam>();
             wet.duration = dry.duration = (Fix)3L;
             int tapers = AquaRayFx.DebugTapers, stopped = Patch_Beam_UpdateBeam_Aqua.DebugFizzled;
-            wet.OnEnterAbility();
-            dry.OnEnterAbility();
+            Use(low, wet, -Vec2.right);
+            Use(high, dry, -Vec2.right);
             PluginHost.Frames(30);
             DetPhysics det = DetPhysics.Get();
             Fix wetDist = det.beamBodies[index(wet)].distance, dryDist = det.beamBodies[index(dry)].distance;
@@ -266,8 +269,7 @@ namespace MiraVia.Tests
 
             SlimeController s = Slime();
             Assert.True(s.playerPhysics.IsGrounded());
-            MachoThrow2 thrower = Ability<MachoThrow2>(s, Vec2.up);
-            thrower.OnEnterAbility();
+            MachoThrow2 thrower = Use(s, s.AddAbility<MachoThrow2>(), Vec2.up);
             Assert.Equal("Coral", Patch_MachoThrow_AquaRock.DebugLast);
             Assert.NotEqual(64, thrower.GetComponentInChildren<SpriteRenderer>().sprite.texture.width);
             Assert.NotEqual(Color.white, thrower.boulderSmokeColors[(int)s.playerPhysics.getAttachedGround().platformType]);
