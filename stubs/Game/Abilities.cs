@@ -194,6 +194,7 @@ public class Explosion : MonoUpdatable
         var go = new GameObject("Explosion") { layer = LayerMask.NameToLayer("Explosion") };
         go.AddComponent<FixTransform>().position = at;
         Explosion e = go.AddComponent<Explosion>();
+        go.AddComponent<DPhysicsBox>().SetExtents(new Vec2(e.radius, e.radius));
         e.PlayerOwnerId = owner;
         return e;
     }
@@ -375,7 +376,7 @@ public class Dash : AbilityMonoBehaviour
     }
 }
 
-public class QuantumTunnel : AbilityMonoBehaviour
+public class QuantumTunnel : AbilityMonoBehaviour, IAbilityComponent
 {
     public Fix tunnelTime = (Fix)0.5;
     public Fix distance = (Fix)8L;
@@ -396,6 +397,13 @@ public class QuantumTunnel : AbilityMonoBehaviour
         if (left > Fix.Zero) return;
         slime.enabled = true;
         body.position = determinePlayerReleasePosition();
+    }
+
+    public void ExitAbility(AbilityExitInfo info)
+    {
+        left = Fix.Zero;
+        slime.gameObject.SetActive(true);
+        body.position = info.position;
     }
 
     Vec2 determinePlayerReleasePosition()
@@ -580,7 +588,7 @@ public class MagnetGun : AbilityMonoBehaviour
         playerInfo = new PlayerInfo { playerId = player.Id, team = player.Team };
         RaycastInformation hit = DetPhysics.Get().RaycastToClosest(body.position, Aim(), (Fix)20L, (LayerMask)(1 << LayerMask.NameToLayer("item") | 1 << LayerMask.NameToLayer("wall")));
         held = hit && hit.pp.fixTrans != null ? hit.pp.fixTrans.GetComponent<BoplBody>() : null;
-        if (held != null) held.Hold(player.Id, this, true);
+        if (held != null) held.Hold(2L, this, true);
     }
 
     public void OnItemWasStolen() => held = null;
@@ -589,6 +597,7 @@ public class MagnetGun : AbilityMonoBehaviour
     {
         if (held == null || held.IsDestroyed) return;
         if (held.magnetGunHolder != this) { held = null; return; }
+        held.Hold(2L, this, false);
         held.position = body.position + Aim() * (Fix)3L;
     }
 }
