@@ -387,7 +387,7 @@ public class QuantumTunnel : AbilityMonoBehaviour, IAbilityComponent
     {
         dir = Aim();
         left = tunnelTime;
-        slime.enabled = false;
+        slime.gameObject.SetActive(false);
     }
 
     public override void UpdateSim(Fix simDeltaTime)
@@ -395,7 +395,7 @@ public class QuantumTunnel : AbilityMonoBehaviour, IAbilityComponent
         if (left <= Fix.Zero) return;
         left = left - simDeltaTime;
         if (left > Fix.Zero) return;
-        slime.enabled = true;
+        slime.gameObject.SetActive(true);
         body.position = determinePlayerReleasePosition();
     }
 
