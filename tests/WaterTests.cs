@@ -302,5 +302,32 @@ namespace MiraVia.Tests
             Assert.False(PlayerLocks.Any);
             Assert.Empty(EngineLoop.Errors);
         }
+
+        [Fact]
+        public void OnAPlainLevelAfterAnAquaMapTheWaterLineKillsSplashesAndFoulsNothing()
+        {
+            Load();
+            AquaMaps.LoadLevelScene(AquaMaps.BaseScene);
+            PluginHost.Frames(90);
+            Assert.False(AquaWater.Active);
+            Fix line = AquaMaps.SceneWater;
+            FixTransform wet = Thing<DestroyIfOutsideSceneBounds>("Wet", (Fix)(-45L), line - Fix.One);
+            KillZone zone = UnityEngine.Object.FindObjectOfType<KillZone>();
+            zone.waterSplash = new GameObject("TestSplash");
+            zone.waterSplash.SetActive(false);
+            Missile m = Missile.Fire(new Vec2((Fix)(-55L), line + Fix.One), new Vec2(Fix.Zero, (Fix)(-10L)), 1);
+            SlimeController s = Slime();
+            Place(s, (Fix)(-45L), line + (Fix)10L);
+            Ticks(20);
+            Fix dryDrop = line + (Fix)10L - s.body.position.y;
+            Place(s, (Fix)(-45L), line - (Fix)2L);
+            Ticks(20);
+            Assert.Equal(dryDrop, line - (Fix)2L - s.body.position.y);
+            Assert.True(wet.IsDestroyed);
+            Assert.True(m.IsDestroyed);
+            Assert.False(AquaFire.IsDud(m));
+            Assert.Contains(UnityEngine.Object.FindObjectsOfType<Transform>(true), t => t.name == "TestSplash(Clone)");
+            Assert.Empty(EngineLoop.Errors);
+        }
     }
 }
