@@ -328,6 +328,7 @@ public class MeteorSmash : AbilityMonoBehaviour
     public LayerMask raycastMask = (LayerMask)(1 << LayerMask.NameToLayer("wall") | 1 << LayerMask.NameToLayer("Water"));
     public Fix smashSpeed = (Fix)60L;
     bool smashing;
+    Fix floor;
 
     public override void OnEnterAbility() => Dash();
 
@@ -337,6 +338,7 @@ public class MeteorSmash : AbilityMonoBehaviour
         physics.UnGround(false, false);
         body.selfImposedVelocity = new Vec2(Fix.Zero, -smashSpeed);
         smashing = hit;
+        floor = hit.nearPos.y;
     }
 
     public override void UpdateSim(Fix simDeltaTime)
@@ -347,7 +349,7 @@ public class MeteorSmash : AbilityMonoBehaviour
             smashing = false;
             Explosion.Create(body.position, player.Id);
         }
-        else if (body.position.y < SceneBounds.waterHeight) smashing = false;
+        else if (body.position.y < Fix.Max(floor, SceneBounds.waterHeight)) smashing = false;
     }
 }
 
@@ -704,6 +706,7 @@ public class MachoThrow2 : AbilityMonoBehaviour
         if (boulderDummy == null)
         {
             boulderDummy = new GameObject("BoulderDummy").AddComponent<SpriteRenderer>();
+            boulderDummy.sprite = Sprite.Create(new Texture2D(64, 64, TextureFormat.RGBA32, false), new Rect(0f, 0f, 64f, 64f), new Vector2(0.5f, 0.5f), 32f);
             boulderDummy.transform.SetParent(transform, false);
         }
         if (physics.IsGrounded()) shrinkPlatform();
