@@ -263,7 +263,9 @@ namespace MiraVia.Tests
             rocket.AddComponent<FixTransform>();
             rocket.AddComponent<RocketEngine>().RocketEngineInit(floor, sand.nearPos, Vec2.up);
             Assert.Equal(onSand + 1, Patch_RocketEngine_Sand.DebugOnSand);
-            Assert.NotEmpty(Traverse.Create(SandField.Instance).Field<System.Collections.IList>("sinks").Value);
+            float before = SandField.Instance.Height((float)sand.nearPos.x);
+            PluginHost.Frames(60);
+            Assert.True(SandField.Instance.Height((float)sand.nearPos.x) < before - 0.1f);
 
             Assert.Equal(100, BlackHole.Create(new Vec2((Fix)(-45L), (Fix)(-5L))).spriteRen.sortingOrder);
 

@@ -299,7 +299,7 @@ namespace MiraVia.Maps.Aqua
                 float v = next[i];
                 // Refill decay only approaches zero. Without this snap a settled column would stay
                 // non-zero and the dirty range would never empty.
-                if (v > -0.006f && v < 0.006f) v = 0f;   // the exact floor, so it fades and stops
+                if (v > -0.001f && v < 0.001f) v = 0f;   // the exact floor, so it fades and stops
                 h[i] = v;
                 if (v != 0f) { if (i < lo) lo = i; if (i > hi) hi = i; }
                 DebugDeepest = Mathf.Min(DebugDeepest, v);
