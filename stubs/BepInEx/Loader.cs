@@ -133,6 +133,7 @@ namespace BepInEx.Configuration
                 var lines = new List<string>(File.Exists(path) ? File.ReadAllLines(path) : new string[0]);
                 int at = lines.IndexOf("[" + section + "]");
                 if (at < 0) { lines.Add(""); lines.Add("[" + section + "]"); at = lines.Count - 1; }
+                while (at + 1 < lines.Count && !lines[at + 1].StartsWith("[")) at++;
                 lines.InsertRange(at + 1, new[] { "", "## " + description, "# Setting type: " + typeof(T).Name, "# Default value: " + text, key + " = " + text });
                 Directory.CreateDirectory(Path.GetDirectoryName(path));
                 File.WriteAllLines(path, lines);
