@@ -585,7 +585,7 @@ public class MagnetGun : AbilityMonoBehaviour
 
     public override void OnEnterAbility()
     {
-        playerInfo = new PlayerInfo { playerId = player.Id, team = player.Team };
+        playerInfo = new PlayerInfo { playerId = player.Id };
         RaycastInformation hit = DetPhysics.Get().RaycastToClosest(body.position, Aim(), (Fix)20L, (LayerMask)(1 << LayerMask.NameToLayer("item") | 1 << LayerMask.NameToLayer("wall")));
         held = hit && hit.pp.fixTrans != null ? hit.pp.fixTrans.GetComponent<BoplBody>() : null;
         if (held != null) held.Hold(2L, this, true);

@@ -24,7 +24,6 @@ namespace BoplFixedMath
         public static explicit operator Fix(double v) => new Fix((long)Math.Round(v * OneRaw));
         public static explicit operator Fix(float v) => (Fix)(double)v;
         public static explicit operator long(Fix f) => f.m_rawValue >> Shift;
-        public static explicit operator int(Fix f) => (int)(f.m_rawValue >> Shift);
         public static explicit operator double(Fix f) => (double)f.m_rawValue / OneRaw;
         public static implicit operator float(Fix f) => (float)((double)f.m_rawValue / OneRaw);
 
@@ -121,15 +120,12 @@ namespace BoplFixedMath
         public static Vec2 operator -(Vec2 a, Vec2 b) => new Vec2(a.x - b.x, a.y - b.y);
         public static Vec2 operator -(Vec2 a) => new Vec2(-a.x, -a.y);
         public static Vec2 operator *(Vec2 a, Fix s) => new Vec2(a.x * s, a.y * s);
-        public static Vec2 operator *(Fix s, Vec2 a) => new Vec2(a.x * s, a.y * s);
         public static Vec2 operator /(Vec2 a, Fix s) => new Vec2(a.x / s, a.y / s);
         public static bool operator ==(Vec2 a, Vec2 b) => a.x == b.x && a.y == b.y;
         public static bool operator !=(Vec2 a, Vec2 b) => !(a == b);
 
         public static implicit operator Vector2(Vec2 v) => new Vector2((float)v.x, (float)v.y);
         public static explicit operator Vector3(Vec2 v) => new Vector3((float)v.x, (float)v.y, 0f);
-        public static explicit operator Vec2(Vector2 v) => new Vec2((Fix)v.x, (Fix)v.y);
-        public static explicit operator Vec2(Vector3 v) => new Vec2((Fix)v.x, (Fix)v.y);
 
         public bool Equals(Vec2 other) => this == other;
         public override bool Equals(object obj) => obj is Vec2 v && this == v;

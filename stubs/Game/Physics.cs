@@ -68,7 +68,6 @@ public struct CollisionInformation
     public PhysicsParent pp;
     public PhysicsParent colliderPP;
     public Vec2 contactPoint;
-    public Vec2 normal;
     public int layer;
 }
 
@@ -388,18 +387,18 @@ public class DetPhysics
     [MethodImpl(MethodImplOptions.NoInlining)]
     void PrepareCollisionCallBacks(CollisionManifold manifold, PhysicsParent p1, PhysicsParent p2, Vec2 velA, Vec2 velB)
     {
-        Notify(p1, p2, manifold.contactPoint, manifold.normal);
-        Notify(p2, p1, manifold.contactPoint, -manifold.normal);
+        Notify(p1, p2, manifold.contactPoint);
+        Notify(p2, p1, manifold.contactPoint);
     }
 
     static readonly Dictionary<Type, MethodInfo> onCollide = new Dictionary<Type, MethodInfo>();
 
-    static void Notify(PhysicsParent self, PhysicsParent other, Vec2 point, Vec2 normal)
+    static void Notify(PhysicsParent self, PhysicsParent other, Vec2 point)
     {
         if (self.fixTrans == null || self.fixTrans.IsDestroyed || other.fixTrans == null) return;
         var info = new CollisionInformation
         {
-            pp = self, colliderPP = other, contactPoint = point, normal = normal, layer = Layer(other),
+            pp = self, colliderPP = other, contactPoint = point, layer = Layer(other),
         };
         object[] args = { info };
         foreach (MonoBehaviour c in self.fixTrans.GetComponents<MonoBehaviour>())

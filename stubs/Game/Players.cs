@@ -47,7 +47,6 @@ public class Player
 public class PlayerInfo
 {
     public int playerId;
-    public int team;
 }
 
 public class PlayerBody : MonoUpdatable

@@ -5,8 +5,8 @@ using System.Collections.Generic;
 namespace UnityEngine
 {
     public enum TextureFormat { RGBA32 = 4 }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum TextureWrapMode { Repeat, Clamp }
+    public enum FilterMode { Bilinear }
     public enum SpriteMeshType { FullRect, Tight }
 
     public class Texture : Object
@@ -48,10 +48,7 @@ namespace UnityEngine
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) => applied = true;
     }
 
-    public class RenderTexture : Texture
-    {
-        public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; }
-    }
+    public class RenderTexture : Texture { }
 
     public sealed class Sprite : Object
     {
@@ -87,7 +84,6 @@ namespace UnityEngine
     {
         public Shader shader { get; set; }
         public Texture mainTexture { get; set; }
-        public Color color { get; set; } = Color.white;
         public Material(Shader shader) { this.shader = shader; name = shader?.name; }
     }
 

@@ -13,10 +13,8 @@ namespace UnityEngine
         public Material material { get => sharedMaterial; set => sharedMaterial = value; }
     }
 
-    public enum SpriteMaskInteraction { None, VisibleInsideMask, VisibleOutsideMask }
-
-    public enum SpriteDrawMode { Simple, Sliced, Tiled }
-    public enum SpriteTileMode { Continuous, Adaptive }
+    public enum SpriteDrawMode { Simple, Tiled }
+    public enum SpriteTileMode { Continuous }
 
     public class SpriteRenderer : Renderer
     {
@@ -70,10 +68,7 @@ namespace UnityEngine
         public bool useWorldSpace { get; set; } = true;
     }
 
-    public class SpriteMask : Renderer
-    {
-        public Sprite sprite { get; set; }
-    }
+    public class SpriteMask : Renderer { }
 
     public class Camera : Behaviour
     {
@@ -111,7 +106,7 @@ namespace UnityEngine
         public float lowpassResonanceQ { get; set; } = 1f;
     }
 
-    public enum AudioReverbPreset { Off, User = 27 }
+    public enum AudioReverbPreset { User = 27 }
 
     public class AudioReverbFilter : Behaviour
     {
@@ -131,7 +126,7 @@ namespace UnityEngine
 
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
 
-    public enum ParticleSystemGradientMode { Color, Gradient, TwoColors, TwoGradients, RandomColor }
+    public enum ParticleSystemGradientMode { Color, TwoColors, TwoGradients }
 
     public class ParticleSystem : Component
     {
@@ -164,13 +159,12 @@ namespace UnityEngine
         public static int NameToID(string name) => Array.IndexOf(names, name) is int i && i >= 0 ? i : 0;
         public static string IDToName(int id) => id >= 0 && id < names.Length ? names[id] : "Default";
         public string name { get; private set; }
-        public int id { get; private set; }
         public static SortingLayer[] layers
         {
             get
             {
                 var all = new SortingLayer[names.Length];
-                for (int i = 0; i < names.Length; i++) all[i] = new SortingLayer { name = names[i], id = i };
+                for (int i = 0; i < names.Length; i++) all[i] = new SortingLayer { name = names[i] };
                 return all;
             }
         }

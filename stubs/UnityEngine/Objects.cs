@@ -9,7 +9,7 @@ using UnityEngine.SceneManagement;
 namespace UnityEngine
 {
     [Flags]
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32 }
+    public enum HideFlags { DontUnloadUnusedAsset = 32 }
 
     public class Object
     {
@@ -94,7 +94,6 @@ namespace UnityEngine
                 if (!typeof(Transform).IsAssignableFrom(t)) AddComponent(t);
         }
 
-        public GameObject gameObject => this;
         public bool activeSelf => active;
         public bool activeInHierarchy => active && !destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public bool CompareTag(string tag) => this.tag == tag;
@@ -378,7 +377,6 @@ namespace UnityEngine
         }
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 
-        public void SetParent(Transform p) => SetParent(p, true);
         public virtual void SetParent(Transform p, bool worldPositionStays)
         {
             if (p == this || p == parentT) return;

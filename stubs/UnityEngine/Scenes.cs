@@ -4,13 +4,12 @@ using System.Collections.Generic;
 
 namespace UnityEngine.SceneManagement
 {
-    public enum LoadSceneMode { Single, Additive }
+    public enum LoadSceneMode { Single }
 
     public struct Scene : IEquatable<Scene>
     {
         internal int handle;
         public int buildIndex { get; internal set; }
-        public bool IsValid() => handle != 0;
         public GameObject[] GetRootGameObjects()
         {
             var roots = new List<GameObject>();

@@ -75,7 +75,7 @@ namespace UnityEngine.UI
 {
     public class Image : Behaviour
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
+        public enum Type { Sliced }
         public Sprite sprite { get; set; }
         public Type type { get; set; }
         public Color color { get; set; } = Color.white;
