@@ -451,12 +451,12 @@ public class ScaleChanger : MonoBehaviour
     public Fix multiplier = (Fix)0.2;
 }
 
-public class ShootScaleChange : AbilityMonoBehaviour
+// The three ray guns share their range, mask and firing; each declares its own Shoot.
+public abstract class RayGun : AbilityMonoBehaviour
 {
-    public ScaleChanger ScaleChangerPrefab;
     public ParticleSystem rayParticle;
-    private Fix maxDistance = (Fix)30L;
-    private LayerMask collisionMask = (LayerMask)(1 << LayerMask.NameToLayer("wall") | 1 << LayerMask.NameToLayer("item") | 1 << LayerMask.NameToLayer("Water"));
+    protected Fix maxDistance = (Fix)30L;
+    protected LayerMask collisionMask = (LayerMask)(1 << LayerMask.NameToLayer("wall") | 1 << LayerMask.NameToLayer("item") | 1 << LayerMask.NameToLayer("Water"));
 
     public override void OnEnterAbility()
     {
@@ -464,7 +464,14 @@ public class ShootScaleChange : AbilityMonoBehaviour
         Shoot(body.position, Aim(), ref fired, false);
     }
 
-    public void Shoot(Vec2 firepointFIX, Vec2 directionFIX, ref bool hasFired, bool alreadyHitWater)
+    public abstract void Shoot(Vec2 firepointFIX, Vec2 directionFIX, ref bool hasFired, bool alreadyHitWater);
+}
+
+public class ShootScaleChange : RayGun
+{
+    public ScaleChanger ScaleChangerPrefab;
+
+    public override void Shoot(Vec2 firepointFIX, Vec2 directionFIX, ref bool hasFired, bool alreadyHitWater)
     {
         hasFired = true;
         RaycastInformation hit = DetPhysics.Get().RaycastToClosest(firepointFIX, directionFIX, maxDistance, collisionMask);
@@ -493,20 +500,11 @@ public class ShootScaleChange : AbilityMonoBehaviour
     }
 }
 
-public class ShootDuplicator : AbilityMonoBehaviour
+public class ShootDuplicator : RayGun
 {
-    public ParticleSystem rayParticle;
-    private Fix maxDistance = (Fix)30L;
-    private LayerMask collisionMask = (LayerMask)(1 << LayerMask.NameToLayer("wall") | 1 << LayerMask.NameToLayer("item") | 1 << LayerMask.NameToLayer("Water"));
     private LayerMask collisionMaskNoWater = (LayerMask)(1 << LayerMask.NameToLayer("wall") | 1 << LayerMask.NameToLayer("item"));
 
-    public override void OnEnterAbility()
-    {
-        bool fired = false;
-        Shoot(body.position, Aim(), ref fired, false);
-    }
-
-    public void Shoot(Vec2 firepointFIX, Vec2 directionFIX, ref bool hasFired, bool alreadyHitWater)
+    public override void Shoot(Vec2 firepointFIX, Vec2 directionFIX, ref bool hasFired, bool alreadyHitWater)
     {
         hasFired = true;
         RaycastInformation hit = DetPhysics.Get().RaycastToClosest(firepointFIX, directionFIX, maxDistance, alreadyHitWater ? collisionMaskNoWater : collisionMask);
@@ -540,19 +538,9 @@ public class ShootDuplicator : AbilityMonoBehaviour
     }
 }
 
-public class ShootQuantum : AbilityMonoBehaviour
+public class ShootQuantum : RayGun
 {
-    public ParticleSystem rayParticle;
-    private Fix maxDistance = (Fix)30L;
-    private LayerMask collisionMask = (LayerMask)(1 << LayerMask.NameToLayer("wall") | 1 << LayerMask.NameToLayer("item") | 1 << LayerMask.NameToLayer("Water"));
-
-    public override void OnEnterAbility()
-    {
-        bool fired = false;
-        Shoot(body.position, Aim(), ref fired, false);
-    }
-
-    public void Shoot(Vec2 firepointFIX, Vec2 directionFIX, ref bool hasFired, bool alreadyHitWater)
+    public override void Shoot(Vec2 firepointFIX, Vec2 directionFIX, ref bool hasFired, bool alreadyHitWater)
     {
         RaycastInformation hit = DetPhysics.Get().RaycastToClosest(firepointFIX, directionFIX, maxDistance, collisionMask);
         if (!hit) { hasFired = true; return; }
