@@ -465,6 +465,14 @@ public abstract class RayGun : AbilityMonoBehaviour
     }
 
     public abstract void Shoot(Vec2 firepointFIX, Vec2 directionFIX, ref bool hasFired, bool alreadyHitWater);
+
+    // A first hit on water sends the shot on, mirrored off the surface.
+    protected bool OffWater(RaycastInformation hit, Vec2 directionFIX, ref bool hasFired, bool alreadyHitWater)
+    {
+        if (hit.layer != LayerMask.NameToLayer("Water") || alreadyHitWater) return false;
+        Shoot(hit.nearPos, new Vec2(directionFIX.x, -directionFIX.y), ref hasFired, true);
+        return true;
+    }
 }
 
 public class ShootScaleChange : RayGun
@@ -476,11 +484,7 @@ public class ShootScaleChange : RayGun
         hasFired = true;
         RaycastInformation hit = DetPhysics.Get().RaycastToClosest(firepointFIX, directionFIX, maxDistance, collisionMask);
         if (!hit) { spawnRayCastEffect((Vector2)firepointFIX, (Vector2)directionFIX, (float)maxDistance, false, false); return; }
-        if (hit.layer == LayerMask.NameToLayer("Water") && !alreadyHitWater)
-        {
-            Shoot(hit.nearPos, new Vec2(directionFIX.x, -directionFIX.y), ref hasFired, true);
-            return;
-        }
+        if (OffWater(hit, directionFIX, ref hasFired, alreadyHitWater)) return;
         ApplyScaleChange(hit, firepointFIX, directionFIX);
     }
 
@@ -509,11 +513,7 @@ public class ShootDuplicator : RayGun
         hasFired = true;
         RaycastInformation hit = DetPhysics.Get().RaycastToClosest(firepointFIX, directionFIX, maxDistance, alreadyHitWater ? collisionMaskNoWater : collisionMask);
         if (!hit) return;
-        if (hit.layer == LayerMask.NameToLayer("Water") && !alreadyHitWater)
-        {
-            Shoot(hit.nearPos, new Vec2(directionFIX.x, -directionFIX.y), ref hasFired, true);
-            return;
-        }
+        if (OffWater(hit, directionFIX, ref hasFired, alreadyHitWater)) return;
         ApplyDuplicationEffect(hit, directionFIX, false);
     }
 
@@ -544,11 +544,7 @@ public class ShootQuantum : RayGun
     {
         RaycastInformation hit = DetPhysics.Get().RaycastToClosest(firepointFIX, directionFIX, maxDistance, collisionMask);
         if (!hit) { hasFired = true; return; }
-        if (hit.layer == LayerMask.NameToLayer("Water") && !alreadyHitWater)
-        {
-            Shoot(hit.nearPos, new Vec2(directionFIX.x, -directionFIX.y), ref hasFired, true);
-            return;
-        }
+        if (OffWater(hit, directionFIX, ref hasFired, alreadyHitWater)) return;
         BlinkObject(hit, firepointFIX, directionFIX, hit.normal, ref hasFired);
     }
 

@@ -94,6 +94,8 @@ public class BoplBody : MonoUpdatable
 
     PhysicsCollider Collider => GetComponent<PhysicsCollider>();
     FixTransform Ft => GetComponent<FixTransform>();
+    PhysicsBody Body => DetPhysics.Get().BodyOf(Collider.GetPhysicsParent());
+    void Edit(PhysicsBodyEdit edit) { if (HasBeenInitialized) DetPhysics.Get().Edit(Collider.GetPhysicsParent(), edit); }
 
     public bool HasBeenInitialized => Collider != null && Collider.initHasBeenCalled;
 
@@ -117,31 +119,31 @@ public class BoplBody : MonoUpdatable
 
     public Vec2 velocity
     {
-        get => HasBeenInitialized ? DetPhysics.Get().BodyOf(Collider.GetPhysicsParent()).velocity : startVelocity;
+        get => HasBeenInitialized ? Body.velocity : startVelocity;
         set
         {
             startVelocity = value;
-            if (HasBeenInitialized) DetPhysics.Get().Edit(Collider.GetPhysicsParent(), (ref PhysicsBody b) => b.velocity = value);
+            Edit((ref PhysicsBody b) => b.velocity = value);
         }
     }
 
     public Fix angularVelocity
     {
-        get => HasBeenInitialized ? DetPhysics.Get().BodyOf(Collider.GetPhysicsParent()).angularVelocity : startAngularVelocity;
+        get => HasBeenInitialized ? Body.angularVelocity : startAngularVelocity;
         set
         {
             startAngularVelocity = value;
-            if (HasBeenInitialized) DetPhysics.Get().Edit(Collider.GetPhysicsParent(), (ref PhysicsBody b) => b.angularVelocity = value);
+            Edit((ref PhysicsBody b) => b.angularVelocity = value);
         }
     }
 
     public Fix gravityScale
     {
-        get => HasBeenInitialized ? DetPhysics.Get().BodyOf(Collider.GetPhysicsParent()).gravityScale : startGravityScale;
+        get => HasBeenInitialized ? Body.gravityScale : startGravityScale;
         set
         {
             startGravityScale = value;
-            if (HasBeenInitialized) DetPhysics.Get().Edit(Collider.GetPhysicsParent(), (ref PhysicsBody b) => b.gravityScale = value);
+            Edit((ref PhysicsBody b) => b.gravityScale = value);
         }
     }
 

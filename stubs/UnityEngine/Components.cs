@@ -95,7 +95,6 @@ namespace UnityEngine
         public bool playOnAwake { get; set; } = true;
         public bool isPlaying { get; private set; }
         public void Play() => isPlaying = clip != null;
-        public void Stop() => isPlaying = false;
     }
 
     public class AudioListener : Behaviour { }
