@@ -249,7 +249,7 @@ public class DetPhysics
             Place(roundedRects);
             Place(boxes);
             Place(circles);
-            Collide(simDeltaTime);
+            Collide();
             Place(roundedRects);
             Place(boxes);
             Place(circles);
@@ -341,7 +341,7 @@ public class DetPhysics
 
     static bool Solid(int layer) => layer != LayerMask.NameToLayer("Water") && layer != LayerMask.NameToLayer("Explosion");
 
-    void Collide(Fix dt)
+    void Collide()
     {
         Gather(pairs);
         int wall = LayerMask.NameToLayer("wall");
