@@ -5,6 +5,7 @@ using MiraVia.Shared;
 using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
+using static MiraVia.Tests.PluginHost;
 
 namespace MiraVia.Tests
 {
@@ -16,17 +17,6 @@ namespace MiraVia.Tests
             PluginHost.LoadMap(id);
             PluginHost.Frames(80);
         }
-
-        static bool Until(Func<bool> done, int frames)
-        {
-            for (int i = 0; i < frames && !done(); i++) PluginHost.Frames(1);
-            return done();
-        }
-
-        static Player P(int id) => PlayerHandler.Get().GetPlayer(id);
-
-        static SlimeController Slime(int id) =>
-            Array.Find(Object.FindObjectsOfType<SlimeController>(), s => s.playerNumber == id);
 
         static void Stand(int id, StickyRoundedRectangle ground, Fix x)
         {

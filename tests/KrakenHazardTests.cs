@@ -6,6 +6,7 @@ using MiraVia.Shared;
 using UnityEngine;
 using Xunit;
 using Locks = MiraVia.Abilities.CancerBeam.PlayerLocks;
+using static MiraVia.Tests.PluginHost;
 
 namespace MiraVia.Tests
 {
@@ -16,7 +17,6 @@ namespace MiraVia.Tests
         readonly int errors = EngineLoop.Errors.Count;
         public void Dispose() => Assert.Equal(errors, EngineLoop.Errors.Count);
 
-        static Player P(int id) => PlayerHandler.Get().GetPlayer(id);
         static SlimeController S(int id) => PlayerKill.SlimeOf(P(id));
         static Vec2 V(float x, float y) => new Vec2((Fix)x, (Fix)y);
 
@@ -26,12 +26,6 @@ namespace MiraVia.Tests
             s.playerPhysics.UnGround(false, false);
             s.body.position = V(x, y);
             P(id).Position = s.body.position;
-        }
-
-        static bool Until(Func<bool> done, int maxFrames)
-        {
-            for (int i = 0; i < maxFrames && !done(); i++) EngineLoop.Frame();
-            return done();
         }
 
         static void Secs(double s) => PluginHost.Frames((int)(s * 60));

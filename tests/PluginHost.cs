@@ -44,5 +44,17 @@ namespace MiraVia.Tests
         {
             for (int i = 0; i < count; i++) EngineLoop.Frame();
         }
+
+        // Runs frames until done, at most the given count; tells whether it is done.
+        public static bool Until(Func<bool> done, int frames)
+        {
+            for (int i = 0; i < frames && !done(); i++) EngineLoop.Frame();
+            return done();
+        }
+
+        public static Player P(int id) => PlayerHandler.Get().GetPlayer(id);
+
+        public static SlimeController Slime(int id = 1) =>
+            Array.Find(UnityEngine.Object.FindObjectsOfType<SlimeController>(), s => s.playerNumber == id);
     }
 }

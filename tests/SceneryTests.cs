@@ -8,6 +8,7 @@ using MiraVia.Maps.Aqua;
 using MiraVia.Shared;
 using UnityEngine;
 using Xunit;
+using static MiraVia.Tests.PluginHost;
 
 namespace MiraVia.Tests
 {
@@ -16,9 +17,6 @@ namespace MiraVia.Tests
     {
         static T Named<T>(string name) where T : Component =>
             UnityEngine.Object.FindObjectsOfType<T>().First(c => c.name == name);
-
-        static SlimeController Slime(int id) =>
-            UnityEngine.Object.FindObjectsOfType<SlimeController>().First(s => s.playerNumber == id);
 
         // Takes the player off its ground and puts it at y with a fall speed.
         static void Drop(int id, float x, float y, float vy)

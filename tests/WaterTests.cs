@@ -6,6 +6,7 @@ using MiraVia.Maps.Aqua;
 using MiraVia.Shared;
 using UnityEngine;
 using Xunit;
+using static MiraVia.Tests.PluginHost;
 
 namespace MiraVia.Tests
 {
@@ -19,8 +20,6 @@ namespace MiraVia.Tests
             PluginHost.Frames(90);
             EngineLoop.Errors.Clear();
         }
-
-        static SlimeController Slime(int id = 1) => Array.Find(UnityEngine.Object.FindObjectsOfType<SlimeController>(), c => c.playerNumber == id);
 
         static void Place(SlimeController s, Fix x, Fix y)
         {
