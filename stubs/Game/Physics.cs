@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using BoplFixedMath;
 using UnityEngine;
 
@@ -242,21 +241,19 @@ public class DetPhysics
 
     void Step(Fix simDeltaTime)
     {
-        {
-            Integrate(roundedRects, simDeltaTime);
-            Integrate(boxes, simDeltaTime);
-            Integrate(circles, simDeltaTime);
-            Place(roundedRects);
-            Place(boxes);
-            Place(circles);
-            Collide();
-            Place(roundedRects);
-            Place(boxes);
-            Place(circles);
-            Sync(roundedRects);
-            Sync(boxes);
-            Sync(circles);
-        }
+        Integrate(roundedRects, simDeltaTime);
+        Integrate(boxes, simDeltaTime);
+        Integrate(circles, simDeltaTime);
+        Place(roundedRects);
+        Place(boxes);
+        Place(circles);
+        Collide();
+        Place(roundedRects);
+        Place(boxes);
+        Place(circles);
+        Sync(roundedRects);
+        Sync(boxes);
+        Sync(circles);
     }
 
     void Integrate<T>(PhysicsBodyList<T> list, Fix dt)
@@ -384,7 +381,6 @@ public class DetPhysics
     }
 
     // Tells the components of both bodies: each gets OnCollide(CollisionInformation) with the other as colliderPP.
-    [MethodImpl(MethodImplOptions.NoInlining)]
     void PrepareCollisionCallBacks(CollisionManifold manifold, PhysicsParent p1, PhysicsParent p2, Vec2 velA, Vec2 velB)
     {
         Notify(p1, p2, manifold.contactPoint);
@@ -469,7 +465,6 @@ public class DetPhysics
     }
 
     // The stock beam: a straight trace to the first hit within maxBeamLength.
-    [MethodImpl(MethodImplOptions.NoInlining)]
     void RaycastBeam(int ind)
     {
         ref BeamBody beam = ref beamBodies[ind];
@@ -489,7 +484,6 @@ public class DetPhysics
 
 public static class PhysTools
 {
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool CollisionTest(RoundedRect a, RoundedRect b, ref CollisionManifold manifold) =>
         Test(a.box.center, a.box.right, a.box.up, a.radius, b.box.center, b.box.right, b.box.up, b.radius, ref manifold);
 

@@ -1,6 +1,5 @@
 // Stand-in for the game's physics components: not the real game, a plain replacement that lets the mod run.
 using System;
-using System.Runtime.CompilerServices;
 using BoplFixedMath;
 using UnityEngine;
 
@@ -280,7 +279,6 @@ public class StickyRoundedRectangle : MonoUpdatable
 
     // How far a round body of the given radius can move from `from` along `direction` (unit) before it
     // touches another active rounded rect; at most `distance`.
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public Fix maxMovementAllowed(Vec2 from, Vec2 direction, Fix distance, Fix radius)
     {
         PhysicsParent own = GetComponent<DPhysicsRoundedRect>()?.GetPhysicsParent();
@@ -362,7 +360,6 @@ public class KillZone : MonoUpdatable
 
     void OnCollide(CollisionInformation collision) => SpawnWaterSplash(collision.contactPoint);
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SpawnWaterSplash(Vec2 position)
     {
         if (waterSplash == null) return;
