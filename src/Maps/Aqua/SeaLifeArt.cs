@@ -66,7 +66,7 @@ internal static class SeaLifeArt
     /// </summary>
     public static ArtImage ColorFish(int kind)
     {
-        var c = new ArtCanvas(1.9f, 1.3f, 56f);
+        var c = new ArtCanvas(1.9f, 1.3f, 56f, 0.5f, 0.5f);
         // This wraps any int, negatives too, into 0..4; -1 becomes 4, the pufferfish.
         kind = ((kind % 5) + 5) % 5; // 0 neon, 1 clownfish, 2 tang, 3 koi, 4 pufferfish
         var len = kind == 0 ? 0.78f : 0.62f;                          // the neon is a sliver
@@ -145,7 +145,7 @@ internal static class SeaLifeArt
     /// </summary>
     public static ArtImage Dolphin()
     {
-        var c = new ArtCanvas(4.4f, 2f, 40f);
+        var c = new ArtCanvas(4.4f, 2f, 40f, 0.5f, 0.5f);
         var top = Rgb(96, 128, 152);
         var belly = Rgb(214, 226, 232);
         c.Shape(new Vector2(-2.2f, -1f), new Vector2(2.2f, 1f), p =>
@@ -184,7 +184,7 @@ internal static class SeaLifeArt
     /// </summary>
     public static ArtImage Turtle()
     {
-        var c = new ArtCanvas(3.4f, 2.2f, 40f);
+        var c = new ArtCanvas(3.4f, 2.2f, 40f, 0.5f, 0.5f);
         var shell = Rgb(110, 128, 66);
         var skin = Rgb(150, 160, 100);
         c.Shape(new Vector2(-1.7f, -1.1f), new Vector2(1.7f, 1.1f), p =>
@@ -219,7 +219,7 @@ internal static class SeaLifeArt
     /// </summary>
     public static ArtImage Manta()
     {
-        var c = new ArtCanvas(6f, 3.4f, 28f);
+        var c = new ArtCanvas(6f, 3.4f, 28f, 0.5f, 0.5f);
         var top = Rgb(40, 54, 70);
         var rim = Rgb(196, 214, 222);
         c.Shape(new Vector2(-3f, -1.7f), new Vector2(3f, 1.7f), p =>
@@ -315,7 +315,7 @@ internal static class SeaLifeArt
     /// </summary>
     public static ArtImage Angler()
     {
-        var c = new ArtCanvas(10f, 8f, 18f);
+        var c = new ArtCanvas(10f, 8f, 18f, 0.5f, 0.5f);
         var white = Color.white;
         c.Shape(new Vector2(-5f, -4f), new Vector2(5f, 4f), p =>
         {
@@ -377,7 +377,7 @@ internal static class SeaLifeArt
     /// </summary>
     public static ArtImage Squid(int seed)
     {
-        var c = new ArtCanvas(19f, 7f, 12f);
+        var c = new ArtCanvas(19f, 7f, 12f, 0.5f, 0.5f);
         var white = Color.white;
         c.Shape(new Vector2(-2f, -2.4f), new Vector2(9.5f, 2.4f), p =>
         {
@@ -438,7 +438,7 @@ internal static class SeaLifeArt
     /// </summary>
     public static ArtImage Shark()
     {
-        var c = new ArtCanvas(13f, 4f, 16f);
+        var c = new ArtCanvas(13f, 4f, 16f, 0.5f, 0.5f);
         var white = Color.white;
         c.Shape(new Vector2(-6.5f, -2f), new Vector2(6.5f, 2f), p =>
         {
@@ -467,7 +467,7 @@ internal static class SeaLifeArt
     /// </summary>
     public static ArtImage Whale()
     {
-        var c = new ArtCanvas(27f, 9f, 8f);
+        var c = new ArtCanvas(27f, 9f, 8f, 0.5f, 0.5f);
         var white = Color.white;
         c.Shape(new Vector2(-13.5f, -4.5f), new Vector2(13.5f, 4.5f), p =>
         {
@@ -496,7 +496,7 @@ internal static class SeaLifeArt
     /// </summary>
     public static ArtImage Gulper()
     {
-        var c = new ArtCanvas(15f, 5f, 14f);
+        var c = new ArtCanvas(15f, 5f, 14f, 0.5f, 0.5f);
         var white = Color.white;
         c.Shape(new Vector2(-7.5f, -2.5f), new Vector2(7.5f, 2.5f), p =>
         {
@@ -527,7 +527,7 @@ internal static class SeaLifeArt
     /// </summary>
     public static ArtImage SerpentHead()
     {
-        var c = new ArtCanvas(8f, 4.4f, 16f);
+        var c = new ArtCanvas(8f, 4.4f, 16f, 0.5f, 0.5f);
         var white = Color.white;
         c.Shape(new Vector2(-4f, -2.2f), new Vector2(4f, 2.2f), p =>
         {
