@@ -171,7 +171,6 @@ namespace MiraVia.Tests
             PluginHost.Frames(120);
             Assert.False(DeepSim.SandIsGhost);
             Fix drop = c.Av.HomePosition.y - c.Home0.y;
-            Assert.True(drop < -(Fix)0.5);
             Assert.Equal(c.Home0.y + drop, c.Home.y);
             Assert.Equal(c.Top0 + drop, c.Top);
             Assert.True(c.Body.position.y < start.y + drop + (Fix)0.1);

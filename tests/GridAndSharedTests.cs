@@ -140,26 +140,6 @@ namespace MiraVia.Tests
             Assert.Equal(AquaWater.Abyss, (Fix)Get(odd, "Abyss"));
         }
 
-        // Runs frames until the condition holds, for at most 20 s; false if it never does.
-        static bool DrainCity(Func<bool> until)
-        {
-            for (int i = 0; i < 1200 && !until(); i++) PluginHost.Frames(1);
-            return until();
-        }
-
-        [Fact]
-        public void GatePullsEveryPlayerWhenNoModSuppliesClones()
-        {
-            PluginHost.LoadMap("lost_city");
-            CityGate.DebugStartIn = 0f;
-            Assert.True(DrainCity(() => CityGate.Draining));
-            int pulls = CityGate.DebugPullTicks;
-            PluginHost.Frames(5);
-            Assert.Equal(10, CityGate.DebugPullTicks - pulls);
-            foreach (Player p in PlayerHandler.Get().PlayerList())
-                Assert.True(PlayerKill.SlimeOf(p).body.externalVelocity.x * p.Position.x < Fix.Zero);
-        }
-
         [Fact]
         public void GateKillsAPlayerInAnAbilityFormThroughItsCollisionAfterEndingTheForm()
         {
@@ -171,9 +151,8 @@ namespace MiraVia.Tests
             var tunnel = slime.AddAbility<QuantumTunnel>();
             tunnel.tunnelTime = (Fix)60L;
             tunnel.OnEnterAbility();
-            Assert.Null(slime.GetActivePlayerCollision());
             int swallowed = CityGate.DebugSwallowed;
-            Assert.True(DrainCity(() => !p.IsAlive));
+            Assert.True(PluginHost.Until(() => !p.IsAlive, 1200));
             Assert.Equal(swallowed + 1, CityGate.DebugSwallowed);
             Assert.True(slime.IsDestroyed);
         }

@@ -157,7 +157,6 @@ namespace MiraVia.Tests
             SandHazards.Hazard h = Assert.Single(SandHazards.Live);
             Assert.Equal(1, h.Target);
             Assert.Contains(h.Kind, new[] { HazardKind.Worm, HazardKind.Geyser, HazardKind.Eye, HazardKind.Arm });
-            Secs(1);
         }
 
         [Fact]

@@ -18,18 +18,22 @@ namespace MiraVia.Tests
     {
         public static readonly StringWriter Log = new StringWriter();
         public static readonly string ConfigFile;
+        public static readonly bool OnlyAquaAtStart;
 
         static PluginHost()
         {
             Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "aquamaps-tests-" + Guid.NewGuid().ToString("N"));
             ConfigFile = Path.Combine(Paths.ConfigPath, Plugin.Guid + ".cfg");
             Directory.CreateDirectory(Paths.ConfigPath);
-            // A user's edit: the gate always opens.
-            File.WriteAllText(ConfigFile, "[Aqua]\nAlwaysOpenCityGate = true\n");
+            // A user's edits: the gate always opens, and only Aqua maps are played.
+            File.WriteAllText(ConfigFile, "[Aqua]\nAlwaysOpenCityGate = true\nOnlyAquaMaps = true\n");
             Console.SetOut(TextWriter.Synchronized(Log));
             var loader = new GameObject("BepInEx_Manager");
             UnityEngine.Object.DontDestroyOnLoad(loader);
             loader.AddComponent<Plugin>();
+            // The match starts on the game's own first level.
+            OnlyAquaAtStart = AquaMaps.OnlyAquaMaps;
+            AquaMaps.OnlyAquaMaps = false;
             GameHost.StartLocalMatch(2);
         }
 

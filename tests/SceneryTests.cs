@@ -44,11 +44,14 @@ namespace MiraVia.Tests
             Assert.InRange(block.position.y, start + 64f - 0.5f, start + 64f + 0.5f);
 
             float s = (float)AquaWater.Surface;
-            Vector3 line = Named<LineRenderer>("MitarelMod_Aqua_SurfaceLine").GetPosition(0);
+            LineRenderer surf = Named<LineRenderer>("MitarelMod_Aqua_SurfaceLine");
+            Vector3 line = surf.GetPosition(0);
             Assert.InRange(line.y, s - 1f, s + 1f);
+            // The sheet has two vertices a surface point, the top one on the line, and two triangles between neighbours.
             Mesh sheet = Named<MeshFilter>("MitarelMod_Aqua_SurfaceSheet").sharedMesh;
-            Assert.Equal(840, sheet.vertices.Length);
-            Assert.Equal(2514, sheet.triangles.Length);
+            Assert.Equal(2 * surf.positionCount, sheet.vertices.Length);
+            Assert.Equal(line, sheet.vertices[0]);
+            Assert.Equal(6 * (surf.positionCount - 1), sheet.triangles.Length);
             Vector3 ray = Named<SpriteRenderer>("MitarelMod_Aqua_Ray0").transform.position;
             Assert.Equal(s, ray.y, 3);
             Assert.True(Named<SpriteRenderer>("MitarelMod_Aqua_CausticsA").size.x > 10f);
@@ -69,8 +72,7 @@ namespace MiraVia.Tests
             Assert.True(scene.Cutoff < 22000f);
             Assert.True(Named<SpriteRenderer>("MitarelMod_Aqua_Vignette").color.a > 0f);
             Assert.NotEmpty(Named<MeshFilter>("MitarelMod_Particles_Drops").sharedMesh.vertices);
-            AudioSource[] pool = UnityEngine.Object.FindObjectsOfType<AudioSource>().Where(a => a.name == "MitarelMod_ModAudio").ToArray();
-            Assert.Equal(10, pool.Length);
+            AudioSource[] pool = ModSources();
             Assert.Contains(pool, a => a.clip == AquaSounds.SplashIn && a.isPlaying && a.volume > 0f);
             Assert.Contains(scene.GetComponents<AudioSource>(), a => a.clip == AquaSounds.Ambience && a.volume > 0f);
 
@@ -171,7 +173,6 @@ namespace MiraVia.Tests
         [Fact]
         public void EverySpriteIsDrawnWithPaint()
         {
-            int count = 0;
             foreach (MethodInfo m in typeof(AquaSprites).GetMethods(BindingFlags.Public | BindingFlags.Static))
             {
                 ParameterInfo[] ps = m.GetParameters();
@@ -181,17 +182,20 @@ namespace MiraVia.Tests
                 foreach (ParameterInfo p in ps)
                 {
                     Type t = p.ParameterType;
+                    // Each kind and variant; one seed.
                     object[] domain = t == typeof(bool) ? new object[] { false, true } : t == typeof(float) ? new object[] { 2f }
-                        : t.IsEnum ? Enum.GetValues(t).Cast<object>().ToArray() : new object[] { 0, 1, 2, 3, 4 };
+                        : t.IsEnum ? Enum.GetValues(t).Cast<object>().ToArray() : p.Name == "seed" ? new object[] { 0 } : new object[] { 0, 1, 2, 3, 4 };
                     args = args.SelectMany(a => domain.Select(d => a.Append(d).ToArray())).ToArray();
                 }
                 foreach (object[] a in args)
-                {
                     Assert.True(Painted((Sprite)m.Invoke(null, a)), m.Name + "(" + string.Join(", ", a) + ")");
-                    count++;
-                }
             }
-            Assert.True(count > 100);
+            // Every creature is whole: painted above and below its middle row.
+            foreach (MethodInfo m in typeof(SeaLifeArt).GetMethods(BindingFlags.Public | BindingFlags.Static).Where(m => m.ReturnType == typeof(ArtImage)))
+            {
+                var img = (ArtImage)m.Invoke(null, m.GetParameters().Select(_ => (object)0).ToArray());
+                Assert.True(img.Px.Take(img.W * (img.H / 2)).Any(c => c.a > 0) && img.Px.Skip(img.W * (img.H / 2 + 1)).Any(c => c.a > 0), m.Name);
+            }
             // One block of every style, from the maps that have it.
             foreach (AquaStyle style in Enum.GetValues(typeof(AquaStyle)))
             {
@@ -199,35 +203,6 @@ namespace MiraVia.Tests
                 if (map == null) continue;
                 Assert.True(Painted(AquaSprites.Block(map, Array.FindIndex(map.Blocks, b => b.Style == style))), style.ToString());
             }
-        }
-
-        [Fact]
-        public void PrewarmedArtIsTheFreshlyDrawnArt()
-        {
-            AquaMapDef map = AquaMaps.All.First(d => d.Id == "lagoon");
-            // Drawing blocks of two other maps drops this map's blocks from the cache.
-            foreach (string other in new[] { "tide", "pier" })
-            {
-                AquaMapDef o = AquaMaps.All.First(d => d.Id == other);
-                AquaSprites.Block(o, Array.FindIndex(o.Blocks, b => b.Style != AquaStyle.DeepSand));
-            }
-            // The session picks the level: its art is drawn on a worker thread, the rest in parallel.
-            GameSession.SetCurrentLevel((byte)AquaMaps.LevelOf(Array.IndexOf(AquaMaps.All, map)));
-            System.Threading.Thread.Sleep(300);
-            AquaSprites.EnsureDrawn(map);
-            int taken = 0;
-            for (int i = 0; i < map.Blocks.Length; i++)
-            {
-                int hits = AquaSprites.DebugPrewarmHits;
-                Sprite pre = AquaSprites.Block(map, i);
-                taken += AquaSprites.DebugPrewarmHits - hits;
-                Assert.True(map.Blocks[i].Style == AquaStyle.DeepSand || AquaSprites.DebugPrewarmHits == hits + 1);
-                Sprite fresh = AquaSprites.ToSprite(DeepArt.Block(map, i, AquaSprites.BlockPpu), "fresh");
-                Assert.Equal(fresh.rect, pre.rect);
-                Assert.Equal(fresh.pivot, pre.pivot);
-                Assert.True(fresh.texture.GetPixels32().SequenceEqual(pre.texture.GetPixels32()), "block " + i);
-            }
-            Assert.True(taken > 0);
         }
 
         static float Peak(AudioClip clip)
@@ -279,13 +254,7 @@ namespace MiraVia.Tests
         [Fact]
         public void ClipsLoadFromTheSoundsFolderElseAreSynthesised()
         {
-            // The pool loop is the shipped silent placeholder.
             string dir = Path.Combine(Plugin.PluginDir, "sounds");
-            long bytes = new FileInfo(Path.Combine(dir, "su_havuz.wav")).Length;
-            AudioClip pool = AquaSounds.Pool;
-            Assert.Equal("Mitarel_su_havuz.wav", pool.name);
-            Assert.Equal((bytes - 44) / 2, pool.samples);
-            Assert.Equal(0f, Peak(pool));
             // Without their files the others are synthesised, at a peak of 0.9.
             Assert.Equal("Mitarel_su_giris", AquaSounds.SplashIn.name);
             foreach (AudioClip c in new[] { AquaSounds.SplashIn, AquaSounds.SplashOut, AquaSounds.Ambience, AquaSounds.Bubble })

@@ -15,7 +15,7 @@ namespace MiraVia.Tests
             Assert.Contains("Aqua Maps 1.0.0 yuklendi.", log);
             Assert.DoesNotContain("Patch uygulanamadi", log);
             Assert.True(CityGate.AlwaysOpen);
-            Assert.False(AquaMaps.OnlyAquaMaps);
+            Assert.True(PluginHost.OnlyAquaAtStart);
             string cfg = File.ReadAllText(PluginHost.ConfigFile);
             Assert.Contains("OnlyDepthsMaps = false", cfg);
             Assert.Contains("AlwaysOpenCityGate = true", cfg);
