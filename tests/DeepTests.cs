@@ -177,27 +177,6 @@ namespace MiraVia.Tests
             Assert.True(c.Body.position.y < start.y + drop + (Fix)0.1);
         }
 
-        // The game's grenade ability, whose explosion the mines take; removed again after the test.
-        static GameObject Arsenal()
-        {
-            var holder = new GameObject("Abilities");
-            holder.SetActive(false);
-            Object.DontDestroyOnLoad(holder);
-            var blast = new GameObject("Explosion") { layer = LayerMask.NameToLayer("Explosion") };
-            blast.transform.SetParent(holder.transform, false);
-            blast.AddComponent<FixTransform>();
-            blast.AddComponent<DPhysicsBox>().SetExtents(new Vec2((Fix)3, (Fix)3));
-            var grenade = new GameObject("Grenade");
-            grenade.transform.SetParent(holder.transform, false);
-            grenade.AddComponent<GrenadeExplode>().explosion = blast.AddComponent<Explosion>();
-            var thrower = new GameObject("Grenade ability");
-            thrower.transform.SetParent(holder.transform, false);
-            thrower.AddComponent<ThrowItem2>().ItemPrefab = grenade;
-            SteamManager.instance = holder.AddComponent<SteamManager>();
-            SteamManager.instance.abilityIcons.sprites.Add(new NamedSprite { name = "Grenade", associatedGameObject = thrower });
-            return holder;
-        }
-
         static FixTransform Ft(DeepSim.Mine m) => m.Go.GetComponent<FixTransform>();
 
         [Fact]
@@ -216,42 +195,33 @@ namespace MiraVia.Tests
         [Fact]
         public void MinesGoOffByRayRockItemBeamAndPlayerThroughTheGamesExplosion()
         {
-            GameObject arsenal = Arsenal();
-            try
-            {
-                Load("mine_field");
-                var mines = DeepSim.Mines;
-                Assert.True(AquaWater.RayHitHook(Ft(mines[6])));
-                Assert.Equal(DeepSim.MineState.Gone, mines[6].State);
-                Explosion blast = Array.Find(Object.FindObjectsOfType<Explosion>(),
-                    e => e.GetComponent<FixTransform>().position == mines[6].At);
-                Assert.Equal(DeepTuning.MineBlastScale, blast.GetComponent<IPhysicsCollider>().Scale);
+            Load("mine_field");
+            var mines = DeepSim.Mines;
+            Assert.True(AquaWater.RayHitHook(Ft(mines[6])));
+            Assert.Equal(DeepSim.MineState.Gone, mines[6].State);
+            Explosion blast = Array.Find(Object.FindObjectsOfType<Explosion>(),
+                e => e.GetComponent<FixTransform>().position == mines[6].At);
+            Assert.Equal(DeepTuning.MineBlastScale, blast.GetComponent<IPhysicsCollider>().Scale);
 
-                int rock = DeepSim.DebugRockMine;
-                Rock(mines[10].At + V(0, 3), V(0, -15));
-                Assert.True(Until(() => !mines[10].Live, 30));
-                Assert.Equal(rock + 1, DeepSim.DebugRockMine);
+            int rock = DeepSim.DebugRockMine;
+            Rock(mines[10].At + V(0, 3), V(0, -15));
+            Assert.True(Until(() => !mines[10].Live, 30));
+            Assert.Equal(rock + 1, DeepSim.DebugRockMine);
 
-                int item = DeepSim.DebugItemTriggers;
-                Rock(mines[9].At + V(-3, 0), V(8, 0), "item");
-                Assert.True(Until(() => !mines[9].Live, 30));
-                Assert.Equal(item + 1, DeepSim.DebugItemTriggers);
+            int item = DeepSim.DebugItemTriggers;
+            Rock(mines[9].At + V(-3, 0), V(8, 0), "item");
+            Assert.True(Until(() => !mines[9].Live, 30));
+            Assert.Equal(item + 1, DeepSim.DebugItemTriggers);
 
-                Fire<Beam>(1, mines[0].At + V(-6, 0), V(1, 0));
-                Assert.True(Until(() => !mines[0].Live, 60));
-                Assert.True(P(1).IsAlive);
+            Fire<Beam>(1, mines[0].At + V(-6, 0), V(1, 0));
+            Assert.True(Until(() => !mines[0].Live, 60));
+            Assert.True(P(1).IsAlive);
 
-                Put(2, mines[7].At + V(1.5, 0));
-                PluginHost.Frames(2);
-                Assert.Equal(1, mines[7].Booms);
-                Assert.False(P(2).IsAlive);
-                Assert.Empty(EngineLoop.Errors);
-            }
-            finally
-            {
-                SteamManager.instance = null;
-                Object.Destroy(arsenal);
-            }
+            Put(2, mines[7].At + V(1.5, 0));
+            PluginHost.Frames(2);
+            Assert.Equal(1, mines[7].Booms);
+            Assert.False(P(2).IsAlive);
+            Assert.Empty(EngineLoop.Errors);
         }
 
         [Fact]

@@ -189,9 +189,10 @@ public class Explosion : MonoUpdatable
         if (age >= lifetime) Updater.DestroyFix(gameObject);
     }
 
-    public static Explosion Create(Vec2 at, int owner)
+    public static Explosion Create(Vec2 at, int owner, Transform parent = null)
     {
         var go = new GameObject("Explosion") { layer = LayerMask.NameToLayer("Explosion") };
+        go.transform.SetParent(parent, false);
         go.AddComponent<FixTransform>().position = at;
         Explosion e = go.AddComponent<Explosion>();
         go.AddComponent<DPhysicsBox>().SetExtents(new Vec2(e.radius, e.radius));

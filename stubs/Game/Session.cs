@@ -310,25 +310,35 @@ public static class GameHost
 
     internal static DynamicAbilityPickup AbilityPickup;
 
-    // The game's assets: the ability icons with their ability prefabs, and the pickup a slime drops;
+    // The game's assets: the ability icons with their ability prefabs (the grenade ability's grenade and its
+    // explosion, the grow/shrink ray's scale changer), and the pickup a slime drops;
     // prefabs sit under an inactive holder so they take no part in the match.
     static void LoadPrefabs(GameObject host)
     {
         var holder = new GameObject("Prefabs");
         holder.SetActive(false);
         Object.DontDestroyOnLoad(holder);
+        GameObject Prefab(string name)
+        {
+            var prefab = new GameObject(name);
+            prefab.transform.SetParent(holder.transform, false);
+            return prefab;
+        }
         NamedSpriteList icons = host.AddComponent<SteamManager>().abilityIcons;
         Sprite blank = Sprite.Create(new Texture2D(1, 1, TextureFormat.RGBA32, false), new Rect(0f, 0f, 1f, 1f), new Vector2(0.5f, 0.5f));
         foreach (System.Type t in new[] { typeof(Dash), typeof(MeteorSmash), typeof(QuantumTunnel), typeof(Beam), typeof(ShootScaleChange),
             typeof(ShootDuplicator), typeof(ShootQuantum), typeof(MagnetGun), typeof(ThrowItem2), typeof(MachoThrow2) })
         {
-            var ab = new GameObject(t.Name);
-            ab.transform.SetParent(holder.transform, false);
+            GameObject ab = Prefab(t.Name);
             ab.AddComponent(t);
             icons.sprites.Add(new NamedSprite { name = t.Name, sprite = blank, associatedGameObject = ab });
         }
-        var go = new GameObject("AbilityPickup") { layer = LayerMask.NameToLayer("item") };
-        go.transform.SetParent(holder.transform, false);
+        GameObject grenade = Prefab("Grenade");
+        grenade.AddComponent<GrenadeExplode>().explosion = Explosion.Create(Vec2.zero, 0, holder.transform);
+        holder.GetComponentInChildren<ThrowItem2>(true).ItemPrefab = grenade;
+        holder.GetComponentInChildren<ShootScaleChange>(true).ScaleChangerPrefab = Prefab("ScaleChanger").AddComponent<ScaleChanger>();
+        GameObject go = Prefab("AbilityPickup");
+        go.layer = LayerMask.NameToLayer("item");
         go.AddComponent<FixTransform>();
         go.AddComponent<BoplBody>();
         go.AddComponent<DPhysicsCircle>();
