@@ -121,6 +121,7 @@ namespace MiraVia.Tests
             DeepSim.Chunk a = ChunkAt(-59.5), b = DeepSim.Neighbour(a, 1);
             Stand(1, a.Platform, a.Home.x + a.HalfWidth - (Fix)0.5);
             P(1).MoveInput = V(1, 0);
+            // Without the mod's sand walk the next tile stops the player at the seam.
             Assert.True(Until(() => P(1).Position.x > b.Home.x - b.HalfWidth + Fix.One, 20));
             P(1).MoveInput = Vec2.zero;
             Assert.Same(b.Platform, Slime(1).playerPhysics.getAttachedGround());

@@ -110,7 +110,9 @@ public class PlayerPhysics : MonoUpdatable
         if (IsGrounded())
         {
             groundedSpeed = inputVector.x * Speed;
-            groundOffset = groundOffset + new Vec2(groundedSpeed * simDeltaTime, Fix.Zero);
+            // The step along the platform stops where the player would touch another platform.
+            Vec2 dir = groundedSpeed < Fix.Zero ? -Vec2.right : Vec2.right;
+            groundOffset = groundOffset + dir * ground.maxMovementAllowed(body.position, dir, Fix.Abs(groundedSpeed * simDeltaTime), radius);
             Vec2 at = ground.GetComponent<FixTransform>().position + groundOffset;
             body.position = at;
             if (jump)
