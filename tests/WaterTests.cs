@@ -136,16 +136,15 @@ namespace MiraVia.Tests
             Ticks(31);
             Assert.True(s.body.position.y < Fix.Zero && s.body.position.x > (Fix)(-40L), s.body.position.ToString());
 
-            KillZone zone = UnityEngine.Object.FindObjectOfType<KillZone>();
-            var splash = new GameObject("TestSplash");
-            splash.SetActive(false);
-            zone.waterSplash = splash;
             int blocked = Patch_KillZone_NoSplash_Aqua.DebugBlocked;
             BoplBody item = Item((Fix)(-55L), (Fix)4L);
             Ticks(30);
             Assert.True(item.position.y < AquaWater.Surface);
             Assert.True(Patch_KillZone_NoSplash_Aqua.DebugBlocked > blocked);
-            Assert.DoesNotContain(UnityEngine.Object.FindObjectsOfType<Transform>(true), t => t.name == "TestSplash(Clone)");
+            Assert.DoesNotContain(UnityEngine.Object.FindObjectsOfType<Transform>(true), t => t.name == "WaterSplash(Clone)");
+            Place(s, (Fix)(-45L), (Fix)(-28L));
+            Ticks(1);
+            Assert.False(P(1).IsAlive);
             Assert.Empty(EngineLoop.Errors);
         }
 
@@ -202,7 +201,6 @@ namespace MiraVia.Tests
             Place(low, (Fix)(-45L), (Fix)(-10L));
             Place(high, (Fix)45L, (Fix)15L);
             Beam wet = low.AddAbility<Beam>(), dry = high.AddAbility<Beam>();
-            wet.duration = dry.duration = (Fix)3L;
             int tapers = AquaRayFx.DebugTapers, stopped = Patch_Beam_UpdateBeam_Aqua.DebugFizzled;
             Use(low, wet, -Vec2.right);
             Use(high, dry, -Vec2.right);
@@ -313,21 +311,14 @@ namespace MiraVia.Tests
             Assert.False(AquaWater.Active);
             Fix line = AquaMaps.SceneWater;
             FixTransform wet = Thing<DestroyIfOutsideSceneBounds>("Wet", (Fix)(-45L), line - Fix.One);
-            KillZone zone = UnityEngine.Object.FindObjectOfType<KillZone>();
-            zone.waterSplash = new GameObject("TestSplash");
-            zone.waterSplash.SetActive(false);
             Missile m = Missile.Fire(new Vec2((Fix)(-55L), line + Fix.One), new Vec2(Fix.Zero, (Fix)(-10L)), 1);
-            SlimeController s = Slime();
-            Place(s, (Fix)(-45L), line + (Fix)10L);
+            Place(Slime(), (Fix)(-45L), line - (Fix)2L);
             Ticks(20);
-            Fix dryDrop = line + (Fix)10L - s.body.position.y;
-            Place(s, (Fix)(-45L), line - (Fix)2L);
-            Ticks(20);
-            Assert.Equal(dryDrop, line - (Fix)2L - s.body.position.y);
+            Assert.False(P(1).IsAlive);
             Assert.True(wet.IsDestroyed);
             Assert.True(m.IsDestroyed);
             Assert.False(AquaFire.IsDud(m));
-            Assert.Contains(UnityEngine.Object.FindObjectsOfType<Transform>(true), t => t.name == "TestSplash(Clone)");
+            Assert.Contains(UnityEngine.Object.FindObjectsOfType<Transform>(true), t => t.name == "WaterSplash(Clone)");
             Assert.Empty(EngineLoop.Errors);
         }
     }

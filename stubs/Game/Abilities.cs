@@ -66,7 +66,7 @@ public class BeamHitAnim : MonoBehaviour { }
 public class Beam : AbilityMonoBehaviour, IAbilityComponent
 {
     public Fix beamOffset = (Fix)0.5;
-    public Fix duration = (Fix)1.5;
+    public Fix duration = (Fix)3L;
     public Fix beamWidth = Fix.One;
     public AnimationCurveFixed scaleAnim = new AnimationCurveFixed();
     private Vec2 staffDir;

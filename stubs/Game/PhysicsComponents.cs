@@ -386,6 +386,13 @@ public class DestroyIfOutsideSceneBounds : MonoUpdatable
             fx.transform.position = new Vector3((float)p.x, (float)SceneBounds.waterHeight, 0f);
             fx.SetActive(true);
         }
+        // A player is not destroyed: below the water line it drowns.
+        PlayerCollision player = GetComponent<PlayerCollision>();
+        if (player != null)
+        {
+            if (down) player.killPlayer(Constants.ENVIRONMENTAL_PLAYER_ID, true, false, CauseOfDeath.Drowned);
+            return;
+        }
         IsDestroyed = true;
         UnityEngine.Object.Destroy(gameObject);
     }

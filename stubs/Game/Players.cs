@@ -151,7 +151,6 @@ public class PlayerPhysics : MonoUpdatable
 
 public class PlayerCollision : MonoUpdatable
 {
-    public static readonly Fix KillY = (Fix)(-30L);
     public bool IsInvulnerable;
     internal SlimeController slime;
 
@@ -194,6 +193,7 @@ public class SlimeController : MonoUpdatable
         s.playerPhysics.Setup(s.body);
         s.collision = go.AddComponent<PlayerCollision>();
         s.collision.slime = s;
+        go.AddComponent<DestroyIfOutsideSceneBounds>();
         s.abilityPickupPrefab = GameHost.AbilityPickup;
         go.AddComponent<SpriteRenderer>().sortingLayerName = "Player";
         player.IsAlive = true;
@@ -232,7 +232,5 @@ public class SlimeController : MonoUpdatable
         p.Position = body.position;
         p.positionSetterLastFrame = p.positionSetterThisFrame;
         p.positionSetterThisFrame = this;
-        if (body.position.y < PlayerCollision.KillY)
-            collision.killPlayer(Constants.ENVIRONMENTAL_PLAYER_ID, true, false, CauseOfDeath.Drowned);
     }
 }

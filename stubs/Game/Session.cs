@@ -226,7 +226,9 @@ public static class LevelScenes
         box.layer = LayerMask.NameToLayer("Water");
         box.AddComponent<FixTransform>().position = new Vec2(Fix.Zero, (Fix)(-21L));
         box.AddComponent<DPhysicsBox>().SetExtents(new Vec2((Fix)200L, (Fix)10L));
-        box.AddComponent<KillZone>();
+        GameObject splash = Child(box, "WaterSplash");
+        splash.SetActive(false);
+        box.AddComponent<KillZone>().waterSplash = splash;
 
         var cam = new GameObject("Main Camera") { tag = "MainCamera" };
         cam.AddComponent<Camera>();
