@@ -66,7 +66,7 @@ public class BeamHitAnim : MonoBehaviour { }
 public class Beam : AbilityMonoBehaviour, IAbilityComponent
 {
     public Fix beamOffset = (Fix)0.5;
-    public Fix duration = (Fix)1.5;
+    public Fix duration = (Fix)3L;
     public Fix beamWidth = Fix.One;
     public AnimationCurveFixed scaleAnim = new AnimationCurveFixed();
     private Vec2 staffDir;
@@ -189,9 +189,10 @@ public class Explosion : MonoUpdatable
         if (age >= lifetime) Updater.DestroyFix(gameObject);
     }
 
-    public static Explosion Create(Vec2 at, int owner)
+    public static Explosion Create(Vec2 at, int owner, Transform parent = null)
     {
         var go = new GameObject("Explosion") { layer = LayerMask.NameToLayer("Explosion") };
+        go.transform.SetParent(parent, false);
         go.AddComponent<FixTransform>().position = at;
         Explosion e = go.AddComponent<Explosion>();
         go.AddComponent<DPhysicsBox>().SetExtents(new Vec2(e.radius, e.radius));

@@ -110,7 +110,9 @@ public class PlayerPhysics : MonoUpdatable
         if (IsGrounded())
         {
             groundedSpeed = inputVector.x * Speed;
-            groundOffset = groundOffset + new Vec2(groundedSpeed * simDeltaTime, Fix.Zero);
+            // The step along the platform stops where the player would touch another platform.
+            Vec2 dir = groundedSpeed < Fix.Zero ? -Vec2.right : Vec2.right;
+            groundOffset = groundOffset + dir * ground.maxMovementAllowed(body.position, dir, Fix.Abs(groundedSpeed * simDeltaTime), radius);
             Vec2 at = ground.GetComponent<FixTransform>().position + groundOffset;
             body.position = at;
             if (jump)
@@ -149,7 +151,6 @@ public class PlayerPhysics : MonoUpdatable
 
 public class PlayerCollision : MonoUpdatable
 {
-    public static readonly Fix KillY = (Fix)(-30L);
     public bool IsInvulnerable;
     internal SlimeController slime;
 
@@ -192,6 +193,7 @@ public class SlimeController : MonoUpdatable
         s.playerPhysics.Setup(s.body);
         s.collision = go.AddComponent<PlayerCollision>();
         s.collision.slime = s;
+        go.AddComponent<DestroyIfOutsideSceneBounds>();
         s.abilityPickupPrefab = GameHost.AbilityPickup;
         go.AddComponent<SpriteRenderer>().sortingLayerName = "Player";
         player.IsAlive = true;
@@ -230,7 +232,5 @@ public class SlimeController : MonoUpdatable
         p.Position = body.position;
         p.positionSetterLastFrame = p.positionSetterThisFrame;
         p.positionSetterThisFrame = this;
-        if (body.position.y < PlayerCollision.KillY)
-            collision.killPlayer(Constants.ENVIRONMENTAL_PLAYER_ID, true, false, CauseOfDeath.Drowned);
     }
 }
