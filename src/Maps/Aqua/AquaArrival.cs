@@ -55,7 +55,7 @@ namespace MiraVia.Maps.Aqua
         private static bool FindProbe()
         {
             // The cached probe is reused while it exists and stays active.
-            if (probe != null && !probe.IsDestroyed && probe.gameObject.activeSelf) return true;
+            if (probe != null && !probe.IsDestroyed && probe.gameObject.activeSelf) return probeAv != null;
             AquaMapDef def = AquaMaps.Current;
             if (def == null) return false;
             System.Collections.Generic.List<StickyRoundedRectangle> blocks = AquaBuilder.Blocks;
