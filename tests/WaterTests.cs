@@ -239,6 +239,10 @@ namespace MiraVia.Tests
             Ticks(10);
             Fix sunk = y - dud.GetComponent<BoplBody>().position.y;
             Assert.True(sunk > Fix.Zero && sunk < Fix.One, sunk.ToString());
+            // It settles on a floor without going off.
+            LevelScenes.Platform("Seabed", null, new Vec2((Fix)(-55L), y - (Fix)3L), new Vec2(Fix.One, Fix.One));
+            Ticks(120);
+            Assert.False(dud.IsDestroyed);
 
             int hisses = AquaFire.DebugEngines, onSand = Patch_RocketEngine_Sand.DebugOnSand;
             foreach (long at in new[] { -10L, 15L })

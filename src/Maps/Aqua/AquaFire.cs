@@ -122,7 +122,7 @@ namespace MiraVia.Maps.Aqua
             // -2 means the layer has not been looked up yet, and it differs from the -1 that
             // NameToLayer gives for an unknown layer, so the lookup runs only once.
             if (water == -2) water = LayerMask.NameToLayer("Water");
-            if (collision.layer != water) return true;
+            if (collision.layer != water) return !AquaFire.IsDud(__instance);
 
             // Damage already done stands; the charge fouls first.
             AquaFire.Check(__instance);
