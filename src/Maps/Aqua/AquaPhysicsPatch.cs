@@ -346,9 +346,9 @@ namespace MiraVia.Maps.Aqua
             {
                 return true;
             }
-            // A beam above the water height is the stock trace.
+            // A beam above the water surface is the stock trace.
             ref DetPhysics.BeamBody beam = ref __instance.beamBodies[ind];
-            if (beam.position.y >= Constants.WATER_HEIGHT)
+            if (beam.position.y >= AquaWater.Surface)
             {
                 return true;
             }
