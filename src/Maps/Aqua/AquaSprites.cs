@@ -46,7 +46,7 @@ namespace MiraVia.Maps.Aqua
             if (map == null || warming == map.Id)
                 return;
             warming = map.Id;
-            // Piece keys such as p_kraken_body do not carry the seed, so art left over from
+            // Piece keys such as p_hz_fissure do not carry the seed, so art left over from
             // another map's warm-up must not be handed out for this one.
             ready.Clear();
 
@@ -374,9 +374,9 @@ namespace MiraVia.Maps.Aqua
         {
             if (map.HasKraken)
             {
-                yield return new KeyValuePair<string, Func<ArtImage>>("p_kraken_body", () => KrakenArt.Body(map.Seed));
+                yield return new KeyValuePair<string, Func<ArtImage>>("p_kraken_body_" + map.Seed, () => KrakenArt.Body(map.Seed));
                 // The seed is map.Seed + 5 because KrakenSkin adds 5 to its argument.
-                yield return new KeyValuePair<string, Func<ArtImage>>("p_kraken_skin", () => KrakenArt.ArmSkin(map.Seed + 5));
+                yield return new KeyValuePair<string, Func<ArtImage>>("p_kraken_skin_" + map.Seed, () => KrakenArt.ArmSkin(map.Seed + 5));
             }
             foreach (var pj in DeepSetPieces.Jobs(map)) yield return pj;
             yield return new KeyValuePair<string, Func<ArtImage>>("p_hz_fissure", () => SandHazardArt.Fissure(4619));
@@ -390,7 +390,7 @@ namespace MiraVia.Maps.Aqua
                 // first hazard frame. Kraken seeds already queue it above;
                 // this covers the rest.
                 if (!map.HasKraken)
-                    yield return new KeyValuePair<string, Func<ArtImage>>("p_kraken_skin", () => KrakenArt.ArmSkin(map.Seed + 5));
+                    yield return new KeyValuePair<string, Func<ArtImage>>("p_kraken_skin_" + map.Seed, () => KrakenArt.ArmSkin(map.Seed + 5));
             }
             else
             {
@@ -416,11 +416,11 @@ namespace MiraVia.Maps.Aqua
 
         public static Sprite KrakenBody(int seed)
         {
-            return Piece("kraken_body", () => KrakenArt.Body(seed));
+            return Piece("kraken_body_" + seed, () => KrakenArt.Body(seed));
         }
         public static Sprite KrakenSkin(int seed)
         {
-            return Piece("kraken_skin", () => KrakenArt.ArmSkin(seed + 5), TextureWrapMode.Repeat);
+            return Piece("kraken_skin_" + seed, () => KrakenArt.ArmSkin(seed + 5), TextureWrapMode.Repeat);
         }
         public static Sprite KrakenEyeBall => Piece("kraken_eyeball", () => KrakenArt.Eye(3));
         public static Sprite KrakenPupil => Piece("kraken_pupil", KrakenArt.Pupil);
