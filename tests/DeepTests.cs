@@ -371,6 +371,11 @@ namespace MiraVia.Tests
             Assert.True(Until(() => CityGate.State == GateState.Omen, (int)((float)CityGateTuning.StartMax * 60)));
             Assert.True(Until(() => CityGate.State == GateState.Drain, (int)((float)CityGateTuning.OmenTime * 60) + 5));
             Assert.Equal(2, CityGate.ColumnsBroken);
+            // The rush fades in at any frame rate.
+            AudioSource rush = Assert.Single(Object.FindObjectsOfType<AudioSource>(), a => a.clip == DeepSounds.Rush && a.loop);
+            float quiet = rush.volume;
+            for (int i = 0; i < 10; i++) EngineLoop.Frame(1f / 250f);
+            Assert.True(rush.volume > quiet);
             BoplBody item = Rock(V(30, 0), Vec2.zero, "item");
             Put(1, V(-20, 0));
             for (int i = 0; i < 20; i++) { Put(2, CityGateTuning.Door); PluginHost.Frames(1); }

@@ -622,11 +622,13 @@ namespace MiraVia.Maps.Aqua
         private static void Set(AudioSource s, float target, ref float set, float dt)
         {
             if (s == null) return;
-            float v = Mathf.MoveTowards(s.volume, target, dt * 0.8f);
+            float v = Mathf.MoveTowards(set < 0f ? s.volume : set, target, dt * 0.8f);
             // A write is skipped when it would change the volume by less than 0.004, unless it
             // lands on the target.
-            if (Mathf.Abs(v - set) < 0.004f && v != target) return;
-            s.volume = v; set = v;
+            bool skip = set >= 0f && Mathf.Abs(v - s.volume) < 0.004f && v != target;
+            set = v;
+            if (skip) return;
+            s.volume = v;
         }
 
         // ---- watching ----
