@@ -21,7 +21,7 @@ internal static class SandHazardArt
 
     /// <summary>
     /// hw, below and above are world units around the origin, and ppu is pixels per unit. For the
-    /// crab, 1.3, 0.05 and 1.4 at 88 ppu give 229 × 128 pixels, with the pivot at 0.05 / 1.45 ≈
+    /// crab, 1.65, 0.05 and 1.4 at 88 ppu give 291 × 128 pixels, with the pivot at 0.05 / 1.45 ≈
     /// 0.034 of the height.
     /// </summary>
     static ArtImage Paint(float hw, float below, float above, float ppu, Painter f)
@@ -224,7 +224,7 @@ internal static class SandHazardArt
     {
         var painter = new CrabPainter();
         painter.seed = seed;
-        ArtImage img = Paint(1.3f, 0.05f, 1.4f, 88f, painter.Draw);
+        ArtImage img = Paint(1.65f, 0.05f, 1.4f, 88f, painter.Draw);
         Sculpt(img, 0.34f, 0.7f, 0.6f, 0.28f);
         return img;
     }
