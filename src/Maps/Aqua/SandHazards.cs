@@ -119,7 +119,15 @@ namespace MiraVia.Maps.Aqua
 
         private static void EndAllForSuddenDeath()
         {
-            foreach (Hazard h in Live) End(h);
+            foreach (Hazard h in Live)
+            {
+                // Tutulan oyuncu bırakılır.
+                if (h.Carried >= 0) CancerBeam.PlayerLocks.Release(h.Carried);
+                else if (h.Kind == HazardKind.Chest && h.Opened && !h.Good && !h.Spent && h.Target >= 0)
+                    CancerBeam.PlayerLocks.Release(h.Target);
+                h.Carried = -1;
+                End(h);
+            }
             Live.Clear();
             KrakenSim.EndLone(true);
         }
@@ -471,7 +479,7 @@ namespace MiraVia.Maps.Aqua
             Player p = PlayerHandler.Get().GetPlayer(h.Carried);
             SlimeController s = p != null && p.IsAlive ? PlayerKill.SlimeOf(p) : null;
             if (s == null || s.IsDestroyed || !s.gameObject.activeInHierarchy)
-            { h.Carried = -1; End(h); return; }
+            { CancerBeam.PlayerLocks.Release(h.Carried); h.Carried = -1; End(h); return; }
             h.Haul += dt;
             if (p.jumpButton_PressedThisFrame()) h.Presses++;
             Fix nx = h.X + h.Dir * HazardTuning.CrabCarry * dt;
