@@ -552,7 +552,7 @@ namespace MiraVia.Maps.Aqua
                 // In the deep, blasts scatter glowing sparks around them
                 if (map.Deep)
                     for (int k = 0; k < 26; k++)
-                        GlowSpark(c + (Vector2)Random.insideUnitCircle.normalized * size * Random.Range(0.6f, 1.2f),
+                        GlowSpark(c + Random.insideUnitCircle.normalized * size * Random.Range(0.6f, 1.2f),
                                   Random.insideUnitCircle * 4f);
                 // Blasts with no surface within size + 1.5 get only the flash and sparks.
                 if (!SurfaceNear(c, size + 1.5f, out var at, out var n, out var st)) continue;

@@ -162,8 +162,8 @@ namespace MiraVia.Maps.Aqua
         {
             for (int i = 0; i < n; i++)
             {
-                Vector2 p = at + (Vector2)Random.insideUnitCircle * spread;
-                Vector2 v = (Vector2)Random.insideUnitCircle * speed + Vector2.up * speed * 0.4f;
+                Vector2 p = at + Random.insideUnitCircle * spread;
+                Vector2 v = Random.insideUnitCircle * speed + Vector2.up * speed * 0.4f;
                 Emit(Kind.Bubble, p, v, Random.Range(0.6f, 1.4f) * size, Random.Range(1.6f, 3.2f),
                     new Color(1f, 1f, 1f, Random.Range(0.6f, 0.9f)));
             }
@@ -175,8 +175,8 @@ namespace MiraVia.Maps.Aqua
             int n = Mathf.RoundToInt(5 + 7 * strength);
             for (int i = 0; i < n; i++)
             {
-                Vector2 v = dir * Random.Range(1.5f, 5f) * strength + (Vector2)Random.insideUnitCircle * 1.6f;
-                Emit(Kind.Ink, at + (Vector2)Random.insideUnitCircle * 0.6f, v,
+                Vector2 v = dir * Random.Range(1.5f, 5f) * strength + Random.insideUnitCircle * 1.6f;
+                Emit(Kind.Ink, at + Random.insideUnitCircle * 0.6f, v,
                     Random.Range(1f, 1.8f) * (0.6f + 0.5f * strength),
                     Random.Range(3f, 5.5f),
                     new Color(0.03f, 0.02f, 0.05f, Random.Range(0.55f, 0.8f)), float.NegativeInfinity, Random.Range(0.8f, 1.6f));

@@ -201,13 +201,13 @@ namespace MiraVia.Maps.Aqua
             __state.On = true;
             __state.MaxDist = (Fix)f[0].GetValue(__instance);
             __state.Mask = (int)(LayerMask)f[1].GetValue(__instance);
-            f[0].SetValue(__instance, (object)AquaWater.RayRange);
+            f[0].SetValue(__instance, AquaWater.RayRange);
             int water = 1 << LayerMask.NameToLayer("Water");
             // The gun's own no-water mask is used when it has one, and the water bit is cleared
             // from it either way.
             int noWater = f[2] != null ? (int)(LayerMask)f[2].GetValue(__instance) : __state.Mask & ~water;
             // LayerMask is a value type and the field write copies it in.
-            f[1].SetValue(__instance, (object)(LayerMask)(noWater & ~water));
+            f[1].SetValue(__instance, (LayerMask)(noWater & ~water));
             AquaMaps.SceneWater = AquaWater.Abyss;
             DebugUnderwaterShots++;
         }

@@ -210,7 +210,7 @@ namespace MiraVia.Maps.Aqua
         {
             // Rays are matched by GameObject id, so this works before the physics-id map exists.
             if (ft == null || !byGo.TryGetValue(ft.gameObject.GetInstanceID(), out Piece p) || p.Broken) return;
-            Hurt(p, DebrisTuning.RayDamage, (Vec2)ft.position, Vec2.zero);
+            Hurt(p, DebrisTuning.RayDamage, ft.position, Vec2.zero);
         }
 
         // ---------------------------------------------------- explosions + beams + settle
@@ -296,7 +296,7 @@ namespace MiraVia.Maps.Aqua
                     Fix sdf = Distance(p, ft, box.center);
                     if (sdf > scanR) continue;
                     // NormalizedSafe covers a blast centred exactly on the piece.
-                    Vec2 away = Vec2.NormalizedSafe((Vec2)ft.position - (Vec2)box.center);
+                    Vec2 away = Vec2.NormalizedSafe(ft.position - box.center);
                     DebugBlastHits++;
                     // Falloff runs from 1 at the piece's edge down to 0.35 at scanR. For example,
                     // sdf = scanR / 2 gives 1 - 0.65 * 0.5 = 0.675. A blast centre inside the
@@ -312,7 +312,7 @@ namespace MiraVia.Maps.Aqua
         /// Mathf in the per-tick path.</summary>
         static Fix Distance(Piece p, FixTransform ft, Vec2 at)
         {
-            Vec2 d = at - (Vec2)ft.position;
+            Vec2 d = at - ft.position;
             Vec2 r = ft.right;
             Fix lx = Fix.Abs(Vec2.Dot(d, r));
             // This is the cross product: the offset along the axis perpendicular to right. It and

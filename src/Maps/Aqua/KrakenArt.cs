@@ -384,7 +384,7 @@ namespace MiraVia.Maps.Aqua
                     if (r > R + 1.0f / 48f) { continue; }
                     // Shifted 20 units in x, so it samples skin at x 18.1..21.9, clear of the
                     // body's -8.2..8.2.
-                    Color c = SkinAt(p.x * EyeRadius + 20f, p.y * EyeRadius, seed, out float bump);
+                    Color c = SkinAt(p.x * EyeRadius + 20f, p.y * EyeRadius, seed, out _);
                     // 0.75 at the bottom edge up to 1.1 at the top.
                     c = Mul(c, 0.75f + 0.35f * Mathf.Clamp01(p.y / R * 0.5f + 0.5f));
                     // Recess from 82% of R out to the rim, at most 90% ink.

@@ -77,7 +77,6 @@ namespace MiraVia.Maps.Aqua
         {
             var v = new View { Sim = h };
             float x = (float)h.X;
-            float top = (float)h.Top;
 
             switch (h.Kind)
             {
