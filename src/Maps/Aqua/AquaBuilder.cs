@@ -253,7 +253,7 @@ namespace MiraVia.Maps.Aqua
                 var top = host.transform.position;
                 // With an unrotated host, this offset puts the prop at world X equal to prop.X and
                 // world Y of -17.12.
-                go.transform.localPosition = new Vector3(prop.X - top.x, -17f - top.y - 0.12f, 0);
+                go.transform.localPosition = new Vector3(prop.X - top.x, DeepMapData.SandTop - top.y - 0.12f, 0);
                 go.transform.localRotation = Quaternion.Euler(0, 0, prop.Rot);
                 go.transform.localScale = Vector3.one * prop.Scale;
                 var sprite = go.AddComponent<SpriteRenderer>();

@@ -45,7 +45,7 @@ namespace MiraVia.Maps.Aqua
     internal struct AquaMine
     {
         public float X, Y, AnchorY;
-        public AquaMine(float x, float y, float anchorY = -17f)
+        public AquaMine(float x, float y, float anchorY = DeepMapData.SandTop)
         { X = x; Y = y; AnchorY = anchorY; }
     }
 

@@ -513,7 +513,7 @@ namespace MiraVia.Maps.Aqua
                 Ring((Vector2)m.At, (float)m.Scale * 1.1f, new Color(0.7f, 1f, 0.85f, 0.65f), 7f, 0.35f);
                 Bubbles((Vector2)m.At, 6, (float)m.Scale);
             }
-            else if (Mathf.Abs(anchorY - (-17f)) < 0.05f)
+            else if (Mathf.Abs(anchorY - DeepMapData.SandTop) < 0.05f)
             {
                 // Only a mine anchored at y = -17 (within 0.05) gets a sinker. It is attached to
                 // the sand chunk within 3.5 of the mine's x, so it falls away with that chunk.

@@ -319,7 +319,7 @@ namespace MiraVia.Maps.Aqua
             maw.transform.position = new Vector3(mouth.x, mouth.y + 1.1f, 0f);
             // Kick up sand below the mouth while it moves; visual-only.
             if (speed > 0.3f && fx != null && Random.value < dt * 8f)
-                fx.SandBurst(new Vector2(mouth.x + Random.Range(-6f, 6f), -17f), Vector2.up,
+                fx.SandBurst(new Vector2(mouth.x + Random.Range(-6f, 6f), DeepMapData.SandTop), Vector2.up,
                     0.16f, AquaGroundFx.Debris(AquaStyle.DeepSand), -17.05f);
 
             // Look at the nearest living player, favouring one it holds.
