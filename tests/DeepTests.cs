@@ -282,6 +282,9 @@ namespace MiraVia.Tests
             PluginHost.Frames((int)((float)DeepTuning.PhaseTime * 60) + 5);
             Assert.Equal(DeepSim.MineState.Armed, phased.State);
             Assert.True(phased.Go.activeSelf);
+            Put(2, phased.At + V(1.5, 0));
+            PluginHost.Frames(30);
+            Assert.Equal(1, phased.Booms);
 
             BlackHole hole = BlackHole.Create(eaten.At + V(1.5, 0));
             Fix mass = hole.GetMass();

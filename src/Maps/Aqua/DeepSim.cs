@@ -840,9 +840,9 @@ namespace MiraVia.Maps.Aqua
             {
                 Mine m = Mines[i];
                 if (m.Grace > Fix.Zero) m.Grace -= step;
+                if (m.ArmIn > Fix.Zero) m.ArmIn -= step;
                 if (m.Free)
                 {
-                    if (m.ArmIn > Fix.Zero) m.ArmIn -= step;
                     if (m.Live)
                     {
                         m.Life -= step;
